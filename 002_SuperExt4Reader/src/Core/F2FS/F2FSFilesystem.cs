@@ -1,0 +1,251 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using SuperExt4Reader.Core.F2FS.IO;
+using SuperExt4Reader.Core.F2FS.Structures;
+using SuperExt4Reader.Core.F2FS.Utils;
+
+namespace SuperExt4Reader.Core.F2FS
+{
+    /// <summary>
+    /// F2FS file system shell implementation
+    /// </summary>
+    public class F2FSFilesystem : IDisposable
+    {
+        internal readonly IF2FSImageReader _reader;
+        private bool _disposed;
+
+        // Cache
+        private Dictionary<uint, uint> _natCache; // NID -> Block Address
+        private Dictionary<uint, F2FSNode> _nodeCache; // NID -> Node
+
+        /// <summary>
+        /// Super block information.
+        /// </summary>
+        public F2FSSuperBlock SuperBlock { get; private set; }
+
+        /// <summary>
+        /// Checkpoint information
+        /// </summary>
+        public F2FSCheckpoint Checkpoint { get; private set; }
+
+        /// <summary>
+        /// Whether mounted
+        /// </summary>
+        public bool IsMounted { get; private set; }
+
+        /// <summary>
+        /// Construct an F2FS handle for the image at the given path.
+        /// Wraps a RawImageReader with the standard F2FS 4 KB block size.
+        /// </summary>
+        public F2FSFilesystem(string imagePath)
+        {
+            _reader = new RawImageReader(imagePath, F2FSConstants.F2FS_BLKSIZE);
+            _natCache = new Dictionary<uint, uint>();
+            _nodeCache = new Dictionary<uint, F2FSNode>();
+        }
+
+        /// <summary>
+        /// Construct an F2FS handle backed by an arbitrary reader.
+        /// </summary>
+        public F2FSFilesystem(IF2FSImageReader reader)
+        {
+            _reader = reader;
+            _natCache = new Dictionary<uint, uint>();
+            _nodeCache = new Dictionary<uint, F2FSNode>();
+        }
+
+        /// <summary>
+        /// Load F2FS super block and checkpoint metadata.
+        /// </summary>
+        /// <returns>True if mounted successfully</returns>
+        public async Task<bool> MountAsync()
+        {
+            try
+            {
+                // Read super block
+                if (!await ReadSuperBlockAsync())
+                {
+                    return false;
+                }
+
+                // Read checkpoint
+                if (!await ReadCheckpointAsync())
+                {
+                    return false;
+                }
+
+                IsMounted = true;
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Reads the F2FS superblock, preferring the canonical offset 1024 and
+        /// falling back to offset 4096 when the magic is not present there.
+        /// </summary>
+        private async Task<bool> ReadSuperBlockAsync()
+        {
+            try
+            {
+                byte[] buffer = new byte[F2FSConstants.F2FS_BLKSIZE];
+
+                // F2FS_SUPER_OFFSET = 1024
+                await _reader.ReadAsync(F2FSConstants.F2FS_SUPER_OFFSET, buffer, 0, F2FSConstants.F2FS_BLKSIZE);
+
+                F2FSSuperBlock testSB = BinaryHelper.ReadStruct<F2FSSuperBlock>(buffer, 0);
+
+                if (testSB.IsValid())
+                {
+                    // Successfully read from Offset 1024
+                    SuperBlock = testSB;
+                    return true;
+                }
+
+                // If read from 1024 failed, try offset 4096
+                await _reader.ReadAsync(F2FSConstants.F2FS_BLKSIZE, buffer, 0, F2FSConstants.F2FS_BLKSIZE);
+
+                SuperBlock = BinaryHelper.ReadStruct<F2FSSuperBlock>(buffer, 0);
+
+                return SuperBlock.IsValid();
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Reads checkpoint structure (cp_blkaddr).
+        /// </summary>
+        private async Task<bool> ReadCheckpointAsync()
+        {
+            try
+            {
+                // Read Checkpoint block
+                byte[] blockData = await _reader.ReadBlockAsync(SuperBlock.CpBlkaddr);
+
+                Checkpoint = BinaryHelper.ReadStruct<F2FSCheckpoint>(blockData, 0);
+
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Return the raw data block address for a NID by reading the NAT block.
+        /// </summary>
+        public async Task<uint> GetNodeBlockAddressAsync(uint nid)
+        {
+            // Check cache
+            if (_natCache.TryGetValue(nid, out uint cachedBlockAddr))
+            {
+                return cachedBlockAddr;
+            }
+
+            // Compute block index covering corresponding NAT table
+            uint natBlockIndex = nid / F2FSConstants.NAT_ENTRY_PER_BLOCK;
+            uint natEntryOffset = nid % F2FSConstants.NAT_ENTRY_PER_BLOCK;
+
+            // Read block group (NAT block)
+            long natBlockAddr = (long)SuperBlock.NatBlkaddr + (long)natBlockIndex;
+
+            byte[] natBlockData = await _reader.ReadBlockAsync(natBlockAddr);
+
+            // Read NAT entry (ENTRY_SIZE = 9 bytes)
+            int ENTRY_SIZE = 9;// sizeof(F2FSNatEntry);
+            int entryOffset = (int)natEntryOffset * ENTRY_SIZE;
+
+            F2FSNatEntry natEntry = BinaryHelper.ReadStruct<F2FSNatEntry>(natBlockData, entryOffset);
+
+            // Update Cache
+            _natCache[nid] = natEntry.BlockAddr;
+
+            return natEntry.BlockAddr;
+        }
+
+        /// <summary>
+        /// Reads a node block by its NID.
+        /// </summary>
+        public async Task<F2FSNode> ReadNodeAsync(uint nid)
+        {
+            // Check cache
+            if (_nodeCache.TryGetValue(nid, out F2FSNode cachedNode))
+            {
+                return cachedNode;
+            }
+
+            // Look up the node's block address in the NAT
+            uint blockAddr = await GetNodeBlockAddressAsync(nid);
+            if (blockAddr == 0)
+            {
+                // Invalid block address
+                return default;
+            }
+
+            // Read node block
+            byte[] blockData = await _reader.ReadBlockAsync(blockAddr);
+
+            // Parse node structure
+            F2FSNode fileNode = BinaryHelper.ReadStruct<F2FSNode>(blockData, 0);
+
+            // Validate node (verify footer matches)
+            if (fileNode.Footer.Nid != nid)
+            {
+                return default;
+            }
+
+            // Update cache
+            _nodeCache[nid] = fileNode;
+
+            return fileNode;
+        }
+
+        /// <summary>
+        /// Returns the inode of the root directory.
+        /// </summary>
+        public async Task<F2FSNode> GetRootInodeAsync()
+        {
+            return await ReadNodeAsync(SuperBlock.RootIno);
+        }
+
+        /// <summary>
+        /// Reads a block by block address.
+        /// </summary>
+        public async Task<byte[]> ReadBlockAsync(long blockAddr)
+        {
+            return await _reader.ReadBlockAsync(blockAddr);
+        }
+
+        /// <summary>
+        /// Unmounts the filesystem (clears caches).
+        /// </summary>
+        public void Unmount()
+        {
+            if (IsMounted)
+            {
+                _natCache?.Clear();
+                _nodeCache?.Clear();
+                IsMounted = false;
+            }
+        }
+
+        public void Dispose()
+        {
+            if (!_disposed)
+            {
+                Unmount();
+                _reader?.Dispose();
+                _disposed = true;
+            }
+            GC.SuppressFinalize(this);
+        }
+    }
+}
