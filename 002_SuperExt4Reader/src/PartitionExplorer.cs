@@ -663,6 +663,16 @@ namespace SuperExt4Reader
         }
     }
 
+    public sealed class PartitionInfo
+    {
+        public string Name { get; set; }
+        public string FileSystem { get; set; }
+        public long Size { get; set; }
+        public uint NumExtents { get; set; }
+        public bool WritableMvp { get; set; }
+        public string Notes { get; set; }
+    }
+
     public sealed class PartitionFsEntry
     {
         public string Name { get; set; }

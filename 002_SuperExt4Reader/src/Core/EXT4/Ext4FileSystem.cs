@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using static ReaderCore;
+using static SuperExt4Reader.ReaderCore;
 
 namespace SuperExt4Reader.Core.EXT4
 {

@@ -1,4 +1,4 @@
-using static ReaderCore;
+using static SuperExt4Reader.ReaderCore;
 
 namespace SuperExt4Reader.Core.EXT4
 {

@@ -109,7 +109,8 @@ namespace SuperExt4Reader.Core.F2FS
 
             fixed (byte* dstPtr = data)
             {
-                byte* srcPtr = (byte*)(&fileNode.I.IAddrOrExtra.FixedElementField);
+                // Inline data starts at the second i_addr slot; the first is reserved.
+                byte* srcPtr = (byte*)(&fileNode.I.IAddrOrExtra.FixedElementField + 1);
                 for (int i = 0; i < size; i++)
                 {
                     dstPtr[i] = srcPtr[i];

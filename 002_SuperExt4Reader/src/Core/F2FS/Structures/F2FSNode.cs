@@ -1,0 +1,92 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+namespace SuperExt4Reader.Core.F2FS.Structures
+{
+    /// <summary>
+    /// The 923 data block addresses of an inode (i_addr).
+    /// </summary>
+    [InlineArray(F2FSConstants.DEF_ADDRS_PER_INODE)]
+    public struct F2FSInodeAddrs
+    {
+        public uint FixedElementField;
+    }
+
+    /// <summary>
+    /// The 1018 addresses or node ids of a direct or indirect node block.
+    /// </summary>
+    [InlineArray(F2FSConstants.DEF_ADDRS_PER_BLOCK)]
+    public struct F2FSNodeAddrs
+    {
+        public uint FixedElementField;
+    }
+
+    /// <summary>
+    /// One node id slot of an inode's i_nid array.
+    /// </summary>
+    [InlineArray(1)]
+    public struct F2FSNid
+    {
+        public uint FixedElementField;
+    }
+
+    /// <summary>
+    /// F2FS inode (struct f2fs_inode): the fields this reader uses, at their on-disk offsets.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Size = 4072)]
+    public struct F2FSInode
+    {
+        [FieldOffset(0)] public ushort IMode;              // File mode
+        [FieldOffset(3)] public byte IInline;              // File inline flags
+        [FieldOffset(16)] public ulong ISize;              // File size in bytes
+        [FieldOffset(360)] public F2FSInodeAddrs IAddrOrExtra; // Data block addresses
+        [FieldOffset(4052)] public F2FSNid INid0;          // First direct node id
+        [FieldOffset(4056)] public F2FSNid INid1;          // Second direct node id
+
+        public bool IsDirectory()
+        {
+            return (IMode & F2FSConstants.LINUX_S_IFMT) == F2FSConstants.LINUX_S_IFDIR;
+        }
+
+        public bool IsRegularFile()
+        {
+            return (IMode & F2FSConstants.LINUX_S_IFMT) == F2FSConstants.LINUX_S_IFREG;
+        }
+
+        public bool IsSymlink()
+        {
+            return (IMode & F2FSConstants.LINUX_S_IFMT) == F2FSConstants.LINUX_S_IFLNK;
+        }
+
+        public bool HasInlineData()
+        {
+            return (IInline & F2FSConstants.F2FS_INLINE_DATA) != 0;
+        }
+
+        public bool HasInlineDentry()
+        {
+            return (IInline & F2FSConstants.F2FS_INLINE_DENTRY) != 0;
+        }
+    }
+
+    /// <summary>
+    /// Node footer (struct node_footer) at the end of every node block.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Size = 24)]
+    public struct F2FSNodeFooter
+    {
+        [FieldOffset(0)] public uint Nid;   // Node id
+        [FieldOffset(4)] public uint Ino;   // Inode number
+    }
+
+    /// <summary>
+    /// One 4096-byte node block (struct f2fs_node): an inode, or a direct or indirect node.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Size = F2FSConstants.F2FS_BLKSIZE)]
+    public struct F2FSNode
+    {
+        [FieldOffset(0)] public F2FSInode I;                 // Inode view
+        [FieldOffset(0)] public F2FSNodeAddrs IAddrOrExtra;  // Direct node addresses or indirect node ids
+        [FieldOffset(4072)] public F2FSNodeFooter Footer;    // Node footer
+    }
+}
