@@ -109,7 +109,7 @@ namespace SuperExt4Reader
                 RankSettingsDisplayCandidate(m);
             }
 
-            result.ChosenBrand = result.Signature;
+            result.ChosenBrand = NormalizeDisplaySignature(result.Signature);
         }
 
         public static DisplayTarget SelectLikelySettingsDisplayId(ScanResult scan)
