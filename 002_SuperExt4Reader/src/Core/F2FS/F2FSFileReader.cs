@@ -172,19 +172,22 @@ namespace SuperExt4Reader.Core.F2FS
         /// Gets the data block address for a given block index, resolving
         /// direct, single-indirect, and double-indirect pointers.
         /// F2FS addressing layout:
-        ///   - Direct block: DEF_ADDRS_PER_INODE (923) entries in inode
+        ///   - Direct block: DEF_ADDRS_PER_INODE (923) entries in inode, less
+        ///     DEFAULT_INLINE_XATTR_ADDRS (50) when the inode keeps inline xattrs
         ///   - Single indirect: DEF_ADDRS_PER_BLOCK (1018) entries per node block
         ///   - Double indirect: NIDS_PER_BLOCK (1018) x NIDS_PER_BLOCK entries
         /// </summary>
         private async Task<uint> GetDataBlockAddressAsync(F2FSNode fileNode, int blockIndex)
         {
-            // Direct block
-            if (blockIndex < F2FSConstants.DEF_ADDRS_PER_INODE)
+            // Direct block; inline xattrs take the last i_addr slots
+            int addrsPerInode = F2FSConstants.DEF_ADDRS_PER_INODE
+                - ((fileNode.I.IInline & F2FSConstants.F2FS_INLINE_XATTR) != 0 ? F2FSConstants.DEFAULT_INLINE_XATTR_ADDRS : 0);
+            if (blockIndex < addrsPerInode)
             {
                 return GetDirectBlockAddress(fileNode, blockIndex);
             }
 
-            blockIndex -= F2FSConstants.DEF_ADDRS_PER_INODE;
+            blockIndex -= addrsPerInode;
 
             // Single indirect block
             if (blockIndex < F2FSConstants.DEF_ADDRS_PER_BLOCK)
@@ -245,15 +248,14 @@ namespace SuperExt4Reader.Core.F2FS
         }
 
         /// <summary>
-        /// Resolves a double-indirect block address: reads the NID at
-        /// <paramref name="indirectIndex"/>, walks to its indirect node, follows
-        /// that slot to another indirect node, and returns the block address
-        /// stored there.
+        /// Resolves a double-indirect block address: walks to the indirect node
+        /// i_nid[2], follows its slot <paramref name="indirectIndex"/> to a direct
+        /// node, and returns the block address at <paramref name="blockIndex"/> there.
         /// </summary>
         private async Task<uint> GetDoubleIndirectBlockAddressAsync(F2FSNode fileNode, int indirectIndex, int blockIndex)
         {
-            // Load I_NID0[indirectIndex]
-            uint nid = GetIndirectNid(fileNode, indirectIndex);
+            // Load I_NID[2]
+            uint nid = fileNode.I.INid2[0];
 
             if (nid == 0)
             {
@@ -264,7 +266,7 @@ namespace SuperExt4Reader.Core.F2FS
             F2FSNode indirectNode1 = await _fs.ReadNodeAsync(nid);
 
             // Load second indirect block address
-            uint nid2 = GetNodeBlockAddress(indirectNode1, blockIndex);
+            uint nid2 = GetNodeBlockAddress(indirectNode1, indirectIndex);
 
             if (nid2 == 0)
             {
@@ -275,7 +277,7 @@ namespace SuperExt4Reader.Core.F2FS
             F2FSNode indirectNode2 = await _fs.ReadNodeAsync(nid2);
 
             // Final block address
-            return GetNodeBlockAddress(indirectNode2, 0);
+            return GetNodeBlockAddress(indirectNode2, blockIndex);
         }
 
         /// <summary>

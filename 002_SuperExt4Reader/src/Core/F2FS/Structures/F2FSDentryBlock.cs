@@ -14,16 +14,25 @@ namespace SuperExt4Reader.Core.F2FS.Structures
         public ushort NameLen;  // Length of file name
         public byte FileType;   // File type
 
+        /// <summary>
+        /// Checks that the entry points to an inode.
+        /// </summary>
         public bool IsValid()
         {
             return Ino != 0;
         }
 
+        /// <summary>
+        /// Checks whether the entry is a directory.
+        /// </summary>
         public bool IsDirectory()
         {
             return FileType == F2FSConstants.F2FS_FT_DIR;
         }
 
+        /// <summary>
+        /// Checks whether the entry is a regular file.
+        /// </summary>
         public bool IsRegularFile()
         {
             return FileType == F2FSConstants.F2FS_FT_REG_FILE;
@@ -43,17 +52,26 @@ namespace SuperExt4Reader.Core.F2FS.Structures
         public fixed byte Dentry[F2FSConstants.SIZE_OF_DIR_ENTRY * F2FSConstants.NR_DENTRY_IN_BLOCK];
         public fixed byte Filename[F2FSConstants.F2FS_SLOT_LEN * F2FSConstants.NR_DENTRY_IN_BLOCK];
 
+        /// <summary>
+        /// Checks whether dentry slot index is in use (little-endian bit order).
+        /// </summary>
         public bool IsBitSet(int index)
         {
             return (DentryBitmap[index >> 3] & (1 << (index & 7))) != 0;
         }
 
+        /// <summary>
+        /// Returns the dentry in slot index.
+        /// </summary>
         public F2FSDirEntry GetDentry(int index)
         {
             fixed (byte* p = Dentry)
                 return *(F2FSDirEntry*)(p + index * F2FSConstants.SIZE_OF_DIR_ENTRY);
         }
 
+        /// <summary>
+        /// Returns the name that starts at slot index, nameLen bytes long (UTF-8).
+        /// </summary>
         public string GetFilename(int index, int nameLen)
         {
             int start = index * F2FSConstants.F2FS_SLOT_LEN;

@@ -42,27 +42,43 @@ namespace SuperExt4Reader.Core.F2FS.Structures
         [FieldOffset(360)] public F2FSInodeAddrs IAddrOrExtra; // Data block addresses
         [FieldOffset(4052)] public F2FSNid INid0;          // First direct node id
         [FieldOffset(4056)] public F2FSNid INid1;          // Second direct node id
+        [FieldOffset(4060)] public F2FSNid INid2;          // First indirect node id
 
+        /// <summary>
+        /// Checks whether the mode is a directory.
+        /// </summary>
         public bool IsDirectory()
         {
             return (IMode & F2FSConstants.LINUX_S_IFMT) == F2FSConstants.LINUX_S_IFDIR;
         }
 
+        /// <summary>
+        /// Checks whether the mode is a regular file.
+        /// </summary>
         public bool IsRegularFile()
         {
             return (IMode & F2FSConstants.LINUX_S_IFMT) == F2FSConstants.LINUX_S_IFREG;
         }
 
+        /// <summary>
+        /// Checks whether the mode is a symbolic link.
+        /// </summary>
         public bool IsSymlink()
         {
             return (IMode & F2FSConstants.LINUX_S_IFMT) == F2FSConstants.LINUX_S_IFLNK;
         }
 
+        /// <summary>
+        /// Checks whether the file data is kept inline in the inode.
+        /// </summary>
         public bool HasInlineData()
         {
             return (IInline & F2FSConstants.F2FS_INLINE_DATA) != 0;
         }
 
+        /// <summary>
+        /// Checks whether the directory entries are kept inline in the inode.
+        /// </summary>
         public bool HasInlineDentry()
         {
             return (IInline & F2FSConstants.F2FS_INLINE_DENTRY) != 0;
@@ -76,7 +92,6 @@ namespace SuperExt4Reader.Core.F2FS.Structures
     public struct F2FSNodeFooter
     {
         [FieldOffset(0)] public uint Nid;   // Node id
-        [FieldOffset(4)] public uint Ino;   // Inode number
     }
 
     /// <summary>

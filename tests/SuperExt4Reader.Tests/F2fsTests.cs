@@ -1,0 +1,69 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using SuperExt4Reader.Core.F2FS;
+using Xunit;
+
+namespace SuperExt4Reader.Tests
+{
+    public class F2fsTests
+    {
+        private static readonly Dictionary<string, byte[]> Files = TestImages.SampleFiles();
+
+        // small.txt is stored inline (data from the second i_addr slot), data/text.txt in blocks.
+        private static readonly string Image = TestImages.F2fs(TestImages.Tree(Files));
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ListsAndReadsStandaloneAndInSuper(bool inSuper)
+        {
+            string path = inSuper ? TestImages.Super(new SuperPart { Name = "odm", Image = Image }) : Image;
+            var ex = new PartitionExplorer(path);
+            var part = Assert.Single(ex.ListPartitions());
+            Assert.Equal("f2fs", part.FileSystem);
+
+            var root = ex.ListDirectory(part.Name, "/").ToDictionary(e => e.Name);
+            Assert.Equal(new[] { "build.prop", "data", "small.txt" }, root.Keys.OrderBy(k => k).ToArray());
+            Assert.True(root["data"].IsDirectory);
+            Assert.True(root["small.txt"].IsRegularFile);
+            Assert.Equal(17, root["small.txt"].Size);
+            var data = ex.ListDirectory(part.Name, "/data").ToDictionary(e => e.Name);
+            Assert.True(data["sub"].IsDirectory);
+            Assert.Equal(50000, data["text.txt"].Size);
+
+            foreach (var f in new[] { "small.txt", "data/text.txt", "data/sub/deep.txt" })
+                Assert.Equal(Files[f], ex.ReadFile(part.Name, "/" + f));
+            Assert.Null(ex.ReadFile(part.Name, "/data/missing.txt"));
+
+            using var stream = File.OpenRead(path);
+            var core = new ReaderCore(stream);
+            string prop = inSuper
+                ? F2fsHelper.TryReadBuildProp(core, core.TryReadSuperMetadata(out var super) ? super : null, "odm")
+                : F2fsHelper.TryReadBuildProp(core);
+            Assert.Equal(Encoding.ASCII.GetString(Files["build.prop"]), prop);
+        }
+
+        /// <summary>
+        /// A file past the inode's addresses (873 with inline xattrs), both direct nodes and into
+        /// the indirect node needs more room than TestImages.F2fs leaves, so this image is larger.
+        /// </summary>
+        [Fact]
+        public async Task MountsRawImageByPathAndReadsAllAddressLevels()
+        {
+            var big = TestImages.Random(13 << 20, 2);
+            string img = Path.Combine(TestImages.NewDir(), "big.img");
+            using (var f = File.Create(img)) f.SetLength(96 << 20);
+            TestImages.Run("mkfs.f2fs", "-q", img);
+            TestImages.Run("sload.f2fs", "-f", TestImages.Tree(new Dictionary<string, byte[]> { ["d/big.bin"] = big }), img);
+
+            using var fs = new F2FSFilesystem(img);
+            Assert.True(await fs.MountAsync());
+            var reader = new F2FSFileReader(fs);
+            Assert.True(big.SequenceEqual(await reader.ReadFileByPathAsync("/d/big.bin")));
+            Assert.Null(await reader.ReadFileByPathAsync("/nope/big.bin"));
+        }
+    }
+}
