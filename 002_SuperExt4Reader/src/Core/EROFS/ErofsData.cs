@@ -1211,17 +1211,33 @@ namespace SuperExt4Reader.Core.EROFS
                 var buf = new byte[physLen];
                 byte[] best = null;
                 int bestCompressed = -1;
+                int tooShort = 0;
 
                 foreach (var level in Lz4PatchLevels)
                 {
                     int compressed = LZ4Codec.Encode(logicalContent, (int)logStart, logLen,
                                                      buf, 0, physLen, level);
                     if (compressed <= 0) continue;
+                    // With zero padding, readers look for the stream's start in the pcluster's
+                    // first block only, so a block or more of padding makes the pcluster unreadable.
+                    if (hasZeroPadding && physLen - compressed >= blksize)
+                    {
+                        tooShort = compressed;
+                        continue;
+                    }
                     if (bestCompressed <= 0 || compressed < bestCompressed)
                     {
                         bestCompressed = compressed;
                         best = (byte[])buf.Clone();
                     }
+                }
+
+                if (bestCompressed <= 0 && tooShort > 0)
+                {
+                    error = "LZ4 recompression of pcluster at logical 0x" + logStart.ToString("X") +
+                        " produced " + tooShort + " bytes, leaving a block or more of zero padding in the " + physLen +
+                        "-byte physical slot; readers look for the data in its first block — cannot fit in-place.";
+                    return null;
                 }
 
                 if (bestCompressed <= 0 || bestCompressed > physLen)
