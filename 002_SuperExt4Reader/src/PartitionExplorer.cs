@@ -358,7 +358,7 @@ namespace SuperExt4Reader
             return results;
         }
 
-        private ExplorerContext OpenContext(FileAccess access, FileShare share)
+        internal ExplorerContext OpenContext(FileAccess access, FileShare share)
         {
             // The share argument is ignored in multi-chunk mode. Chunk streams use whatever
             // sharing MultiChunkSparseStream applies.
@@ -456,7 +456,7 @@ namespace SuperExt4Reader
         /// Probe order matters: EROFS and F2FS are checked by signature first, and ext4 is assumed
         /// if OpenPartition succeeds. Any other failure yields "unknown", which callers reject.
         /// </summary>
-        private static string DetectFileSystem(ReaderCore core, ReaderCore.SuperParsed super, string partitionName)
+        internal static string DetectFileSystem(ReaderCore core, ReaderCore.SuperParsed super, string partitionName)
         {
             string error;
             if (core.IsPartitionErofs(super, partitionName, out error)) return "erofs";
@@ -645,7 +645,7 @@ namespace SuperExt4Reader
             }
         }
 
-        private sealed class ExplorerContext : IDisposable
+        internal sealed class ExplorerContext : IDisposable
         {
             private readonly IDisposable _stream;
             public ExplorerContext(Stream stream, ReaderCore core, ReaderCore.SuperParsed super, bool isStandalone = false)
@@ -659,6 +659,7 @@ namespace SuperExt4Reader
             public ReaderCore Core { get; }
             public ReaderCore.SuperParsed Super { get; }
             public bool IsStandalone { get; }
+            public Stream Stream => (Stream)_stream;
             public void Dispose() { _stream.Dispose(); }
         }
     }

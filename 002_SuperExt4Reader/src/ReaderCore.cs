@@ -12,9 +12,9 @@ namespace SuperExt4Reader
         const uint SPARSE_MAGIC = 0xED26FF3A;
 
         // Chunk types
-        const ushort CHUNK_RAW = 0xCAC1;
-        const ushort CHUNK_FILL = 0xCAC2;
-        const ushort CHUNK_DONT_CARE = 0xCAC3;
+        internal const ushort CHUNK_RAW = 0xCAC1;
+        internal const ushort CHUNK_FILL = 0xCAC2;
+        internal const ushort CHUNK_DONT_CARE = 0xCAC3;
         const ushort CHUNK_CRC32 = 0xCAC4;
 
         const ushort EXT4_MAGIC = 0xEF53;
@@ -31,7 +31,7 @@ namespace SuperExt4Reader
         const uint SUPER_METADATA_GEOMETRY_MAGIC = 0x616C4467;
         const uint SUPER_METADATA_HEADER_MAGIC = 0x414C5030;
         const ushort LP_METADATA_MINOR_V2 = 2;
-        const uint LP_TARGET_TYPE_LINEAR = 0;
+        internal const uint LP_TARGET_TYPE_LINEAR = 0;
         const long SUPER_METADATA_OFFSET = 12288L;
 
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
@@ -186,6 +186,9 @@ namespace SuperExt4Reader
 
         private readonly Stream _stream;
         private Sparse _sparse;  // Optional: sparse layer if this is a sparse image
+
+        /// <summary>The top-level image's sparse map, or null for a raw image.</summary>
+        internal Sparse TopLevelSparse => _sparse;
 
         public ReaderCore(Stream stream)
         {
@@ -365,7 +368,7 @@ namespace SuperExt4Reader
             return result;
         }
 
-        static int FindFirstOverlappingChunkIndex(Sparse sparse, long logicalOffset)
+        internal static int FindFirstOverlappingChunkIndex(Sparse sparse, long logicalOffset)
         {
             var chunks = sparse.Chunks;
             int left = 0;
@@ -677,7 +680,7 @@ namespace SuperExt4Reader
             return ReadAtSparse(offset, count);
         }
 
-        struct SuperExtentSegment
+        internal struct SuperExtentSegment
         {
             public long LogicalStart;
             public long Length;
@@ -685,7 +688,7 @@ namespace SuperExt4Reader
             public uint TargetType;
         }
 
-        static List<SuperExtentSegment> BuildSuperPartitionMap(SuperParsed super, Partition partition)
+        internal static List<SuperExtentSegment> BuildSuperPartitionMap(SuperParsed super, Partition partition)
         {
             if (super == null) throw new ArgumentNullException(nameof(super));
             if (super.Extents == null) throw new ArgumentException("Invalid super metadata: extents list is null");
