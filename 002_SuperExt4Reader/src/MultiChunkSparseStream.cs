@@ -11,9 +11,6 @@ namespace SuperExt4Reader
     /// </summary>
     public sealed class MultiChunkSparseStream : Stream
     {
-        const ushort CHUNK_DONT_CARE = 0xCAC3;
-        const ushort CHUNK_CRC32 = 0xCAC4;
-
         private readonly string[] _paths;
         private readonly FileStream[] _files;
         private readonly long[] _starts;
@@ -68,7 +65,7 @@ namespace SuperExt4Reader
                     header = part.Header;
                 foreach (var chunk in part.Chunks)
                 {
-                    if (chunk.Type != CHUNK_DONT_CARE && chunk.Type != CHUNK_CRC32)
+                    if (chunk.Type == ReaderCore.CHUNK_RAW || chunk.Type == ReaderCore.CHUNK_FILL)
                         data.Add(chunk);
                 }
             }
@@ -96,7 +93,7 @@ namespace SuperExt4Reader
         {
             return new ReaderCore.Chunk
             {
-                Type = CHUNK_DONT_CARE,
+                Type = ReaderCore.CHUNK_DONT_CARE,
                 Blocks = (uint)((end - start) / blockSize),
                 LogicalStart = start
             };

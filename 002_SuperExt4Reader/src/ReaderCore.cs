@@ -1238,7 +1238,7 @@ namespace SuperExt4Reader
 
                 return 0;
             }
-            private uint FindInodeByPath(string path)
+            internal uint FindInodeByPath(string path)
             {
                 if (!path.StartsWith("/")) path = "/" + path;
                 string[] parts = path.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);

@@ -205,11 +205,8 @@ namespace SuperExt4Reader
             if (setSize && data.Length != plan.FileSize)
             {
                 ReaderCore.Ext4Super sb = t.Core.ReadExt4SuperBlock(t.Map[0].PhysicalStart);
-                string parent = path.Substring(0, path.LastIndexOf('/'));
-                string name = path.Substring(path.LastIndexOf('/') + 1);
-                PartitionFsEntry entry = ext4.ListDirectory(parent.Length == 0 ? "/" : parent).First(e => e.Name == name);
                 byte[] inode = t.Core.ReadLogical(plan.InodeOffset, sb.InodeSize);
-                SetExt4InodeSize(inode, (uint)entry.Inode, data.Length, sb.Raw);
+                SetExt4InodeSize(inode, ext4.FindInodeByPath(path), data.Length, sb.Raw);
                 if (!t.QueueImageWrite(plan.InodeOffset, inode, 0, inode.Length, out error))
                     return error + " (inode of " + path + ")";
             }
@@ -356,7 +353,7 @@ namespace SuperExt4Reader
                     return Fail(error);
 
                 // Flat plain inode at the new blocks: the version bit stays, data layout 0.
-                long inodeOffset = ((long)erofs.Sbi.MetaBlkAddr << erofs.Sbi.BlkszBits) + ((long)inode.Nid << erofs.Sbi.ISlotBits);
+                long inodeOffset = ErofsData.GetInodeOff(erofs, inode);
                 byte[] raw = partition.ReadAt(inodeOffset, inode.InodeISize);
                 BinaryPrimitives.WriteUInt16LittleEndian(raw, (ushort)(BinaryPrimitives.ReadUInt16LittleEndian(raw) & ~0x000E));
                 if (inode.InodeISize == 64)

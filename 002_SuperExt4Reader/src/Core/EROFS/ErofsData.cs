@@ -7,12 +7,12 @@ namespace SuperExt4Reader.Core.EROFS
 {
     public static class ErofsData
     {
-        private static int GetXattrSize(ErofsInode inode)
+        internal static int GetXattrSize(ErofsInode inode)
         {
             return inode.XattrICount <= 0 ? 0 : 12 + (inode.XattrICount - 1) * 4;
         }
 
-        private static long GetInodeOff(ErofsReader reader, ErofsInode inode)
+        internal static long GetInodeOff(ErofsReader reader, ErofsInode inode)
         {
             return ((long)reader.Sbi.MetaBlkAddr << reader.Sbi.BlkszBits) + ((long)inode.Nid << reader.Sbi.ISlotBits);
         }

@@ -45,8 +45,7 @@ namespace SuperExt4Reader.Core.EROFS
 
             if (inode.DataLayout == 1 || inode.DataLayout == 3)
             {
-                int xattrSize = inode.XattrICount <= 0 ? 0 : 12 + (inode.XattrICount - 1) * 4;
-                long headerOff = (inodeOffset + inode.InodeISize + xattrSize + 7) & ~7L;
+                long headerOff = (inodeOffset + inode.InodeISize + ErofsData.GetXattrSize(inode) + 7) & ~7L;
                 byte[] h = new byte[8];
                 if (reader.DevRead(h, headerOff, 8) < 8)
                     return null;
