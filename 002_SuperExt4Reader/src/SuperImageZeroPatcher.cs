@@ -34,14 +34,15 @@ namespace SuperExt4Reader
 
         /// <summary>
         /// Writes data (null is no bytes) from the file's start. On ext4 the content becomes data,
-        /// within the blocks already allocated, and the size follows it; on EROFS data may not be
-        /// longer than the file and the size stays. zeroRemainder zeroes what follows data.
+        /// within the blocks already allocated, and the size follows it unless data is null; on EROFS
+        /// data may not be longer than the file and the size stays. zeroRemainder zeroes what
+        /// follows data.
         /// </summary>
         public static PatchResult PatchExistingFile(string imagePath, string partitionName, string path, byte[] data, bool zeroRemainder) =>
-            Run(() => new PartitionExplorer(imagePath), partitionName, path, (t, p) => Patch(t, p, data ?? Array.Empty<byte>(), zeroRemainder));
+            Run(() => new PartitionExplorer(imagePath), partitionName, path, (t, p) => Patch(t, p, data, zeroRemainder));
 
         public static PatchResult PatchExistingFile(string[] chunkPaths, string partitionName, string path, byte[] data, bool zeroRemainder) =>
-            Run(() => PartitionExplorer.OpenMultiChunk(chunkPaths), partitionName, path, (t, p) => Patch(t, p, data ?? Array.Empty<byte>(), zeroRemainder));
+            Run(() => PartitionExplorer.OpenMultiChunk(chunkPaths), partitionName, path, (t, p) => Patch(t, p, data, zeroRemainder));
 
         /// <summary>
         /// Zeroes a file as ZeroFileContent does, or every regular file under a directory at any
@@ -108,9 +109,10 @@ namespace SuperExt4Reader
 
         private static PatchResult Patch(Target t, string path, byte[] data, bool zeroRemainder)
         {
+            byte[] bytes = data ?? Array.Empty<byte>();
             string error = t.FileSystem == "ext4"
-                ? WriteExt4(t, path, data, zeroRemainder ? long.MaxValue : data.Length, true)
-                : PatchErofs(t, path, data, zeroRemainder);
+                ? WriteExt4(t, path, bytes, zeroRemainder ? long.MaxValue : bytes.Length, data != null)
+                : PatchErofs(t, path, bytes, zeroRemainder);
             return error == null ? Ok() : Fail(error);
         }
 

@@ -233,8 +233,7 @@ namespace SuperExt4Reader.Tests
             var files = TestImages.SampleFiles();
             var ex = Make(fs, form, out string part);
             Ok(ex.ZeroFile(part, "/small.txt"));
-            // A chunk set zeroes through PatchExistingFile with no bytes: ext4 takes that as the new size.
-            Assert.Equal(Zeros(form == "chunks" && fs == "ext4" ? 0 : 17), ex.ReadFile(part, "/small.txt"));
+            Assert.Equal(Zeros(17), ex.ReadFile(part, "/small.txt"));
 
             byte[] text = TestImages.Text(fs == "ext4" ? 52000 : 50000).Select(b => b == (byte)'l' ? (byte)'L' : b).ToArray();
             Ok(ex.PatchBytes(part, "/data/text.txt", text, false));
