@@ -1066,9 +1066,10 @@ namespace SuperExt4Reader
 
             int valueStart = propIndex + "ro.build.display.id".Length;
             while (valueStart < line.Length && (line[valueStart] == ' ' || line[valueStart] == '\t')) valueStart++;
-            // The expression runs to the end of the line, so any trailing text, such as a comment,
-            // is replaced too.
-            int valueEnd = line.Length;
+            // The expression ends at the line's last non-blank char, as does the trimmed expression
+            // whose byte length the replacement is padded to. Trailing text such as a comment is
+            // replaced too; trailing blanks are kept.
+            int valueEnd = line.TrimEnd().Length;
             if (valueStart >= line.Length)
             { error = "assignment has no expression"; return false; }
 
@@ -1083,10 +1084,10 @@ namespace SuperExt4Reader
             {
                 ms.Write(fileBytes, 0, absStart);
                 ms.Write(newBytes, 0, newBytes.Length);
-                // Copying resumes at lineEnd, so the line's original '\r' or '\n' and everything
-                // after it are kept unchanged. If the replacement has a different byte count, all
-                // later offsets in the file shift.
-                ms.Write(fileBytes, lineEnd, fileBytes.Length - lineEnd);
+                // Copying resumes at absEnd, so the line's trailing blanks, its original '\r' or
+                // '\n' and everything after it are kept unchanged. If the replacement has a
+                // different byte count, all later offsets in the file shift.
+                ms.Write(fileBytes, absEnd, fileBytes.Length - absEnd);
                 modifiedBytes = ms.ToArray();
             }
 

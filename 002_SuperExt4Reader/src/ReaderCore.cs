@@ -409,7 +409,7 @@ namespace SuperExt4Reader
                 case CHUNK_FILL:
                     var fillBytes = BitConverter.GetBytes(chunk.FillValue);
                     for (int j = 0; j < length; j++)
-                        buffer[bufferOffset + j] = fillBytes[j % 4];
+                        buffer[bufferOffset + j] = fillBytes[(chunkOffset + j) % 4];
                     break;
 
                 case CHUNK_DONT_CARE:
@@ -496,7 +496,7 @@ namespace SuperExt4Reader
                 FreeBlocksCount = Le32(superblock, 0x0C),
                 FreeInodesCount = Le32(superblock, 0x10),
                 State = Le16(superblock, 0x3A),
-                Flags = Le32(superblock, 0x60),
+                Flags = Le32(superblock, 0x160),
                 FeatureRoCompat = Le32(superblock, 0x64)
             };
         }
@@ -891,7 +891,7 @@ namespace SuperExt4Reader
                 // Volume name is UTF-16LE, 512 bytes at 0x7C
                 var name = new byte[512];
                 Buffer.BlockCopy(sb, 124, name, 0, 512);
-                int len = 0;
+                int len = -1;
                 for (int i = 0; i < 512; i += 2)
                 {
                     if (name[i] == 0 && name[i + 1] == 0)
@@ -900,7 +900,7 @@ namespace SuperExt4Reader
                         break;
                     }
                 }
-                if (len == 0)
+                if (len < 0)
                     len = 512;
                 volumeName = Encoding.Unicode.GetString(name, 0, len);
                 return true;
@@ -932,7 +932,7 @@ namespace SuperExt4Reader
 
                 var name = new byte[512];
                 Buffer.BlockCopy(sb, 124, name, 0, 512);
-                int len = 0;
+                int len = -1;
                 for (int i = 0; i < 512; i += 2)
                 {
                     if (name[i] == 0 && name[i + 1] == 0)
@@ -941,7 +941,7 @@ namespace SuperExt4Reader
                         break;
                     }
                 }
-                if (len == 0)
+                if (len < 0)
                     len = 512;
                 volumeName = Encoding.Unicode.GetString(name, 0, len);
                 return true;
@@ -1026,10 +1026,13 @@ namespace SuperExt4Reader
 
                 uint group = (inodeNum - 1) / _ext4Super.InodesPerGroup;
                 uint index = (inodeNum - 1) % _ext4Super.InodesPerGroup;
-                long gdtBlock = _ext4Super.FirstDataBlock + 1;
+                // With INCOMPAT_64BIT, descriptors are s_desc_size bytes and hold the table's high 32 bits at 0x28.
+                int descSize = (Le32(_ext4Super.Raw, 0x60) & 0x80) != 0 ? Le16(_ext4Super.Raw, 0xFE) : 32;
+                long gdPos = (long)group * descSize;
+                long gdtBlock = _ext4Super.FirstDataBlock + 1 + gdPos / _ext4Super.BlockSize;
                 byte[] gdtData = ReadBlock(gdtBlock);
-                int gdOffset = (int)group * 32;
-                uint inodeTableBlock = Le32(gdtData, gdOffset + 0x08);
+                int gdOffset = (int)(gdPos % _ext4Super.BlockSize);
+                ulong inodeTableBlock = Le32(gdtData, gdOffset + 0x08) | (descSize >= 64 ? (ulong)Le32(gdtData, gdOffset + 0x28) << 32 : 0);
                 return (long)inodeTableBlock * (long)_ext4Super.BlockSize + index * (long)_ext4Super.InodeSize;
             }
 
@@ -1612,7 +1615,7 @@ namespace SuperExt4Reader
             {
                 _core = core;
                 _baseOffset = 0;
-                _size = core._stream.Length;
+                _size = core._sparse != null ? (long)core._sparse.Header.TotalBlks * core._sparse.Header.BlkSz : core._stream.Length;
                 _superMap = null;
             }
             public long Size => _size;
@@ -1700,7 +1703,7 @@ namespace SuperExt4Reader
             {
                 _core = core;
                 _baseOffset = 0;
-                _size = core._stream.Length;
+                _size = core._sparse != null ? (long)core._sparse.Header.TotalBlks * core._sparse.Header.BlkSz : core._stream.Length;
                 _superMap = null;
             }
 

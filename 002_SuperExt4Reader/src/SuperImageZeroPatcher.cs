@@ -250,7 +250,7 @@ namespace SuperExt4Reader
         }
 
         /// <summary>crc32c as ext4 and EROFS use it: the register updated from crc, no final xor.</summary>
-        private static uint Crc32C(uint crc, byte[] data, int offset, int count)
+        internal static uint Crc32C(uint crc, byte[] data, int offset, int count)
         {
             for (int i = 0; i < count; i++)
                 crc = BitOperations.Crc32C(crc, data[offset + i]);

@@ -18,6 +18,7 @@ namespace SuperExt4Reader.Tests
             files["big/text.txt"] = TestImages.Text(600_000);
             files["big/random.bin"] = TestImages.Random(100_000, 5);
             files["big/block.bin"] = TestImages.Random(8192, 6);
+            files["big/empty.bin"] = new byte[1 << 20];
             for (int i = 0; i < 150; i++)
                 files["many/entry_with_a_long_name_" + i.ToString("D3")] = new[] { (byte)i };
             string dir = TestImages.Tree(files);
@@ -40,7 +41,7 @@ namespace SuperExt4Reader.Tests
             foreach (var (image, part) in new[] { (img, Alone), (super, "system") })
             {
                 var ex = new PartitionExplorer(image);
-                Assert.Equal(13, CompareTree(ex, part, "/", dir));
+                Assert.Equal(14, CompareTree(ex, part, "/", dir));
 
                 var info = ex.GetFileLayoutInfo(part, "/big/text.txt");
                 Assert.Equal(textLayout, info.Layout);
@@ -55,8 +56,13 @@ namespace SuperExt4Reader.Tests
                 Assert.Equal(File.ReadAllBytes(Path.Combine(dir, "big/text.txt")), File.ReadAllBytes(output));
             }
 
-            using (var stream = File.OpenRead(img))
-                Assert.Equal(File.ReadAllText(Path.Combine(dir, "build.prop")), new ReaderCore(stream).OpenErofsPartition().ReadFileAsText("/build.prop"));
+            foreach (string image in new[] { img, TestImages.Sparse(img) })
+                using (var stream = File.OpenRead(image))
+                {
+                    var core = new ReaderCore(stream);
+                    core.TryDetectSparse(out _);
+                    Assert.Equal(File.ReadAllText(Path.Combine(dir, "big/text.txt")), core.OpenErofsPartition().ReadFileAsText("/big/text.txt"));
+                }
         }
 
         /// <summary>

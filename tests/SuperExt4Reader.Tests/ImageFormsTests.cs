@@ -13,7 +13,9 @@ namespace SuperExt4Reader.Tests
         private static readonly Lazy<Dictionary<string, string[]>> Forms = new Lazy<Dictionary<string, string[]>>(() =>
         {
             var dir = TestImages.Tree(TestImages.SampleFiles());
-            string ext4 = TestImages.Ext4(dir);
+            // Two block groups of 16 inodes: the later files' inodes lie in group 1, whose
+            // descriptor is the second 64-byte one (64bit is on by default).
+            string ext4 = TestImages.Ext4(dir, 8 << 20, "-g", "1024", "-N", "32");
             string super = TestImages.Super(
                 new SuperPart { Name = "system", Image = ext4, SplitAt = 3 << 20 },
                 new SuperPart { Name = "vendor", Image = TestImages.Erofs(dir) },

@@ -82,10 +82,10 @@ namespace SuperExt4Reader.Tests
             return Encoding.ASCII.GetBytes(sb.ToString(0, length));
         }
 
-        public static string Ext4(string dir, long size = 8 << 20)
+        public static string Ext4(string dir, long size = 8 << 20, params string[] options)
         {
             string img = Path.Combine(NewDir(), "ext4.img");
-            Run("mke2fs", "-q", "-t", "ext4", "-b", "4096", "-O", "^has_journal", "-d", dir, img, (size / 1024) + "K");
+            Run("mke2fs", new[] { "-q", "-t", "ext4", "-b", "4096", "-O", "^has_journal" }.Concat(options).Concat(new[] { "-d", dir, img, (size / 1024) + "K" }).ToArray());
             return img;
         }
 

@@ -19,17 +19,26 @@ namespace SuperExt4Reader.Core.EXT4
         {
             _fs = new FileStream(imagePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
             _baseOffset = baseOffset;
-            byte[] sb = new byte[1024];
-            _fs.Seek(_baseOffset + 1024, SeekOrigin.Begin);
-            if (_fs.Read(sb, 0, 1024) != 1024)
-                throw new IOException("Failed to read superblock");
+            try
+            {
+                byte[] sb = new byte[1024];
+                _fs.Seek(_baseOffset + 1024, SeekOrigin.Begin);
+                if (_fs.Read(sb, 0, 1024) != 1024)
+                    throw new IOException("Failed to read superblock");
 
-            ushort magic = BitConverter.ToUInt16(sb, 56);
-            if (magic != 0xEF53)
-                throw new InvalidDataException($"Not a valid EXT4 filesystem (magic = 0x{magic:X4})");
+                ushort magic = BitConverter.ToUInt16(sb, 56);
+                if (magic != 0xEF53)
+                    throw new InvalidDataException($"Not a valid EXT4 filesystem (magic = 0x{magic:X4})");
 
-            _super = ParseSuperBlock(sb);
-            _groupDescriptors = ReadGroupDescriptors();
+                _super = ParseSuperBlock(sb);
+                _groupDescriptors = ReadGroupDescriptors();
+            }
+            catch
+            {
+                // The stream is opened exclusively, so it is closed here rather than left to the GC.
+                _fs.Dispose();
+                throw;
+            }
         }
 
         private Ext4Super ParseSuperBlock(byte[] sb)
@@ -52,7 +61,7 @@ namespace SuperExt4Reader.Core.EXT4
                 FreeBlocksCount = BitConverter.ToUInt32(sb, 12),
                 FreeInodesCount = BitConverter.ToUInt32(sb, 16),
                 State = BitConverter.ToUInt16(sb, 58),
-                Flags = BitConverter.ToUInt32(sb, 96),
+                Flags = BitConverter.ToUInt32(sb, 0x160),
                 FeatureRoCompat = BitConverter.ToUInt32(sb, 100)
             };
         }
@@ -68,13 +77,14 @@ namespace SuperExt4Reader.Core.EXT4
             long gdtBlock = _super.FirstDataBlock + 1;
             long gdtOffset = _baseOffset + gdtBlock * _super.BlockSize;
 
-            // Calculate number of groups
-            uint groupCount = (_super.InodesPerGroup + _super.InodesPerGroup - 1) / _super.InodesPerGroup;
+            // Calculate number of groups from s_inodes_count
+            uint groupCount = (BitConverter.ToUInt32(_super.Raw, 0) + _super.InodesPerGroup - 1) / _super.InodesPerGroup;
 
-            // Read GDT (each descriptor is 32 bytes for 32-bit, 64 bytes for 64-bit)
-            byte[] gdt = new byte[_super.BlockSize];  // Read one block
+            // Read GDT (each descriptor is 32 bytes for 32-bit, s_desc_size (64) bytes with INCOMPAT_64BIT)
+            int descSize = (BitConverter.ToUInt32(_super.Raw, 0x60) & 0x80) != 0 ? BitConverter.ToUInt16(_super.Raw, 0xFE) : 32;
+            byte[] gdt = new byte[Math.Max(_super.BlockSize, Math.Min(groupCount, 100) * descSize)];
             _fs.Seek(gdtOffset, SeekOrigin.Begin);
-            int bytesRead = _fs.Read(gdt, 0, (int)_super.BlockSize);
+            int bytesRead = _fs.Read(gdt, 0, gdt.Length);
 
             if (bytesRead < 32)
                 throw new IOException("Failed to read group descriptors");
@@ -82,7 +92,7 @@ namespace SuperExt4Reader.Core.EXT4
             // Parse group descriptors (limit to 100 for safety)
             for (uint i = 0; i < groupCount && i < 100; i++)
             {
-                int offset = (int)i * 32;
+                int offset = (int)i * descSize;
                 if (offset + 32 > gdt.Length) break;
 
                 var gd = new Ext4GroupDescriptor
@@ -109,7 +119,7 @@ namespace SuperExt4Reader.Core.EXT4
             if (string.IsNullOrEmpty(path) || path == "/")
                 return (2, 0, "");  // Root inode, no parent
 
-            path = path.TrimStart('/');
+            path = path.Trim('/');
             string[] parts = path.Split('/');
             uint currentInode = 2;  // Start at root
             uint parentInode = 2;
@@ -395,23 +405,28 @@ namespace SuperExt4Reader.Core.EXT4
 
             if (depth != 0 || extEntries == 0) return;
 
-            // Write to first extent (assuming simple case)
-            int offset = 12;
-            uint eLen = BitConverter.ToUInt16(extentData, offset + 4);
-            ulong ePStart_hi = BitConverter.ToUInt16(extentData, offset + 6);
-            uint ePStart_lo = BitConverter.ToUInt32(extentData, offset + 8);
-            ulong ePStart = (ePStart_hi << 32) | ePStart_lo;
+            // Write each extent's share of the data, in the order ReadExtentData read them
+            int written = 0;
+            for (int i = 0; i < extEntries && i < 4 && written < data.Length; i++)
+            {
+                int offset = 12 + i * 12;
+                uint eLen = BitConverter.ToUInt16(extentData, offset + 4);
+                ulong ePStart_hi = BitConverter.ToUInt16(extentData, offset + 6);
+                uint ePStart_lo = BitConverter.ToUInt32(extentData, offset + 8);
+                ulong ePStart = (ePStart_hi << 32) | ePStart_lo;
 
-            if (eLen > 32768) eLen -= 32768;  // Uninitialized extent
-            if (ePStart + eLen > ImageBlockCount()) return;
+                if (eLen > 32768) eLen -= 32768;  // Uninitialized extent
+                if (ePStart + eLen > ImageBlockCount()) return;
 
-            // Calculate block offset
-            long blockOffset = _baseOffset + (long)ePStart * _super.BlockSize;
+                // Calculate block offset
+                long blockOffset = _baseOffset + (long)ePStart * _super.BlockSize;
 
-            // Write data
-            uint writeLen = Math.Min((uint)data.Length, eLen * _super.BlockSize);
-            _fs.Seek(blockOffset, SeekOrigin.Begin);
-            _fs.Write(data, 0, (int)writeLen);
+                // Write data
+                uint writeLen = Math.Min((uint)(data.Length - written), eLen * _super.BlockSize);
+                _fs.Seek(blockOffset, SeekOrigin.Begin);
+                _fs.Write(data, written, (int)writeLen);
+                written += (int)writeLen;
+            }
             _fs.Flush();
         }
 
@@ -424,7 +439,16 @@ namespace SuperExt4Reader.Core.EXT4
 
             uint flags = BitConverter.ToUInt32(inode, 0x20);
             if ((flags & 0x00080000) == 0)  // No extents
+            {
+                // 12 direct, then single, double and triple indirect pointers. Devices, symlinks under
+                // 60 bytes and inline data keep other things in i_block.
+                ushort type = (ushort)(BitConverter.ToUInt16(inode, 0x00) & 0xF000);
+                bool mapped = (type == 0x8000 || type == 0x4000 || (type == 0xA000 && BitConverter.ToUInt32(inode, 0x04) >= 60))
+                    && (flags & 0x10000000) == 0;
+                for (int i = 0; mapped && i < 15; i++)
+                    AddMappedBlocks(BitConverter.ToUInt32(inode, 0x28 + i * 4), Math.Max(0, i - 11), blocks);
                 return blocks;
+            }
 
             byte[] extentData = new byte[60];
             Buffer.BlockCopy(inode, 0x28, extentData, 0, 60);
@@ -435,7 +459,11 @@ namespace SuperExt4Reader.Core.EXT4
             ushort extEntries = BitConverter.ToUInt16(extentData, 2);
             ushort depth = BitConverter.ToUInt16(extentData, 6);
 
-            if (depth != 0) return blocks;
+            if (depth != 0)
+            {
+                AddExtentTreeBlocks(extentData, blocks);
+                return blocks;
+            }
 
             ulong imageBlocks = ImageBlockCount();
 
@@ -459,6 +487,50 @@ namespace SuperExt4Reader.Core.EXT4
             }
 
             return blocks;
+        }
+
+        /// <summary>
+        /// Add a block-mapped pointer's block and, for an indirect block, the blocks it points to
+        /// </summary>
+        private void AddMappedBlocks(ulong block, int indirection, System.Collections.Generic.List<ulong> blocks)
+        {
+            if (block == 0) return;
+            blocks.Add(block);
+            if (indirection == 0) return;
+
+            byte[] pointers = ReadBlocks(block, 1);
+            for (int i = 0; i + 4 <= pointers.Length; i += 4)
+                AddMappedBlocks(BitConverter.ToUInt32(pointers, i), indirection - 1, blocks);
+        }
+
+        /// <summary>
+        /// Add the blocks below an extent index node: each child node block and, in the leaves,
+        /// every block that an extent covers
+        /// </summary>
+        private void AddExtentTreeBlocks(byte[] node, System.Collections.Generic.List<ulong> blocks)
+        {
+            if (node.Length < 12 || BitConverter.ToUInt16(node, 0) != 0xF30A) return;
+
+            ushort entries = BitConverter.ToUInt16(node, 2);
+            ushort depth = BitConverter.ToUInt16(node, 6);
+            for (int i = 0; i < entries && 24 + i * 12 <= node.Length; i++)
+            {
+                int offset = 12 + i * 12;
+                if (depth == 0)
+                {
+                    uint eLen = BitConverter.ToUInt16(node, offset + 4);
+                    if (eLen > 32768) eLen -= 32768;  // Uninitialized extent
+                    ulong ePStart = ((ulong)BitConverter.ToUInt16(node, offset + 6) << 32) | BitConverter.ToUInt32(node, offset + 8);
+                    for (ulong b = ePStart; b < ePStart + eLen; b++)
+                        blocks.Add(b);
+                }
+                else
+                {
+                    ulong child = ((ulong)BitConverter.ToUInt16(node, offset + 8) << 32) | BitConverter.ToUInt32(node, offset + 4);
+                    blocks.Add(child);
+                    AddExtentTreeBlocks(ReadBlocks(child, 1), blocks);
+                }
+            }
         }
 
         private ulong ImageBlockCount()
@@ -522,8 +594,8 @@ namespace SuperExt4Reader.Core.EXT4
         /// </summary>
         private void UpdateBlockBitmap(ulong blockNum, bool allocated)
         {
-            uint group = (uint)(blockNum / _super.BlocksPerGroup);
-            uint indexInGroup = (uint)(blockNum % _super.BlocksPerGroup);
+            uint group = (uint)((blockNum - _super.FirstDataBlock) / _super.BlocksPerGroup);
+            uint indexInGroup = (uint)((blockNum - _super.FirstDataBlock) % _super.BlocksPerGroup);
 
             if (group >= _groupDescriptors.Count) return;
 
@@ -563,6 +635,10 @@ namespace SuperExt4Reader.Core.EXT4
             _fs.Seek(_baseOffset + 1024 + 0x0010, SeekOrigin.Begin);
             _fs.Write(BitConverter.GetBytes(newInodesFree), 0, 4);
 
+            // Keep the cached counts, so a second delete in this session adds to these.
+            _super.FreeBlocksCount = newBlocksFree;
+            _super.FreeInodesCount = newInodesFree;
+
             _fs.Flush();
         }
 
@@ -574,7 +650,6 @@ namespace SuperExt4Reader.Core.EXT4
             if (_disposed)
                 return;
 
-            _fs?.Flush();
             _fs?.Close();
             _fs?.Dispose();
             _disposed = true;

@@ -87,6 +87,10 @@ namespace SuperExt4Reader.Core.EXT4
                         return true;
                     }
 
+                    // With metadata_csum (RO_COMPAT 0x400), s_checksum covers the bytes before it
+                    if ((featureRoCompat & 0x400) != 0)
+                        Array.Copy(BitConverter.GetBytes(SuperImageZeroPatcher.Crc32C(~0u, sb, 0, 0x3FC)), 0, sb, 0x3FC, 4);
+
                     // Write back superblock
                     fs.Seek(baseOffset + 1024, SeekOrigin.Begin);
                     fs.Write(sb, 0, 1024);
