@@ -10,9 +10,10 @@ namespace SuperExt4Reader.Tests
 {
     public class F2fsTests
     {
-        private static readonly Dictionary<string, byte[]> Files = TestImages.SampleFiles();
+        private static readonly Dictionary<string, byte[]> Files = new(TestImages.SampleFiles()) { ["data/ü/é.txt"] = Encoding.UTF8.GetBytes("non-ASCII\n") };
 
-        // small.txt is stored inline (data from the second i_addr slot), data/text.txt in blocks.
+        // small.txt is stored inline (data from the second i_addr slot), data/text.txt in blocks;
+        // data/ü/é.txt has names whose UTF-8 byte length is not their char count.
         private static readonly string Image = TestImages.F2fs(TestImages.Tree(Files));
 
         [Theory]
@@ -34,7 +35,7 @@ namespace SuperExt4Reader.Tests
             Assert.True(data["sub"].IsDirectory);
             Assert.Equal(50000, data["text.txt"].Size);
 
-            foreach (var f in new[] { "small.txt", "data/text.txt", "data/sub/deep.txt" })
+            foreach (var f in new[] { "small.txt", "data/text.txt", "data/sub/deep.txt", "data/ü/é.txt" })
                 Assert.Equal(Files[f], ex.ReadFile(part.Name, "/" + f));
             Assert.Null(ex.ReadFile(part.Name, "/data/missing.txt"));
 
@@ -64,6 +65,34 @@ namespace SuperExt4Reader.Tests
             var reader = new F2FSFileReader(fs);
             Assert.True(big.SequenceEqual(await reader.ReadFileByPathAsync("/d/big.bin")));
             Assert.Null(await reader.ReadFileByPathAsync("/nope/big.bin"));
+        }
+
+        /// <summary>
+        /// Growing an image with resize.f2fs -i leaves the second checkpoint pack current, with a large
+        /// NAT bitmap (after a 4-byte crc). Its bit for NAT block 0 (root and file nids) is set here, the
+        /// block moved to the second NAT segment of the pair and the first copy zeroed.
+        /// </summary>
+        [Fact]
+        public void ReadsNatBlockFromSecondCopyAfterResize()
+        {
+            string img = Path.Combine(TestImages.NewDir(), "f2fs.img");
+            using (var f = File.Create(img)) f.SetLength(64 << 20);
+            TestImages.Run("mkfs.f2fs", "-q", img);
+            using (var f = File.OpenWrite(img)) f.SetLength(128 << 20);
+            TestImages.Run("resize.f2fs", "-i", img);
+            TestImages.Run("sload.f2fs", "-f", TestImages.Tree(Files), img);
+
+            byte[] b = File.ReadAllBytes(img);
+            int I(int offset) => System.BitConverter.ToInt32(b, offset);
+            int seg = (1 << I(1024 + 20)) * 4096, cp2 = I(1024 + 76) * 4096 + seg, nat = I(1024 + 84) * 4096;
+            b[cp2 + 192 + 4] |= 0x80;
+            System.Array.Copy(b, nat, b, nat + seg, 4096);
+            System.Array.Clear(b, nat, 4096);
+            File.WriteAllBytes(img, b);
+
+            var ex = new PartitionExplorer(img);
+            foreach (var f in new[] { "small.txt", "data/text.txt", "data/ü/é.txt" })
+                Assert.Equal(Files[f], ex.ReadFile(ex.ListPartitions().Single().Name, "/" + f));
         }
     }
 }

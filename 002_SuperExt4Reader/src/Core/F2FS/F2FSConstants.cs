@@ -35,7 +35,7 @@ namespace SuperExt4Reader.Core.F2FS
         public const int MAX_ACTIVE_DATA_LOGS = 8;  // Max active data logs
 
         // Checkpoint flags
-        public const uint CP_LARGE_NAT_BITMAP_FLAG = 0x1000; // Large NAT bitmap flag
+        public const uint CP_LARGE_NAT_BITMAP_FLAG = 0x400;  // Large NAT bitmap flag
         public const uint CP_NOCRC_RECOVERY_FLAG = 0x200;    // NoCRC recovery flag
         public const uint CP_TRIMMED_FLAG = 0x100;           // Trimmed flag
         public const uint CP_NAT_BITS_FLAG = 0x80;           // NAT bits flag

@@ -180,7 +180,7 @@ namespace SuperExt4Reader.Core.F2FS
         /// </summary>
         private uint SearchDentryBlock(F2FSDentryBlock dentryBlock, string name, uint hash)
         {
-            int nameLen = name.Length;
+            int nameLen = Encoding.UTF8.GetByteCount(name);
 
             for (int i = 0; i < F2FSConstants.NR_DENTRY_IN_BLOCK; i++)
             {

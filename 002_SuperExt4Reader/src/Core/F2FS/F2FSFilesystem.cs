@@ -18,6 +18,7 @@ namespace SuperExt4Reader.Core.F2FS
         // Cache
         private Dictionary<uint, uint> _natCache; // NID -> Block Address
         private Dictionary<uint, F2FSNode> _nodeCache; // NID -> Node
+        private long _cpBlkaddr; // Start block address of the current checkpoint pack
 
         /// <summary>
         /// Super block information.
@@ -86,7 +87,7 @@ namespace SuperExt4Reader.Core.F2FS
 
         /// <summary>
         /// Reads the F2FS superblock, preferring the canonical offset 1024 and
-        /// falling back to offset 4096 when the magic is not present there.
+        /// falling back to the backup at offset 1024 of block 1 when the magic is not present there.
         /// </summary>
         private async Task<bool> ReadSuperBlockAsync()
         {
@@ -106,8 +107,8 @@ namespace SuperExt4Reader.Core.F2FS
                     return true;
                 }
 
-                // If read from 1024 failed, try offset 4096
-                await _reader.ReadAsync(F2FSConstants.F2FS_BLKSIZE, buffer, 0, F2FSConstants.F2FS_BLKSIZE);
+                // If read from 1024 failed, try the backup at 4096 + 1024
+                await _reader.ReadAsync(F2FSConstants.F2FS_BLKSIZE + F2FSConstants.F2FS_SUPER_OFFSET, buffer, 0, F2FSConstants.F2FS_BLKSIZE);
 
                 SuperBlock = BinaryHelper.ReadStruct<F2FSSuperBlock>(buffer, 0);
 
@@ -120,16 +121,25 @@ namespace SuperExt4Reader.Core.F2FS
         }
 
         /// <summary>
-        /// Reads checkpoint structure (cp_blkaddr).
+        /// Reads checkpoint structure of the current pack: the one of the two
+        /// (cp_blkaddr and one segment on) with the higher checkpoint version.
         /// </summary>
         private async Task<bool> ReadCheckpointAsync()
         {
             try
             {
-                // Read Checkpoint block
+                // Read the first Checkpoint block of both packs
                 byte[] blockData = await _reader.ReadBlockAsync(SuperBlock.CpBlkaddr);
+                long secondCpBlkaddr = (long)SuperBlock.CpBlkaddr + (1L << (int)SuperBlock.LogBlocksPerSeg);
+                F2FSCheckpoint second = BinaryHelper.ReadStruct<F2FSCheckpoint>(await _reader.ReadBlockAsync(secondCpBlkaddr), 0);
 
                 Checkpoint = BinaryHelper.ReadStruct<F2FSCheckpoint>(blockData, 0);
+                _cpBlkaddr = SuperBlock.CpBlkaddr;
+                if (second.CheckpointVer > Checkpoint.CheckpointVer)
+                {
+                    Checkpoint = second;
+                    _cpBlkaddr = secondCpBlkaddr;
+                }
 
                 return true;
             }
@@ -154,8 +164,21 @@ namespace SuperExt4Reader.Core.F2FS
             uint natBlockIndex = nid / F2FSConstants.NAT_ENTRY_PER_BLOCK;
             uint natEntryOffset = nid % F2FSConstants.NAT_ENTRY_PER_BLOCK;
 
-            // Read block group (NAT block)
-            long natBlockAddr = (long)SuperBlock.NatBlkaddr + (long)natBlockIndex;
+            // Read block group (NAT block): NAT segments come in pairs, and the bit of the block in the
+            // checkpoint's NAT version bitmap (MSB first) says whether the current copy is the second one
+            uint blocksPerSeg = 1u << (int)SuperBlock.LogBlocksPerSeg;
+            long natBlockAddr = (long)SuperBlock.NatBlkaddr + ((long)natBlockIndex << 1) - (natBlockIndex & (blocksPerSeg - 1));
+
+            // The NAT bitmap in sit_nat_version_bitmap (byte 192): after a 4-byte crc with a large NAT bitmap,
+            // first when the SIT bitmap is in the payload blocks, else after the SIT bitmap
+            long natBitmapOffset = 192 + ((Checkpoint.CkptFlags & F2FSConstants.CP_LARGE_NAT_BITMAP_FLAG) != 0 ? 4
+                : SuperBlock.CpPayload > 0 ? 0 : Checkpoint.SitVerBitmapBytesize);
+            byte[] natBitmapByte = new byte[1];
+            await _reader.ReadAsync(_cpBlkaddr * F2FSConstants.F2FS_BLKSIZE + natBitmapOffset + natBlockIndex / 8, natBitmapByte, 0, 1);
+            if ((natBitmapByte[0] & (0x80 >> (int)(natBlockIndex & 7))) != 0)
+            {
+                natBlockAddr += blocksPerSeg;
+            }
 
             byte[] natBlockData = await _reader.ReadBlockAsync(natBlockAddr);
 
