@@ -45,6 +45,14 @@ namespace SuperExt4Reader.Tests
                 ? F2fsHelper.TryReadBuildProp(core, core.TryReadSuperMetadata(out var super) ? super : null, "odm")
                 : F2fsHelper.TryReadBuildProp(core);
             Assert.Equal(Encoding.ASCII.GetString(Files["build.prop"]), prop);
+            if (inSuper)
+                return;
+
+            // A sparse image is read in its logical size, which is past the sparse file's end.
+            using var sparse = File.OpenRead(TestImages.Sparse(Image));
+            var sparseCore = new ReaderCore(sparse);
+            Assert.True(sparseCore.TryDetectSparse(out _));
+            Assert.Equal(Encoding.ASCII.GetString(Files["build.prop"]), F2fsHelper.TryReadBuildProp(sparseCore));
         }
 
         /// <summary>
