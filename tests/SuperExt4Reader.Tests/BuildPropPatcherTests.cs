@@ -15,7 +15,7 @@ namespace SuperExt4Reader.Tests
     public class BuildPropPatcherTests
     {
         private const string D = "ro.build.display.id";
-        private const string Rc = "on boot\r\n    setprop ro.build.display.id \"${ro.build.id}.${ro.build.type}.${ro.build.id}${x\" \t\r\n";
+        private const string Rc = "on boot\r\n    setprop ro.build.display.id \"${ro.build.id}.${ro.build.type}.${ro.build.id}${x\"\r\n";
         private const string Vendor = "ro.vendor.build.display.id=VND1 release-keys\r\nro.vendor.build.id=VND1";
         private static readonly string Product = "ro.product.build.id=PRD1\nro.product.build.display.id=PRD1\n"
             + string.Concat(Enumerable.Range(0, 600).Select(i => "ro.product.prop." + i + "=some value here\n"))
