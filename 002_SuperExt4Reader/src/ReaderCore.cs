@@ -576,14 +576,17 @@ namespace SuperExt4Reader
             _sparse = prebuilt;
         }
 
+        /// <summary>The image's logical length: a sparse image's expanded size, else the stream's length.</summary>
+        private long LogicalLength => _sparse != null
+            ? (long)_sparse.Header.TotalBlks * _sparse.Header.BlkSz
+            : _stream.Length;
+
         /// <summary>
         /// Metadata when there is no dynamic partition table: single synthetic partition spanning this logical image.
         /// </summary>
         public SuperParsed MakeStandaloneSuperParsed(string syntheticPartitionName = "_standalone_")
         {
-            long total = _sparse != null
-                ? (long)_sparse.Header.TotalBlks * _sparse.Header.BlkSz
-                : _stream.Length;
+            long total = LogicalLength;
             long numSector = total / SUPER_SECTOR_BYTES;
             var p = new SuperParsed();
             p.Partitions = new List<Partition>
@@ -1615,7 +1618,7 @@ namespace SuperExt4Reader
             {
                 _core = core;
                 _baseOffset = 0;
-                _size = core._sparse != null ? (long)core._sparse.Header.TotalBlks * core._sparse.Header.BlkSz : core._stream.Length;
+                _size = core.LogicalLength;
                 _superMap = null;
             }
             public long Size => _size;
@@ -1703,7 +1706,7 @@ namespace SuperExt4Reader
             {
                 _core = core;
                 _baseOffset = 0;
-                _size = core._sparse != null ? (long)core._sparse.Header.TotalBlks * core._sparse.Header.BlkSz : core._stream.Length;
+                _size = core.LogicalLength;
                 _superMap = null;
             }
 
