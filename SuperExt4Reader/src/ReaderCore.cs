@@ -698,7 +698,7 @@ namespace SuperExt4Reader
             if (partition.NumExtents == 0) throw new ArgumentException("Partition has no extents");
 
             var segs = new List<SuperExtentSegment>(checked((int)partition.NumExtents));
-            long flast = 0;
+            long logicalPos = 0;
 
             for (uint i = 0; i < partition.NumExtents; i++)
             {
@@ -712,13 +712,13 @@ namespace SuperExt4Reader
 
                 segs.Add(new SuperExtentSegment
                 {
-                    LogicalStart = flast,
+                    LogicalStart = logicalPos,
                     Length = len,
                     PhysicalStart = phys,
                     TargetType = ext.TargetType
                 });
 
-                flast = checked(flast + len);
+                logicalPos = checked(logicalPos + len);
             }
 
             return segs;
@@ -1041,15 +1041,15 @@ namespace SuperExt4Reader
 
             private byte[] ReadInode(uint inodeNum)
             {
-                long secOff = GetInodeLogicalOffset(inodeNum);
+                long inodeOff = GetInodeLogicalOffset(inodeNum);
 
                 if (_partitionSparse != null)
-                    return _core.ReadSparseLogical(_partitionSparse, secOff, _ext4Super.InodeSize);
+                    return _core.ReadSparseLogical(_partitionSparse, inodeOff, _ext4Super.InodeSize);
 
                 if (_superMap != null)
-                    return _core.ReadFromSuperExtents(_superMap, secOff, _ext4Super.InodeSize);
+                    return _core.ReadFromSuperExtents(_superMap, inodeOff, _ext4Super.InodeSize);
 
-                long off = _baseOffset + secOff;
+                long off = _baseOffset + inodeOff;
                 return _core.ReadLogical(off, _ext4Super.InodeSize);
             }
             private bool TryMapPartitionLogicalOffset(long partitionLogicalOffset, out long imageOffset, out string error)
