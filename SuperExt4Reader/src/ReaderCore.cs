@@ -1163,7 +1163,7 @@ namespace SuperExt4Reader
             {
                 ushort mode = Le16(inode, 0x00);
                 uint size = Le32(inode, 0x04);
-                ushort typeBits = (ushort)(mode & 0xF000);
+                ushort typeBits = (ushort)(mode & EXT4_MODE_MASK);
                 if (typeBits != EXT4_FILE_MODE && typeBits != EXT4_DIR_MODE)
                     return null;
 
@@ -1285,7 +1285,7 @@ namespace SuperExt4Reader
                 uint ino = FindInodeByPath(path);
                 if (ino == 0) return false;
                 var mode = Le16(ReadInode(ino), 0x00);
-                return (mode & 0xF000) == 0x4000;
+                return (mode & EXT4_MODE_MASK) == EXT4_DIR_MODE;
             }
 
             public System.Collections.Generic.List<PartitionFsEntry> ListDirectory(string path)
@@ -1298,7 +1298,7 @@ namespace SuperExt4Reader
                     throw new FileNotFoundException("Directory not found: " + path);
 
                 var dirInode = ReadInode(dirIno);
-                if ((Le16(dirInode, 0x00) & 0xF000) != 0x4000)
+                if ((Le16(dirInode, 0x00) & EXT4_MODE_MASK) != EXT4_DIR_MODE)
                     throw new InvalidOperationException("Path is not a directory: " + path);
 
                 var data = ReadInodeData(dirInode);
@@ -1335,9 +1335,9 @@ namespace SuperExt4Reader
                                 uint childSizeHigh = childInode.Length >= 0x70 ? Le32(childInode, 0x6C) : 0;
                                 size = ((long)childSizeHigh << 32) | childSizeLow;
 
-                                isDir = (childMode & 0xF000) == 0x4000;
-                                isReg = (childMode & 0xF000) == 0x8000;
-                                isLnk = (childMode & 0xF000) == 0xA000;
+                                isDir = (childMode & EXT4_MODE_MASK) == EXT4_DIR_MODE;
+                                isReg = (childMode & EXT4_MODE_MASK) == EXT4_FILE_MODE;
+                                isLnk = (childMode & EXT4_MODE_MASK) == 0xA000;
                             }
                             catch
                             {
