@@ -4,6 +4,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using SuperExt4Reader.Core.EROFS;
+using SuperExt4Reader.Core.F2FS;
 
 namespace SuperExt4Reader
 {
@@ -827,7 +828,7 @@ namespace SuperExt4Reader
             volumeName = null;
             try
             {
-                var sb = _sparse != null ? SparseReadLogical(1024, 128) : ReadAt(1024, 128);
+                var sb = _sparse != null ? SparseReadLogical(ErofsReader.SuperBlockOffset, 128) : ReadAt(ErofsReader.SuperBlockOffset, 128);
                 if (Le32(sb, 0) != EROFS_SUPER_MAGIC_V1)
                     return false;
 
@@ -859,7 +860,7 @@ namespace SuperExt4Reader
                     return false;
 
                 var map = BuildSuperPartitionMap(super, part);
-                var sb = ReadFromSuperExtents(map, 1024, 128);
+                var sb = ReadFromSuperExtents(map, ErofsReader.SuperBlockOffset, 128);
                 if (Le32(sb, 0) != EROFS_SUPER_MAGIC_V1)
                     return false;
 
@@ -887,7 +888,7 @@ namespace SuperExt4Reader
             volumeName = null;
             try
             {
-                var sb = _sparse != null ? SparseReadLogical(1024, 1024) : ReadAt(1024, 1024);
+                var sb = _sparse != null ? SparseReadLogical(F2FSConstants.F2FS_SUPER_OFFSET, 1024) : ReadAt(F2FSConstants.F2FS_SUPER_OFFSET, 1024);
                 if (Le32(sb, 0) != F2FS_SUPER_MAGIC)
                     return false;
 
@@ -929,7 +930,7 @@ namespace SuperExt4Reader
                     return false;
 
                 var map = BuildSuperPartitionMap(super, part);
-                var sb = ReadFromSuperExtents(map, 1024, 1024);
+                var sb = ReadFromSuperExtents(map, F2FSConstants.F2FS_SUPER_OFFSET, 1024);
                 if (Le32(sb, 0) != F2FS_SUPER_MAGIC)
                     return false;
 
@@ -1807,7 +1808,7 @@ namespace SuperExt4Reader
                         {
                             bool isDir = e.IsDirectory;
                             bool isReg = e.IsRegularFile;
-                            bool isLnk = e.FileType == 7; // F2FS_FT_SYMLINK
+                            bool isLnk = e.FileType == F2FSConstants.F2FS_FT_SYMLINK;
                             ulong size = 0;
 
                             try
@@ -1869,7 +1870,7 @@ namespace SuperExt4Reader
                 }
 
                 public long TotalSize => _partition.Size;
-                public int BlockSize => 4096;
+                public int BlockSize => F2FSConstants.F2FS_BLKSIZE;
                 public bool IsValid => !_disposed;
 
                 public System.Threading.Tasks.Task<int> ReadAsync(long offset, byte[] buffer,
