@@ -587,8 +587,7 @@ namespace SuperExt4Reader
         /// </summary>
         public SuperParsed MakeStandaloneSuperParsed(string syntheticPartitionName = "_standalone_")
         {
-            long total = LogicalLength;
-            long numSector = total / SUPER_SECTOR_BYTES;
+            long numSector = LogicalLength / SUPER_SECTOR_BYTES;
             var p = new SuperParsed();
             p.Partitions = new List<Partition>
             {
@@ -1020,8 +1019,7 @@ namespace SuperExt4Reader
                 if (_superMap != null)
                     return _core.ReadFromSuperExtents(_superMap, logicalOff, len);
 
-                long off = _baseOffset + logicalOff;
-                return _core.ReadLogical(off, len);
+                return _core.ReadLogical(_baseOffset + logicalOff, len);
             }
 
             private long GetInodeLogicalOffset(uint inodeNum)
@@ -1050,8 +1048,7 @@ namespace SuperExt4Reader
                 if (_superMap != null)
                     return _core.ReadFromSuperExtents(_superMap, inodeOff, _ext4Super.InodeSize);
 
-                long off = _baseOffset + inodeOff;
-                return _core.ReadLogical(off, _ext4Super.InodeSize);
+                return _core.ReadLogical(_baseOffset + inodeOff, _ext4Super.InodeSize);
             }
             private bool TryMapPartitionLogicalOffset(long partitionLogicalOffset, out long imageOffset, out string error)
             {
