@@ -166,17 +166,17 @@ namespace SuperExt4Reader.Core.EXT4
             int pos = 0;
             while (pos + 8 <= data.Length)
             {
-                uint dirInodeNum = BitConverter.ToUInt32(data, pos);
+                uint entryInode = BitConverter.ToUInt32(data, pos);
                 ushort recLen = BitConverter.ToUInt16(data, pos + 4);
                 byte nameLen = data[pos + 6];
 
                 if (recLen < 8 || recLen > data.Length - pos) break;
 
-                if (dirInodeNum != 0 && nameLen > 0 && pos + 8 + nameLen <= data.Length)
+                if (entryInode != 0 && nameLen > 0 && pos + 8 + nameLen <= data.Length)
                 {
                     string entryName = System.Text.Encoding.UTF8.GetString(data, pos + 8, nameLen);
                     if (entryName == name)
-                        return dirInodeNum;
+                        return entryInode;
                 }
 
                 pos += recLen;
