@@ -151,8 +151,7 @@ namespace SuperExt4Reader.Core.EXT4
         /// </summary>
         public uint FindInode(string path)
         {
-            var result = FindInodeWithParent(path);
-            return result.inode;
+            return FindInodeWithParent(path).inode;
         }
 
         private uint FindInodeInDirectory(uint dirInode, string name)
