@@ -139,7 +139,7 @@ namespace SuperExt4Reader.Core.F2FS
         /// <returns>The number of slots required.</returns>
         public static int GetDentrySlots(int nameLen)
         {
-            return (nameLen + F2FS_SLOT_LEN - 1) >> 3;
+            return (nameLen + F2FS_SLOT_LEN - 1) >> F2FS_SLOT_LEN_BITS;
         }
 
         /// <summary>
