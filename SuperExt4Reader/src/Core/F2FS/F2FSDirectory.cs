@@ -352,7 +352,7 @@ namespace SuperExt4Reader.Core.F2FS
         private void Str2HashBuf(byte[] msg, int offset, int len, uint[] buf, int num)
         {
             // Pad value
-            uint pad = (uint)((uint)len | ((uint)len << 8));
+            uint pad = (uint)len | ((uint)len << 8);
             pad |= pad << 16;
 
             uint val = pad;
@@ -374,7 +374,7 @@ namespace SuperExt4Reader.Core.F2FS
                 int idx = offset + i;
                 if (idx < msg.Length)
                 {
-                    val = (uint)msg[idx] + (val << 8);
+                    val = msg[idx] + (val << 8);
                 }
                 else
                 {

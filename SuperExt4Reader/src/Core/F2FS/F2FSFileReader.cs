@@ -147,7 +147,7 @@ namespace SuperExt4Reader.Core.F2FS
                 if (blockAddr == 0)
                 {
                     // Sparse file - fill with zeros
-                    int bytesToFill = Math.Min(blockSize, (int)((ulong)fileSize - (ulong)bytesRead));
+                    int bytesToFill = Math.Min(blockSize, (int)(fileSize - (ulong)bytesRead));
                     for (int i = 0; i < bytesToFill; i++)
                     {
                         result[bytesRead + i] = 0;
@@ -160,7 +160,7 @@ namespace SuperExt4Reader.Core.F2FS
                 byte[] blockData = await _fs._reader.ReadBlockAsync(blockAddr);
 
                 // Copy data
-                int bytesToCopy = Math.Min(blockSize, (int)((ulong)fileSize - (ulong)bytesRead));
+                int bytesToCopy = Math.Min(blockSize, (int)(fileSize - (ulong)bytesRead));
                 Array.Copy(blockData, 0, result, bytesRead, bytesToCopy);
                 bytesRead += bytesToCopy;
             }
@@ -208,9 +208,9 @@ namespace SuperExt4Reader.Core.F2FS
             // Double indirect block
             if (blockIndex < F2FSConstants.NIDS_PER_BLOCK * F2FSConstants.NIDS_PER_BLOCK)
             {
-                uint primaryIdx = (uint)(blockIndex / F2FSConstants.NIDS_PER_BLOCK);
-                uint secondaryIdx = (uint)(blockIndex % F2FSConstants.NIDS_PER_BLOCK);
-                return await GetDoubleIndirectBlockAddressAsync(fileNode, (int)primaryIdx, (int)secondaryIdx);
+                int primaryIdx = blockIndex / F2FSConstants.NIDS_PER_BLOCK;
+                int secondaryIdx = blockIndex % F2FSConstants.NIDS_PER_BLOCK;
+                return await GetDoubleIndirectBlockAddressAsync(fileNode, primaryIdx, secondaryIdx);
             }
 
             // Triple indirect block is not handled
