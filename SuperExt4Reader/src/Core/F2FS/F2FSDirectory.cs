@@ -91,8 +91,8 @@ namespace SuperExt4Reader.Core.F2FS
                 // Skip .  and ..
                 if (filename == "." || filename == "..")
                 {
-                    int slots2 = F2FSConstants.GetDentrySlots(dentry.NameLen);
-                    i += (slots2 - 1); // Skip slots
+                    int dotSlots = F2FSConstants.GetDentrySlots(dentry.NameLen);
+                    i += (dotSlots - 1); // Skip slots
                     continue;
                 }
 
@@ -200,8 +200,8 @@ namespace SuperExt4Reader.Core.F2FS
                 if (dentryHash != searchHash || dentry.NameLen != nameLen)
                 {
                     // Skip
-                    int slots2 = F2FSConstants.GetDentrySlots(dentry.NameLen);
-                    i += (slots2 - 1);
+                    int skippedSlots = F2FSConstants.GetDentrySlots(dentry.NameLen);
+                    i += (skippedSlots - 1);
                     continue;
                 }
 
