@@ -561,8 +561,7 @@ namespace SuperExt4Reader
                     return grown;
             }
 
-            var patch = explorer.PatchBytes(partition, filePath, modified, false);
-            return patch;
+            return explorer.PatchBytes(partition, filePath, modified, false);
         }
 
         private static bool BytesEqual(byte[] left, byte[] right)
