@@ -252,7 +252,7 @@ namespace SuperExt4Reader
             // The multi-chunk path zeroes a file through PatchExistingFile with null data and
             // zeroRemainder true. The single-file path has its own ZeroFileContent entry point.
             if (IsMultiChunk)
-                return SuperImageZeroPatcher.PatchExistingFile(_chunkPaths, partitionName, NormalizePath(path), (byte[])null, true);
+                return SuperImageZeroPatcher.PatchExistingFile(_chunkPaths, partitionName, NormalizePath(path), null, true);
             return SuperImageZeroPatcher.ZeroFileContent(ImagePath, partitionName, NormalizePath(path));
         }
 
@@ -647,7 +647,7 @@ namespace SuperExt4Reader
 
         internal sealed class ExplorerContext : IDisposable
         {
-            private readonly IDisposable _stream;
+            private readonly Stream _stream;
             public ExplorerContext(Stream stream, ReaderCore core, ReaderCore.SuperParsed super, bool isStandalone = false)
             {
                 _stream = stream;
@@ -659,7 +659,7 @@ namespace SuperExt4Reader
             public ReaderCore Core { get; }
             public ReaderCore.SuperParsed Super { get; }
             public bool IsStandalone { get; }
-            public Stream Stream => (Stream)_stream;
+            public Stream Stream => _stream;
             public void Dispose() { _stream.Dispose(); }
         }
     }
