@@ -18,12 +18,12 @@ namespace SuperExt4Reader
         internal const ushort CHUNK_DONT_CARE = 0xCAC3;
         const ushort CHUNK_CRC32 = 0xCAC4;
 
-        const ushort EXT4_MAGIC = 0xEF53;
-        const ushort EXT4_EXTENT_MAGIC = 0xF30A;
+        internal const ushort EXT4_MAGIC = 0xEF53;
+        internal const ushort EXT4_EXTENT_MAGIC = 0xF30A;
 
-        const uint EXT4_FILE_MODE = 0x8000;
-        const uint EXT4_DIR_MODE = 0x4000;
-        const uint EXT4_MODE_MASK = 0xF000;
+        internal const uint EXT4_FILE_MODE = 0x8000;
+        internal const uint EXT4_DIR_MODE = 0x4000;
+        internal const uint EXT4_MODE_MASK = 0xF000;
 
         const uint EROFS_SUPER_MAGIC_V1 = 0xE0F5E1E2;
         const uint F2FS_SUPER_MAGIC = 0xF2F52010;

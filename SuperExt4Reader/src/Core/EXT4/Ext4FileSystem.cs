@@ -27,7 +27,7 @@ namespace SuperExt4Reader.Core.EXT4
                     throw new IOException("Failed to read superblock");
 
                 ushort magic = BitConverter.ToUInt16(sb, 56);
-                if (magic != 0xEF53)
+                if (magic != EXT4_MAGIC)
                     throw new InvalidDataException($"Not a valid EXT4 filesystem (magic = 0x{magic:X4})");
 
                 _super = ParseSuperBlock(sb);
@@ -223,7 +223,7 @@ namespace SuperExt4Reader.Core.EXT4
             uint size = BitConverter.ToUInt32(inode, 0x04);
 
             // Only support files and directories
-            if ((mode & 0xF000) != 0x4000 && (mode & 0xF000) != 0x8000)
+            if ((mode & EXT4_MODE_MASK) != EXT4_DIR_MODE && (mode & EXT4_MODE_MASK) != EXT4_FILE_MODE)
                 return null;  // Not a file or directory
 
             // Empty file
@@ -250,7 +250,7 @@ namespace SuperExt4Reader.Core.EXT4
 
             // Check extent header magic
             ushort magic = BitConverter.ToUInt16(extentData, 0);
-            if (magic != 0xF30A)
+            if (magic != EXT4_EXTENT_MAGIC)
                 return null;
 
             ushort extEntries = BitConverter.ToUInt16(extentData, 2);
@@ -397,7 +397,7 @@ namespace SuperExt4Reader.Core.EXT4
             Buffer.BlockCopy(inodeData, 0x28, extentData, 0, 60);
 
             ushort magic = BitConverter.ToUInt16(extentData, 0);
-            if (magic != 0xF30A) return;
+            if (magic != EXT4_EXTENT_MAGIC) return;
 
             ushort extEntries = BitConverter.ToUInt16(extentData, 2);
             ushort depth = BitConverter.ToUInt16(extentData, 6);
@@ -441,8 +441,8 @@ namespace SuperExt4Reader.Core.EXT4
             {
                 // 12 direct, then single, double and triple indirect pointers. Devices, symlinks under
                 // 60 bytes and inline data keep other things in i_block.
-                ushort type = (ushort)(BitConverter.ToUInt16(inode, 0x00) & 0xF000);
-                bool mapped = (type == 0x8000 || type == 0x4000 || (type == 0xA000 && BitConverter.ToUInt32(inode, 0x04) >= 60))
+                ushort type = (ushort)(BitConverter.ToUInt16(inode, 0x00) & EXT4_MODE_MASK);
+                bool mapped = (type == EXT4_FILE_MODE || type == EXT4_DIR_MODE || (type == 0xA000 && BitConverter.ToUInt32(inode, 0x04) >= 60))
                     && (flags & 0x10000000) == 0;
                 for (int i = 0; mapped && i < 15; i++)
                     AddMappedBlocks(BitConverter.ToUInt32(inode, 0x28 + i * 4), Math.Max(0, i - 11), blocks);
@@ -453,7 +453,7 @@ namespace SuperExt4Reader.Core.EXT4
             Buffer.BlockCopy(inode, 0x28, extentData, 0, 60);
 
             ushort magic = BitConverter.ToUInt16(extentData, 0);
-            if (magic != 0xF30A) return blocks;
+            if (magic != EXT4_EXTENT_MAGIC) return blocks;
 
             ushort extEntries = BitConverter.ToUInt16(extentData, 2);
             ushort depth = BitConverter.ToUInt16(extentData, 6);
@@ -508,7 +508,7 @@ namespace SuperExt4Reader.Core.EXT4
         /// </summary>
         private void AddExtentTreeBlocks(byte[] node, System.Collections.Generic.List<ulong> blocks)
         {
-            if (node.Length < 12 || BitConverter.ToUInt16(node, 0) != 0xF30A) return;
+            if (node.Length < 12 || BitConverter.ToUInt16(node, 0) != EXT4_EXTENT_MAGIC) return;
 
             ushort entries = BitConverter.ToUInt16(node, 2);
             ushort depth = BitConverter.ToUInt16(node, 6);

@@ -41,7 +41,7 @@ namespace SuperExt4Reader.Core.EXT4
 
                     // Check magic
                     ushort magic = BitConverter.ToUInt16(sb, 56);
-                    if (magic != 0xEF53)
+                    if (magic != ReaderCore.EXT4_MAGIC)
                     {
                         Console.WriteLine($"ERROR: Not EXT4 (magic = 0x{magic:X4})");
                         return false;
@@ -178,7 +178,7 @@ namespace SuperExt4Reader.Core.EXT4
 
                 // Check magic
                 ushort magic = BitConverter.ToUInt16(sb, 56);
-                if (magic != 0xEF53)
+                if (magic != ReaderCore.EXT4_MAGIC)
                     return false;
 
                 // Check state
