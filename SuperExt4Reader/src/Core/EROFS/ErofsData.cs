@@ -185,16 +185,14 @@ namespace SuperExt4Reader.Core.EROFS
             unpackedIlog += i * (1 << amortizedbits);
             amortizedshift = 1 << amortizedbits;
 
-            int vcnt, lobits;
+            int vcnt;
             if (amortizedshift == 4 && lclusterBits <= 14)
             {
                 vcnt = 2;
-                lobits = 14;
             }
             else if (amortizedshift == 2 && lclusterBits <= 12)
             {
                 vcnt = 16;
-                lobits = 12;
             }
             else
             {
