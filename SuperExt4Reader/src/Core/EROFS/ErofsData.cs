@@ -220,7 +220,7 @@ namespace SuperExt4Reader.Core.EROFS
             m.Delta0 = 0;
             m.Delta1 = 0;
             m.HeadType = 0;
-            bool isLastPclInKb = (inode.ZAdvise & (1 << 1)) != 0;
+            bool bigPcluster1 = (inode.ZAdvise & (1 << 1)) != 0;
 
             if (type == 2)
             {
@@ -230,7 +230,7 @@ namespace SuperExt4Reader.Core.EROFS
 
                 if ((v & (1 << 11)) != 0)
                 {
-                    if (!isLastPclInKb) return false;
+                    if (!bigPcluster1) return false;
                     m.CompressedBlks = v & ~(1u << 11);
                     m.Delta0 = 1;
                     return true;
@@ -255,7 +255,7 @@ namespace SuperExt4Reader.Core.EROFS
             {
                 m.ClusterOfs = (ushort)v;
                 uint v2;
-                if (!isLastPclInKb)
+                if (!bigPcluster1)
                 {
                     v2 = 1;
                     for (int j = fi; j > 0;)
@@ -338,12 +338,12 @@ namespace SuperExt4Reader.Core.EROFS
         {
             ErofsInode inode = m.Inode;
             int lclusterBits = inode.ZLogicalClusterBits;
-            bool isLastPclInKb = (inode.ZAdvise & (1 << 1)) != 0;
-            bool isLastExtentInInode = (inode.ZAdvise & (1 << 2)) != 0;
+            bool bigPcluster1 = (inode.ZAdvise & (1 << 1)) != 0;
+            bool bigPcluster2 = (inode.ZAdvise & (1 << 2)) != 0;
 
             long nextLcn = m.Lcn + 1;
-            if ((m.HeadType == 1 && !isLastPclInKb) ||
-                ((m.HeadType == 0 || m.HeadType == 3) && !isLastExtentInInode) ||
+            if ((m.HeadType == 1 && !bigPcluster1) ||
+                ((m.HeadType == 0 || m.HeadType == 3) && !bigPcluster2) ||
                 (nextLcn << lclusterBits) >= inode.Size)
             {
                 m.CompressedBlks = 1;
@@ -403,7 +403,7 @@ namespace SuperExt4Reader.Core.EROFS
 
         private static bool MapBlocksExt(ErofsReader reader, ErofsInode inode, ErofsMapBlocks map)
         {
-            bool ztailslack = (inode.ZAdvise & 0x10) != 0;
+            bool interlaced = (inode.ZAdvise & 0x10) != 0;
             int recsz = GetExtentRecSize(inode.ZAdvise);
 
             long inodeOff = GetInodeOff(reader, inode);
@@ -465,7 +465,7 @@ namespace SuperExt4Reader.Core.EROFS
                     if (fmt != 0)
                         map.MAlgorithmFormat = (byte)(fmt - 1);
                     else
-                        map.MAlgorithmFormat = (ztailslack && ((map.MPa & (reader.Sbi.Blksize - 1)) == 0)) ? (byte)5 : (byte)4;
+                        map.MAlgorithmFormat = (interlaced && ((map.MPa & (reader.Sbi.Blksize - 1)) == 0)) ? (byte)5 : (byte)4;
                     if ((v & 0x08000000) != 0) map.MFlags |= 32;
                     map.MPlen = v & 0x001fffff;
                 }
@@ -519,7 +519,7 @@ namespace SuperExt4Reader.Core.EROFS
                 if (fmt != 0)
                     map.MAlgorithmFormat = (byte)(fmt - 1);
                 else
-                    map.MAlgorithmFormat = (ztailslack && ((map.MPa & (reader.Sbi.Blksize - 1)) == 0)) ? (byte)5 : (byte)4;
+                    map.MAlgorithmFormat = (interlaced && ((map.MPa & (reader.Sbi.Blksize - 1)) == 0)) ? (byte)5 : (byte)4;
                 if ((v & 0x08000000) != 0) map.MFlags |= 32;
                 map.MPlen = v & 0x001fffff;
             }
@@ -991,7 +991,7 @@ namespace SuperExt4Reader.Core.EROFS
                 if (!ValidateCompressedPatchSafety(reader, inode, out error))
                     return false;
 
-                bool onzeroByte = (reader.Sbi.FeatureIncompat & (1 << 0)) != 0;
+                bool hasZeroPadding = (reader.Sbi.FeatureIncompat & (1 << 0)) != 0;
                 bool chunkBased = (layout == 1) && (inode.ZAdvise & (1 << 0)) != 0;
 
                 var plans = new Dictionary<string, PclusterPatchPlan>(StringComparer.Ordinal);
@@ -1077,7 +1077,7 @@ namespace SuperExt4Reader.Core.EROFS
 
                     string encodeError;
                     byte[] encoded = EncodeOnePcluster(planMap, logStart, logLen, newLogicalContent,
-                                                       plan.PhysLen, onzeroByte, reader.Sbi.Blksize,
+                                                       plan.PhysLen, hasZeroPadding, reader.Sbi.Blksize,
                                                        out encodeError);
                     if (encoded == null)
                     {
