@@ -150,7 +150,7 @@ namespace SuperExt4Reader.Core.EROFS
         {
             ErofsInode inode = m.Inode;
             int lclusterBits = inode.ZLogicalClusterBits;
-            int amortizedshift;
+            int indexSize;
             int blksize = inode.Sbi.Blksize;
             long totalClusters = (inode.Size + blksize - 1) / blksize;
             if (lcn >= totalClusters || lclusterBits > 14)
@@ -160,18 +160,18 @@ namespace SuperExt4Reader.Core.EROFS
             int xattrSize = GetXattrSize(inode);
             long ibase = RoundUp(inodeOff + inode.InodeISize + xattrSize, 8) + 8;
 
-            long lomask = ((32 - (ibase % 32)) / 4) & 7;
+            long compacted4bInitial = ((32 - (ibase % 32)) / 4) & 7;
             long seg2End = 0;
-            if ((inode.ZAdvise & (1 << 0)) != 0 && lomask < totalClusters)
-                seg2End = (totalClusters - lomask) & ~(long)15;
+            if ((inode.ZAdvise & (1 << 0)) != 0 && compacted4bInitial < totalClusters)
+                seg2End = (totalClusters - compacted4bInitial) & ~(long)15;
 
             long unpackedIlog = ibase;
             int amortizedbits = 2;
             long i = lcn;
-            if (i >= lomask)
+            if (i >= compacted4bInitial)
             {
-                unpackedIlog += lomask << 2;
-                i -= lomask;
+                unpackedIlog += compacted4bInitial << 2;
+                i -= compacted4bInitial;
                 if (i < seg2End)
                 {
                     amortizedbits = 1;
@@ -183,14 +183,14 @@ namespace SuperExt4Reader.Core.EROFS
                 }
             }
             unpackedIlog += i * (1 << amortizedbits);
-            amortizedshift = 1 << amortizedbits;
+            indexSize = 1 << amortizedbits;
 
             int vcnt;
-            if (amortizedshift == 4 && lclusterBits <= 14)
+            if (indexSize == 4 && lclusterBits <= 14)
             {
                 vcnt = 2;
             }
-            else if (amortizedshift == 2 && lclusterBits <= 12)
+            else if (indexSize == 2 && lclusterBits <= 12)
             {
                 vcnt = 16;
             }
@@ -198,18 +198,18 @@ namespace SuperExt4Reader.Core.EROFS
             {
                 return false;
             }
-            int encodebits = vcnt << amortizedbits;
+            int packSize = vcnt << amortizedbits;
 
-            long eofs = unpackedIlog & (encodebits - 1);
+            long eofs = unpackedIlog & (packSize - 1);
             long packBase = unpackedIlog - eofs;
             int fi = (int)(eofs >> amortizedbits);
 
-            byte[] pack = new byte[encodebits];
-            if (reader.DevRead(pack, packBase, encodebits) < encodebits) return false;
-            m.NextPackOff = packBase + encodebits;
+            byte[] pack = new byte[packSize];
+            if (reader.DevRead(pack, packBase, packSize) < packSize) return false;
+            m.NextPackOff = packBase + packSize;
 
             int decodebits = Math.Max(lclusterBits, 12);
-            int vi = (encodebits - 4) * 8 / vcnt;
+            int vi = (packSize - 4) * 8 / vcnt;
 
             byte type;
             uint v = DecodeCompactedBits(decodebits, pack, vi * fi, out type);
@@ -254,21 +254,21 @@ namespace SuperExt4Reader.Core.EROFS
             else
             {
                 m.ClusterOfs = (ushort)v;
-                uint v2;
+                uint nblk;
                 if (!bigPcluster1)
                 {
-                    v2 = 1;
+                    nblk = 1;
                     for (int j = fi; j > 0;)
                     {
                         --j;
                         uint lov = DecodeCompactedBits(decodebits, pack, vi * j, out type);
                         if (type == 2) j -= (int)lov;
-                        if (j >= 0) ++v2;
+                        if (j >= 0) ++nblk;
                     }
                 }
                 else
                 {
-                    v2 = 0;
+                    nblk = 0;
                     for (int j = fi; j > 0;)
                     {
                         --j;
@@ -278,7 +278,7 @@ namespace SuperExt4Reader.Core.EROFS
                             if ((lov & (1 << 11)) != 0)
                             {
                                 --j;
-                                v2 += lov & ~(1u << 11);
+                                nblk += lov & ~(1u << 11);
                             }
                             else
                             {
@@ -288,12 +288,12 @@ namespace SuperExt4Reader.Core.EROFS
                         }
                         else
                         {
-                            ++v2;
+                            ++nblk;
                         }
                     }
                 }
-                uint pblk = ReadLe32(pack, encodebits - 4);
-                m.Pblk = (long)pblk + (long)v2;
+                uint pblk = ReadLe32(pack, packSize - 4);
+                m.Pblk = (long)pblk + (long)nblk;
                 return true;
             }
         }
