@@ -107,7 +107,7 @@ namespace SuperExt4Reader.Core.EROFS
             {
                 m.PartialRef = (di & 0x8000) != 0;
                 ushort ofs = ReadLe16(raw, 2);
-                if ((long)ofs >= lclusterSize) return false;
+                if (ofs >= lclusterSize) return false;
                 m.ClusterOfs = ofs;
                 m.Pblk = ReadLe32(raw, 4);
             }
