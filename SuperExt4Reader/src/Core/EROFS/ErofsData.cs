@@ -78,9 +78,8 @@ namespace SuperExt4Reader.Core.EROFS
             if (reader.DevRead(raw, pos, 8) < 8) return false;
 
             ushort di = ReadLe16(raw, 0);
-            long realPos = pos;
             m.Lcn = lcn;
-            m.NextPackOff = realPos + 8;
+            m.NextPackOff = pos + 8;
             m.Type = (byte)(di & 3);
             m.HeadType = 0;
             m.PartialRef = false;
@@ -923,9 +922,8 @@ namespace SuperExt4Reader.Core.EROFS
             {
                 if (inode.RawBlkAddr != 0 && inode.RawBlkAddr != 0xFFFFFFFF)
                 {
-                    uint blkAddr = inode.RawBlkAddr;
                     int blockedCanRead = (int)Math.Min(count, blockedSize - offset);
-                    long packOff = ((long)blkAddr << reader.Sbi.BlkszBits) + offset;
+                    long packOff = ((long)inode.RawBlkAddr << reader.Sbi.BlkszBits) + offset;
                     long br = reader.DevRead(buffer, packOff, blockedCanRead);
                     totalRead += (int)br;
                     offset += br;
