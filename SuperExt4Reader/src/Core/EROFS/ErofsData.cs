@@ -208,10 +208,10 @@ namespace SuperExt4Reader.Core.EROFS
             m.NextPackOff = packBase + packSize;
 
             int decodebits = Math.Max(lclusterBits, 12);
-            int vi = (packSize - 4) * 8 / vcnt;
+            int encodebits = (packSize - 4) * 8 / vcnt;
 
             byte type;
-            uint v = DecodeCompactedBits(decodebits, pack, vi * fi, out type);
+            uint v = DecodeCompactedBits(decodebits, pack, encodebits * fi, out type);
             m.Lcn = lcn;
             m.Type = type;
             m.PartialRef = false;
@@ -225,7 +225,7 @@ namespace SuperExt4Reader.Core.EROFS
             {
                 m.ClusterOfs = (ushort)(1 << lclusterBits);
                 if (lookahead)
-                    m.Delta1 = (ushort)GetCompactedLaDistance(decodebits, vi, vcnt, pack, fi);
+                    m.Delta1 = (ushort)GetCompactedLaDistance(decodebits, encodebits, vcnt, pack, fi);
 
                 if ((v & (1 << 11)) != 0)
                 {
@@ -244,7 +244,7 @@ namespace SuperExt4Reader.Core.EROFS
                     m.Delta0 = 1;
                     return true;
                 }
-                v = DecodeCompactedBits(decodebits, pack, vi * (fi - 1), out type);
+                v = DecodeCompactedBits(decodebits, pack, encodebits * (fi - 1), out type);
                 if (type != 2) v = 0;
                 else if ((v & (1 << 11)) != 0) v = 1;
                 m.Delta0 = (ushort)(v + 1);
@@ -260,7 +260,7 @@ namespace SuperExt4Reader.Core.EROFS
                     for (int j = fi; j > 0;)
                     {
                         --j;
-                        uint lov = DecodeCompactedBits(decodebits, pack, vi * j, out type);
+                        uint lov = DecodeCompactedBits(decodebits, pack, encodebits * j, out type);
                         if (type == 2) j -= (int)lov;
                         if (j >= 0) ++nblk;
                     }
@@ -271,7 +271,7 @@ namespace SuperExt4Reader.Core.EROFS
                     for (int j = fi; j > 0;)
                     {
                         --j;
-                        uint lov = DecodeCompactedBits(decodebits, pack, vi * j, out type);
+                        uint lov = DecodeCompactedBits(decodebits, pack, encodebits * j, out type);
                         if (type == 2)
                         {
                             if ((lov & (1 << 11)) != 0)
