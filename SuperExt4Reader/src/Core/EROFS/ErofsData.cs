@@ -432,13 +432,13 @@ namespace SuperExt4Reader.Core.EROFS
                     for (long i = 0; i <= lcn; i++)
                     {
                         if (reader.DevRead(edata, dbase + i * recsz, 4) < 4) return false;
-                        uint verr = ReadLe32(edata, 0);
+                        uint plen = ReadLe32(edata, 0);
                         if (i < lcn)
                         {
-                            endofs += verr & 0x001fffff;
+                            endofs += plen & 0x001fffff;
                             continue;
                         }
-                        v = verr;
+                        v = plen;
                         a = (long)endofs;
                         found = true;
                         break;
@@ -484,7 +484,7 @@ namespace SuperExt4Reader.Core.EROFS
                 long mi = lo + (hi - lo) / 2;
                 long at = debase + mi * recsz;
                 if (reader.DevRead(edataBuf, at, recsz) < recsz) return false;
-                uint verr = ReadLe32(edataBuf, 0);
+                uint plen = ReadLe32(edataBuf, 0);
                 ulong pAs = (ulong)ReadLe32(edataBuf, 4) | ((ulong)ReadLe32(edataBuf, 8) << 32);
                 ulong exAs = ReadLe32(edataBuf, 12);
                 if (recsz > 16)
@@ -503,7 +503,7 @@ namespace SuperExt4Reader.Core.EROFS
                     hi = Math.Min(lo + 1, hi);
                 a = exOff;
                 dbaseDdata = (long)pAs;
-                v = verr;
+                v = plen;
             }
 
             if (a >= lend) return false;
