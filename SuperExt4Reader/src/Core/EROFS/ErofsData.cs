@@ -78,9 +78,8 @@ namespace SuperExt4Reader.Core.EROFS
             if (reader.DevRead(raw, pos, 8) < 8) return false;
 
             ushort di = ReadLe16(raw, 0);
-            long realPos = pos;
             m.Lcn = lcn;
-            m.NextPackOff = realPos + 8;
+            m.NextPackOff = pos + 8;
             m.Type = (byte)(di & 3);
             m.HeadType = 0;
             m.PartialRef = false;
@@ -107,7 +106,7 @@ namespace SuperExt4Reader.Core.EROFS
             {
                 m.PartialRef = (di & 0x8000) != 0;
                 ushort ofs = ReadLe16(raw, 2);
-                if ((long)ofs >= lclusterSize) return false;
+                if (ofs >= lclusterSize) return false;
                 m.ClusterOfs = ofs;
                 m.Pblk = ReadLe32(raw, 4);
             }
@@ -150,7 +149,7 @@ namespace SuperExt4Reader.Core.EROFS
         {
             ErofsInode inode = m.Inode;
             int lclusterBits = inode.ZLogicalClusterBits;
-            int amortizedshift;
+            int indexSize;
             int blksize = inode.Sbi.Blksize;
             long totalClusters = (inode.Size + blksize - 1) / blksize;
             if (lcn >= totalClusters || lclusterBits > 14)
@@ -160,18 +159,18 @@ namespace SuperExt4Reader.Core.EROFS
             int xattrSize = GetXattrSize(inode);
             long ibase = RoundUp(inodeOff + inode.InodeISize + xattrSize, 8) + 8;
 
-            long lomask = ((32 - (ibase % 32)) / 4) & 7;
+            long compacted4bInitial = ((32 - (ibase % 32)) / 4) & 7;
             long seg2End = 0;
-            if ((inode.ZAdvise & (1 << 0)) != 0 && lomask < totalClusters)
-                seg2End = (totalClusters - lomask) & ~(long)15;
+            if ((inode.ZAdvise & (1 << 0)) != 0 && compacted4bInitial < totalClusters)
+                seg2End = (totalClusters - compacted4bInitial) & ~(long)15;
 
             long unpackedIlog = ibase;
             int amortizedbits = 2;
             long i = lcn;
-            if (i >= lomask)
+            if (i >= compacted4bInitial)
             {
-                unpackedIlog += lomask << 2;
-                i -= lomask;
+                unpackedIlog += compacted4bInitial << 2;
+                i -= compacted4bInitial;
                 if (i < seg2End)
                 {
                     amortizedbits = 1;
@@ -183,38 +182,36 @@ namespace SuperExt4Reader.Core.EROFS
                 }
             }
             unpackedIlog += i * (1 << amortizedbits);
-            amortizedshift = 1 << amortizedbits;
+            indexSize = 1 << amortizedbits;
 
-            int vcnt, lobits;
-            if (amortizedshift == 4 && lclusterBits <= 14)
+            int vcnt;
+            if (indexSize == 4 && lclusterBits <= 14)
             {
                 vcnt = 2;
-                lobits = 14;
             }
-            else if (amortizedshift == 2 && lclusterBits <= 12)
+            else if (indexSize == 2 && lclusterBits <= 12)
             {
                 vcnt = 16;
-                lobits = 12;
             }
             else
             {
                 return false;
             }
-            int encodebits = vcnt << amortizedbits;
+            int packSize = vcnt << amortizedbits;
 
-            long eofs = unpackedIlog & (encodebits - 1);
+            long eofs = unpackedIlog & (packSize - 1);
             long packBase = unpackedIlog - eofs;
             int fi = (int)(eofs >> amortizedbits);
 
-            byte[] pack = new byte[encodebits];
-            if (reader.DevRead(pack, packBase, encodebits) < encodebits) return false;
-            m.NextPackOff = packBase + encodebits;
+            byte[] pack = new byte[packSize];
+            if (reader.DevRead(pack, packBase, packSize) < packSize) return false;
+            m.NextPackOff = packBase + packSize;
 
             int decodebits = Math.Max(lclusterBits, 12);
-            int vi = (encodebits - 4) * 8 / vcnt;
+            int encodebits = (packSize - 4) * 8 / vcnt;
 
             byte type;
-            uint v = DecodeCompactedBits(decodebits, pack, vi * fi, out type);
+            uint v = DecodeCompactedBits(decodebits, pack, encodebits * fi, out type);
             m.Lcn = lcn;
             m.Type = type;
             m.PartialRef = false;
@@ -222,17 +219,17 @@ namespace SuperExt4Reader.Core.EROFS
             m.Delta0 = 0;
             m.Delta1 = 0;
             m.HeadType = 0;
-            bool isLastPclInKb = (inode.ZAdvise & (1 << 1)) != 0;
+            bool bigPcluster1 = (inode.ZAdvise & (1 << 1)) != 0;
 
             if (type == 2)
             {
                 m.ClusterOfs = (ushort)(1 << lclusterBits);
                 if (lookahead)
-                    m.Delta1 = (ushort)GetCompactedLaDistance(decodebits, vi, vcnt, pack, fi);
+                    m.Delta1 = (ushort)GetCompactedLaDistance(decodebits, encodebits, vcnt, pack, fi);
 
                 if ((v & (1 << 11)) != 0)
                 {
-                    if (!isLastPclInKb) return false;
+                    if (!bigPcluster1) return false;
                     m.CompressedBlks = v & ~(1u << 11);
                     m.Delta0 = 1;
                     return true;
@@ -247,7 +244,7 @@ namespace SuperExt4Reader.Core.EROFS
                     m.Delta0 = 1;
                     return true;
                 }
-                v = DecodeCompactedBits(decodebits, pack, vi * (fi - 1), out type);
+                v = DecodeCompactedBits(decodebits, pack, encodebits * (fi - 1), out type);
                 if (type != 2) v = 0;
                 else if ((v & (1 << 11)) != 0) v = 1;
                 m.Delta0 = (ushort)(v + 1);
@@ -256,31 +253,31 @@ namespace SuperExt4Reader.Core.EROFS
             else
             {
                 m.ClusterOfs = (ushort)v;
-                uint v2;
-                if (!isLastPclInKb)
+                uint nblk;
+                if (!bigPcluster1)
                 {
-                    v2 = 1;
+                    nblk = 1;
                     for (int j = fi; j > 0;)
                     {
                         --j;
-                        uint lov = DecodeCompactedBits(decodebits, pack, vi * j, out type);
+                        uint lov = DecodeCompactedBits(decodebits, pack, encodebits * j, out type);
                         if (type == 2) j -= (int)lov;
-                        if (j >= 0) ++v2;
+                        if (j >= 0) ++nblk;
                     }
                 }
                 else
                 {
-                    v2 = 0;
+                    nblk = 0;
                     for (int j = fi; j > 0;)
                     {
                         --j;
-                        uint lov = DecodeCompactedBits(decodebits, pack, vi * j, out type);
+                        uint lov = DecodeCompactedBits(decodebits, pack, encodebits * j, out type);
                         if (type == 2)
                         {
                             if ((lov & (1 << 11)) != 0)
                             {
                                 --j;
-                                v2 += lov & ~(1u << 11);
+                                nblk += lov & ~(1u << 11);
                             }
                             else
                             {
@@ -290,12 +287,12 @@ namespace SuperExt4Reader.Core.EROFS
                         }
                         else
                         {
-                            ++v2;
+                            ++nblk;
                         }
                     }
                 }
-                uint pblk = ReadLe32(pack, encodebits - 4);
-                m.Pblk = (long)pblk + (long)v2;
+                uint pblk = ReadLe32(pack, packSize - 4);
+                m.Pblk = (long)pblk + (long)nblk;
                 return true;
             }
         }
@@ -340,12 +337,12 @@ namespace SuperExt4Reader.Core.EROFS
         {
             ErofsInode inode = m.Inode;
             int lclusterBits = inode.ZLogicalClusterBits;
-            bool isLastPclInKb = (inode.ZAdvise & (1 << 1)) != 0;
-            bool isLastExtentInInode = (inode.ZAdvise & (1 << 2)) != 0;
+            bool bigPcluster1 = (inode.ZAdvise & (1 << 1)) != 0;
+            bool bigPcluster2 = (inode.ZAdvise & (1 << 2)) != 0;
 
             long nextLcn = m.Lcn + 1;
-            if ((m.HeadType == 1 && !isLastPclInKb) ||
-                ((m.HeadType == 0 || m.HeadType == 3) && !isLastExtentInInode) ||
+            if ((m.HeadType == 1 && !bigPcluster1) ||
+                ((m.HeadType == 0 || m.HeadType == 3) && !bigPcluster2) ||
                 (nextLcn << lclusterBits) >= inode.Size)
             {
                 m.CompressedBlks = 1;
@@ -405,7 +402,7 @@ namespace SuperExt4Reader.Core.EROFS
 
         private static bool MapBlocksExt(ErofsReader reader, ErofsInode inode, ErofsMapBlocks map)
         {
-            bool ztailslack = (inode.ZAdvise & 0x10) != 0;
+            bool interlaced = (inode.ZAdvise & 0x10) != 0;
             int recsz = GetExtentRecSize(inode.ZAdvise);
 
             long inodeOff = GetInodeOff(reader, inode);
@@ -435,13 +432,13 @@ namespace SuperExt4Reader.Core.EROFS
                     for (long i = 0; i <= lcn; i++)
                     {
                         if (reader.DevRead(edata, dbase + i * recsz, 4) < 4) return false;
-                        uint verr = ReadLe32(edata, 0);
+                        uint plen = ReadLe32(edata, 0);
                         if (i < lcn)
                         {
-                            endofs += verr & 0x001fffff;
+                            endofs += plen & 0x001fffff;
                             continue;
                         }
-                        v = verr;
+                        v = plen;
                         a = (long)endofs;
                         found = true;
                         break;
@@ -467,7 +464,7 @@ namespace SuperExt4Reader.Core.EROFS
                     if (fmt != 0)
                         map.MAlgorithmFormat = (byte)(fmt - 1);
                     else
-                        map.MAlgorithmFormat = (ztailslack && ((map.MPa & (reader.Sbi.Blksize - 1)) == 0)) ? (byte)5 : (byte)4;
+                        map.MAlgorithmFormat = (interlaced && ((map.MPa & (reader.Sbi.Blksize - 1)) == 0)) ? (byte)5 : (byte)4;
                     if ((v & 0x08000000) != 0) map.MFlags |= 32;
                     map.MPlen = v & 0x001fffff;
                 }
@@ -487,7 +484,7 @@ namespace SuperExt4Reader.Core.EROFS
                 long mi = lo + (hi - lo) / 2;
                 long at = debase + mi * recsz;
                 if (reader.DevRead(edataBuf, at, recsz) < recsz) return false;
-                uint verr = ReadLe32(edataBuf, 0);
+                uint plen = ReadLe32(edataBuf, 0);
                 ulong pAs = (ulong)ReadLe32(edataBuf, 4) | ((ulong)ReadLe32(edataBuf, 8) << 32);
                 ulong exAs = ReadLe32(edataBuf, 12);
                 if (recsz > 16)
@@ -506,7 +503,7 @@ namespace SuperExt4Reader.Core.EROFS
                     hi = Math.Min(lo + 1, hi);
                 a = exOff;
                 dbaseDdata = (long)pAs;
-                v = verr;
+                v = plen;
             }
 
             if (a >= lend) return false;
@@ -521,7 +518,7 @@ namespace SuperExt4Reader.Core.EROFS
                 if (fmt != 0)
                     map.MAlgorithmFormat = (byte)(fmt - 1);
                 else
-                    map.MAlgorithmFormat = (ztailslack && ((map.MPa & (reader.Sbi.Blksize - 1)) == 0)) ? (byte)5 : (byte)4;
+                    map.MAlgorithmFormat = (interlaced && ((map.MPa & (reader.Sbi.Blksize - 1)) == 0)) ? (byte)5 : (byte)4;
                 if ((v & 0x08000000) != 0) map.MFlags |= 32;
                 map.MPlen = v & 0x001fffff;
             }
@@ -925,9 +922,8 @@ namespace SuperExt4Reader.Core.EROFS
             {
                 if (inode.RawBlkAddr != 0 && inode.RawBlkAddr != 0xFFFFFFFF)
                 {
-                    uint blkAddr = inode.RawBlkAddr;
                     int blockedCanRead = (int)Math.Min(count, blockedSize - offset);
-                    long packOff = ((long)blkAddr << reader.Sbi.BlkszBits) + offset;
+                    long packOff = ((long)inode.RawBlkAddr << reader.Sbi.BlkszBits) + offset;
                     long br = reader.DevRead(buffer, packOff, blockedCanRead);
                     totalRead += (int)br;
                     offset += br;
@@ -993,7 +989,7 @@ namespace SuperExt4Reader.Core.EROFS
                 if (!ValidateCompressedPatchSafety(reader, inode, out error))
                     return false;
 
-                bool onzeroByte = (reader.Sbi.FeatureIncompat & (1 << 0)) != 0;
+                bool hasZeroPadding = (reader.Sbi.FeatureIncompat & (1 << 0)) != 0;
                 bool chunkBased = (layout == 1) && (inode.ZAdvise & (1 << 0)) != 0;
 
                 var plans = new Dictionary<string, PclusterPatchPlan>(StringComparer.Ordinal);
@@ -1079,7 +1075,7 @@ namespace SuperExt4Reader.Core.EROFS
 
                     string encodeError;
                     byte[] encoded = EncodeOnePcluster(planMap, logStart, logLen, newLogicalContent,
-                                                       plan.PhysLen, onzeroByte, reader.Sbi.Blksize,
+                                                       plan.PhysLen, hasZeroPadding, reader.Sbi.Blksize,
                                                        out encodeError);
                     if (encoded == null)
                     {
