@@ -228,9 +228,7 @@ namespace SuperExt4Reader
             if ((BinaryPrimitives.ReadUInt32LittleEndian(sb.AsSpan(0x64)) & 0x400) == 0) // RO_COMPAT_METADATA_CSUM
                 return;
 
-            uint seed = (BinaryPrimitives.ReadUInt32LittleEndian(sb.AsSpan(0x60)) & 0x2000) != 0 // INCOMPAT_CSUM_SEED
-                ? BinaryPrimitives.ReadUInt32LittleEndian(sb.AsSpan(0x270))
-                : Crc32C(~0u, sb, 0x68, 16);
+            uint seed = Ext4ChecksumSeed(sb);
             bool hasHi = inode.Length > 128 && BinaryPrimitives.ReadUInt16LittleEndian(inode.AsSpan(0x80)) >= 4;
             inode[0x7C] = inode[0x7D] = 0;
             if (hasHi) inode[0x82] = inode[0x83] = 0;
@@ -240,6 +238,14 @@ namespace SuperExt4Reader
             crc = Crc32C(crc, inode, 0, inode.Length);
             BinaryPrimitives.WriteUInt16LittleEndian(inode.AsSpan(0x7C), (ushort)crc);
             if (hasHi) BinaryPrimitives.WriteUInt16LittleEndian(inode.AsSpan(0x82), (ushort)(crc >> 16));
+        }
+
+        /// <summary>The ext4 metadata_csum seed: s_checksum_seed with INCOMPAT_CSUM_SEED, else the crc32c of the uuid.</summary>
+        internal static uint Ext4ChecksumSeed(byte[] sb)
+        {
+            return (BinaryPrimitives.ReadUInt32LittleEndian(sb.AsSpan(0x60)) & 0x2000) != 0 // INCOMPAT_CSUM_SEED
+                ? BinaryPrimitives.ReadUInt32LittleEndian(sb.AsSpan(0x270))
+                : Crc32C(~0u, sb, 0x68, 16);
         }
 
         private static byte[] Le32(uint value)

@@ -13,6 +13,7 @@ namespace SuperExt4Reader.Core.EXT4
         private readonly long _baseOffset;
         private readonly Ext4Super _super;
         private readonly System.Collections.Generic.List<Ext4GroupDescriptor> _groupDescriptors;
+        private int _descSize;
         private bool _disposed = false;
 
         public Ext4FileSystem(string imagePath, long baseOffset = 0)
@@ -81,18 +82,18 @@ namespace SuperExt4Reader.Core.EXT4
             uint groupCount = (BitConverter.ToUInt32(_super.Raw, 0) + _super.InodesPerGroup - 1) / _super.InodesPerGroup;
 
             // Read GDT (each descriptor is 32 bytes for 32-bit, s_desc_size (64) bytes with INCOMPAT_64BIT)
-            int descSize = (BitConverter.ToUInt32(_super.Raw, 0x60) & 0x80) != 0 ? BitConverter.ToUInt16(_super.Raw, 0xFE) : 32;
-            byte[] gdt = new byte[Math.Max(_super.BlockSize, Math.Min(groupCount, 100) * descSize)];
+            _descSize = (BitConverter.ToUInt32(_super.Raw, 0x60) & 0x80) != 0 ? BitConverter.ToUInt16(_super.Raw, 0xFE) : 32;
+            byte[] gdt = new byte[Math.Max(_super.BlockSize, groupCount * _descSize)];
             _fs.Seek(gdtOffset, SeekOrigin.Begin);
             int bytesRead = _fs.Read(gdt, 0, gdt.Length);
 
             if (bytesRead < 32)
                 throw new IOException("Failed to read group descriptors");
 
-            // Parse group descriptors (limit to 100 for safety)
-            for (uint i = 0; i < groupCount && i < 100; i++)
+            // Parse group descriptors
+            for (uint i = 0; i < groupCount; i++)
             {
-                int offset = (int)i * descSize;
+                int offset = (int)i * _descSize;
                 if (offset + 32 > gdt.Length) break;
 
                 var gd = new Ext4GroupDescriptor
@@ -404,6 +405,18 @@ namespace SuperExt4Reader.Core.EXT4
 
             if (depth != 0 || extEntries == 0) return;
 
+            // With metadata_csum, a directory block ending in a 12-byte tail (inode 0, rec_len 12, type 0xDE)
+            // keeps there the crc32c of the inode number, its generation and the entries before the tail
+            for (int b = 0; (_super.FeatureRoCompat & 0x400) != 0 && b + _super.BlockSize <= data.Length; b += (int)_super.BlockSize)
+            {
+                int tail = b + (int)_super.BlockSize - 12;
+                if (BitConverter.ToUInt32(data, tail) != 0 || BitConverter.ToUInt16(data, tail + 4) != 12 || data[tail + 7] != 0xDE)
+                    continue;
+                uint crc = SuperImageZeroPatcher.Crc32C(SuperImageZeroPatcher.Ext4ChecksumSeed(_super.Raw), BitConverter.GetBytes(inodeNum), 0, 4);
+                crc = SuperImageZeroPatcher.Crc32C(crc, inodeData, 0x64, 4);
+                Array.Copy(BitConverter.GetBytes(SuperImageZeroPatcher.Crc32C(crc, data, b, tail - b)), 0, data, tail + 8, 4);
+            }
+
             // Write each extent's share of the data, in the order ReadExtentData read them
             int written = 0;
             for (int i = 0; i < extEntries && i < 4 && written < data.Length; i++)
@@ -586,6 +599,7 @@ namespace SuperExt4Reader.Core.EXT4
 
             _fs.Seek(bitmapOffset + byteIndex, SeekOrigin.Begin);
             _fs.WriteByte(current);
+            UpdateGroupDescriptor(group, gd, 0, allocated ? -1 : 1);
         }
 
         /// <summary>
@@ -616,6 +630,64 @@ namespace SuperExt4Reader.Core.EXT4
 
             _fs.Seek(bitmapOffset + byteIndex, SeekOrigin.Begin);
             _fs.WriteByte(current);
+            UpdateGroupDescriptor(group, gd, allocated ? -1 : 1, 0);
+        }
+
+        /// <summary>
+        /// Add freed blocks and inodes to a group descriptor's free counts, and set its checksums: with
+        /// metadata_csum the bitmaps' crc32c and its own, with gdt_csum its crc16
+        /// </summary>
+        private void UpdateGroupDescriptor(uint group, Ext4GroupDescriptor gd, int blocksFreed, int inodesFreed)
+        {
+            long descOffset = _baseOffset + (_super.FirstDataBlock + 1L) * _super.BlockSize + (long)group * _descSize;
+            byte[] desc = new byte[_descSize];
+            _fs.Seek(descOffset, SeekOrigin.Begin);
+            _fs.ReadExactly(desc, 0, desc.Length);
+
+            // A 32-bit field's low half is at lo; its high half, at hi, only in 64-byte descriptors
+            uint Get(int lo, int hi) => BitConverter.ToUInt16(desc, lo) | (desc.Length >= hi + 2 ? (uint)BitConverter.ToUInt16(desc, hi) << 16 : 0);
+            void Set(int lo, int hi, uint value)
+            {
+                Array.Copy(BitConverter.GetBytes((ushort)value), 0, desc, lo, 2);
+                if (desc.Length >= hi + 2) Array.Copy(BitConverter.GetBytes((ushort)(value >> 16)), 0, desc, hi, 2);
+            }
+
+            Set(0x0C, 0x2C, (uint)(Get(0x0C, 0x2C) + blocksFreed));
+            Set(0x0E, 0x2E, (uint)(Get(0x0E, 0x2E) + inodesFreed));
+            gd.FreeBlocksCount = BitConverter.ToUInt16(desc, 0x0C);
+            gd.FreeInodesCount = BitConverter.ToUInt16(desc, 0x0E);
+
+            if ((_super.FeatureRoCompat & 0x400) != 0)
+            {
+                uint seed = SuperImageZeroPatcher.Ext4ChecksumSeed(_super.Raw);
+                Set(0x18, 0x38, SuperImageZeroPatcher.Crc32C(seed, ReadBlocks(gd.BlockBitmapBlock, 1), 0, (int)_super.BlocksPerGroup / 8));
+                Set(0x1A, 0x3A, SuperImageZeroPatcher.Crc32C(seed, ReadBlocks(gd.InodeBitmapBlock, 1), 0, (int)_super.InodesPerGroup / 8));
+                desc[0x1E] = desc[0x1F] = 0;
+                uint crc = SuperImageZeroPatcher.Crc32C(seed, BitConverter.GetBytes(group), 0, 4);
+                Array.Copy(BitConverter.GetBytes((ushort)SuperImageZeroPatcher.Crc32C(crc, desc, 0, desc.Length)), 0, desc, 0x1E, 2);
+            }
+            else if ((_super.FeatureRoCompat & 0x10) != 0)  // gdt_csum: crc16 of the uuid, the group and the descriptor but its checksum
+            {
+                ushort crc = Crc16(Crc16(Crc16(0xFFFF, _super.Raw, 0x68, 16), BitConverter.GetBytes(group), 0, 4), desc, 0, 0x1E);
+                Array.Copy(BitConverter.GetBytes(Crc16(crc, desc, 0x20, desc.Length - 0x20)), 0, desc, 0x1E, 2);
+            }
+
+            _fs.Seek(descOffset, SeekOrigin.Begin);
+            _fs.Write(desc, 0, desc.Length);
+        }
+
+        /// <summary>
+        /// crc16 (polynomial 0x8005, bits reversed) as gdt_csum uses it
+        /// </summary>
+        private static ushort Crc16(ushort crc, byte[] data, int offset, int count)
+        {
+            for (int i = offset; i < offset + count; i++)
+            {
+                crc ^= data[i];
+                for (int bit = 0; bit < 8; bit++)
+                    crc = (ushort)((crc & 1) != 0 ? (crc >> 1) ^ 0xA001 : crc >> 1);
+            }
+            return crc;
         }
 
         /// <summary>
@@ -633,6 +705,16 @@ namespace SuperExt4Reader.Core.EXT4
 
             _fs.Seek(_baseOffset + 1024 + 0x0010, SeekOrigin.Begin);
             _fs.Write(BitConverter.GetBytes(newInodesFree), 0, 4);
+
+            // With metadata_csum (RO_COMPAT 0x400), s_checksum covers the bytes before it
+            if ((_super.FeatureRoCompat & 0x400) != 0)
+            {
+                byte[] sb = new byte[1024];
+                _fs.Seek(_baseOffset + 1024, SeekOrigin.Begin);
+                _fs.ReadExactly(sb, 0, 1024);
+                _fs.Seek(_baseOffset + 1024 + 0x3FC, SeekOrigin.Begin);
+                _fs.Write(BitConverter.GetBytes(SuperImageZeroPatcher.Crc32C(~0u, sb, 0, 0x3FC)), 0, 4);
+            }
 
             // Keep the cached counts, so a second delete in this session adds to these.
             _super.FreeBlocksCount = newBlocksFree;
