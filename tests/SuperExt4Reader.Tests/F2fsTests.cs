@@ -56,6 +56,20 @@ namespace SuperExt4Reader.Tests
         }
 
         /// <summary>
+        /// With extra_attr, i_extra_isize bytes at the start of i_addr come before the block addresses
+        /// and the inline data.
+        /// </summary>
+        [Fact]
+        public void ReadsInodesWithExtraAttributes()
+        {
+            var ex = new PartitionExplorer(TestImages.F2fs(TestImages.Tree(Files), "-O", "extra_attr,inode_checksum"));
+            string part = ex.ListPartitions().Single().Name;
+            Assert.Equal(new[] { "build.prop", "data", "small.txt" }, ex.ListDirectory(part, "/").Select(e => e.Name).OrderBy(n => n).ToArray());
+            foreach (var f in new[] { "small.txt", "data/text.txt", "data/ü/é.txt" })
+                Assert.Equal(Files[f], ex.ReadFile(part, "/" + f));
+        }
+
+        /// <summary>
         /// A file past the inode's addresses (873 with inline xattrs), both direct nodes and into
         /// the indirect node needs more room than TestImages.F2fs leaves, so this image is larger.
         /// </summary>

@@ -97,11 +97,11 @@ namespace SuperExt4Reader.Tests
             return img;
         }
 
-        public static string F2fs(string dir)
+        public static string F2fs(string dir, params string[] options)
         {
             string img = Path.Combine(NewDir(), "f2fs.img");
             using (var fs = File.Create(img)) fs.SetLength(64 << 20);
-            Run("mkfs.f2fs", "-q", img);
+            Run("mkfs.f2fs", new[] { "-q" }.Concat(options).Append(img).ToArray());
             Run("sload.f2fs", "-f", dir, img);
             return img;
         }

@@ -235,12 +235,13 @@ namespace SuperExt4Reader.Core.F2FS
         private async Task<uint> GetDataBlockAddressAsync(F2FSNode fileNode, int blockIndex)
         {
             // Direct addressing
-            if (blockIndex < F2FSConstants.DEF_ADDRS_PER_INODE)
+            int addrsPerInode = fileNode.I.AddrsPerInode();
+            if (blockIndex < addrsPerInode)
             {
                 return await GetDirectBlockAddressAsync(fileNode, blockIndex);
             }
 
-            blockIndex -= F2FSConstants.DEF_ADDRS_PER_INODE;
+            blockIndex -= addrsPerInode;
 
             // First indirect block
             if (blockIndex < F2FSConstants.DEF_ADDRS_PER_BLOCK)
@@ -265,7 +266,7 @@ namespace SuperExt4Reader.Core.F2FS
         private unsafe Task<uint> GetDirectBlockAddressAsync(F2FSNode fileNode, int index)
         {
             uint* addrPtr = (uint*)(&fileNode.I.IAddrOrExtra.FixedElementField);
-            return Task.FromResult(addrPtr[index]);
+            return Task.FromResult(addrPtr[fileNode.I.ExtraAddrs() + index]);
         }
 
         /// <summary>

@@ -109,8 +109,8 @@ namespace SuperExt4Reader.Core.F2FS
 
             fixed (byte* dstPtr = data)
             {
-                // Inline data starts at the second i_addr slot; the first is reserved.
-                byte* srcPtr = (byte*)(&fileNode.I.IAddrOrExtra.FixedElementField + 1);
+                // Inline data starts at the second i_addr slot after the extra attributes; the first is reserved.
+                byte* srcPtr = (byte*)(&fileNode.I.IAddrOrExtra.FixedElementField + fileNode.I.ExtraAddrs() + 1);
                 for (int i = 0; i < size; i++)
                 {
                     dstPtr[i] = srcPtr[i];
@@ -179,9 +179,8 @@ namespace SuperExt4Reader.Core.F2FS
         /// </summary>
         private async Task<uint> GetDataBlockAddressAsync(F2FSNode fileNode, int blockIndex)
         {
-            // Direct block; inline xattrs take the last i_addr slots
-            int addrsPerInode = F2FSConstants.DEF_ADDRS_PER_INODE
-                - ((fileNode.I.IInline & F2FSConstants.F2FS_INLINE_XATTR) != 0 ? F2FSConstants.DEFAULT_INLINE_XATTR_ADDRS : 0);
+            // Direct block; extra attributes take the first i_addr slots, inline xattrs the last
+            int addrsPerInode = fileNode.I.AddrsPerInode();
             if (blockIndex < addrsPerInode)
             {
                 return GetDirectBlockAddress(fileNode, blockIndex);
@@ -223,7 +222,7 @@ namespace SuperExt4Reader.Core.F2FS
         private unsafe uint GetDirectBlockAddress(F2FSNode fileNode, int index)
         {
             uint* addrPtr = (uint*)(&fileNode.I.IAddrOrExtra.FixedElementField);
-            return addrPtr[index];
+            return addrPtr[fileNode.I.ExtraAddrs() + index];
         }
 
         /// <summary>

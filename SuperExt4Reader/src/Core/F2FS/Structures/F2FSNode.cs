@@ -40,6 +40,7 @@ namespace SuperExt4Reader.Core.F2FS.Structures
         [FieldOffset(3)] public byte IInline;              // File inline flags
         [FieldOffset(16)] public ulong ISize;              // File size in bytes
         [FieldOffset(360)] public F2FSInodeAddrs IAddrOrExtra; // Data block addresses
+        [FieldOffset(360)] public ushort IExtraIsize;      // Extra attribute size, with F2FS_EXTRA_ATTR
         [FieldOffset(4052)] public F2FSNid INid0;          // First direct node id
         [FieldOffset(4056)] public F2FSNid INid1;          // Second direct node id
         [FieldOffset(4060)] public F2FSNid INid2;          // First indirect node id
@@ -66,6 +67,24 @@ namespace SuperExt4Reader.Core.F2FS.Structures
         public bool IsSymlink()
         {
             return (IMode & F2FSConstants.LINUX_S_IFMT) == F2FSConstants.LINUX_S_IFLNK;
+        }
+
+        /// <summary>
+        /// Gets the i_addr slots that the extra attributes take at the start, i_extra_isize / 4.
+        /// </summary>
+        public int ExtraAddrs()
+        {
+            return (IInline & F2FSConstants.F2FS_EXTRA_ATTR) != 0 ? IExtraIsize / 4 : 0;
+        }
+
+        /// <summary>
+        /// Gets the data block addresses in i_addr: less the extra attributes' slots and, with
+        /// inline xattrs, the last DEFAULT_INLINE_XATTR_ADDRS slots.
+        /// </summary>
+        public int AddrsPerInode()
+        {
+            return F2FSConstants.DEF_ADDRS_PER_INODE - ExtraAddrs()
+                - ((IInline & F2FSConstants.F2FS_INLINE_XATTR) != 0 ? F2FSConstants.DEFAULT_INLINE_XATTR_ADDRS : 0);
         }
 
         /// <summary>
