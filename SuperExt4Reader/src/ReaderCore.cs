@@ -1094,6 +1094,7 @@ namespace SuperExt4Reader
             {
                 public uint LogicalBlock;
                 public ushort BlockCount;
+                public bool Uninit;
                 public long StartBlock;
             }
 
@@ -1127,7 +1128,8 @@ namespace SuperExt4Reader
 
                         uint logicalBlock = Le32(node, off + 0);
                         ushort rawLen = Le16(node, off + 4);
-                        ushort blockCount = (ushort)(rawLen & 0x7FFF);
+                        // ee_len above 0x8000 marks a preallocated (uninitialized) extent of ee_len - 0x8000 blocks
+                        ushort blockCount = rawLen <= 0x8000 ? rawLen : (ushort)(rawLen - 0x8000);
                         ushort startHi = Le16(node, off + 6);
                         uint startLo = Le32(node, off + 8);
                         long physicalStart = ((long)startHi << 32) | startLo;
@@ -1138,6 +1140,7 @@ namespace SuperExt4Reader
                             {
                                 LogicalBlock = logicalBlock,
                                 BlockCount = blockCount,
+                                Uninit = rawLen > 0x8000,
                                 StartBlock = physicalStart
                             });
                         }
@@ -1160,7 +1163,11 @@ namespace SuperExt4Reader
             private byte[] ReadInodeData(byte[] inode)
             {
                 ushort mode = Le16(inode, 0x00);
-                uint size = Le32(inode, 0x04);
+                // i_size_high at 0x6C: a file too large for one array is not read
+                ulong fullSize = Le32(inode, 0x04) | (ulong)Le32(inode, 0x6C) << 32;
+                if (fullSize > (ulong)Array.MaxLength)
+                    return null;
+                uint size = (uint)fullSize;
                 ushort typeBits = (ushort)(mode & EXT4_MODE_MASK);
                 if (typeBits != EXT4_FILE_MODE && typeBits != EXT4_DIR_MODE)
                     return null;
@@ -1189,8 +1196,9 @@ namespace SuperExt4Reader
                     return null;
                 }
 
+                // A file of holes only (mke2fs stores no blocks for zeroes) reads as zeroes
                 if (extents.Count == 0)
-                    return null;
+                    return new byte[size];
 
                 // Sort by logical block to ensure correct order
                 extents.Sort((a, b) => a.LogicalBlock.CompareTo(b.LogicalBlock));
@@ -1200,7 +1208,8 @@ namespace SuperExt4Reader
 
                 foreach (var ex in extents)
                 {
-                    for (int i = 0; i < ex.BlockCount; i++)
+                    // Preallocated extents read as zeroes
+                    for (int i = 0; i < ex.BlockCount && !ex.Uninit; i++)
                     {
                         long targetOffset = (ex.LogicalBlock + i) * blockSize;
                         if (targetOffset >= (long)size) break;

@@ -42,6 +42,11 @@ public static class Program
         }
 
         byte[] data = explorer.ReadFile(rest[0], rest[1]);
+        if (data == null)
+        {
+            Console.Error.WriteLine("Cannot read: " + rest[1]);
+            return 1;
+        }
         using (Stream stdout = Console.OpenStandardOutput())
             stdout.Write(data, 0, data.Length);
         return 0;

@@ -10,9 +10,12 @@ namespace SuperExt4Reader.Tests
     /// <summary>Listing and browsing ext4 in every image form: raw, sparse, super, sparse super, chunk set.</summary>
     public class ImageFormsTests
     {
+        // data/zero.bin is all zeroes, so mke2fs gives it no extents at all.
+        private static readonly Dictionary<string, byte[]> Files = new(TestImages.SampleFiles()) { ["data/zero.bin"] = new byte[4096] };
+
         private static readonly Lazy<Dictionary<string, string[]>> Forms = new Lazy<Dictionary<string, string[]>>(() =>
         {
-            var dir = TestImages.Tree(TestImages.SampleFiles());
+            var dir = TestImages.Tree(Files);
             // Two block groups of 16 inodes: the later files' inodes lie in group 1, whose
             // descriptor is the second 64-byte one (64bit is on by default).
             string ext4 = TestImages.Ext4(dir, 8 << 20, "-g", "1024", "-N", "32");
@@ -55,7 +58,7 @@ namespace SuperExt4Reader.Tests
         [MemberData(nameof(FormNames))]
         public void Ext4BrowsesAndReadsInEveryForm(string form)
         {
-            var files = TestImages.SampleFiles();
+            var files = Files;
             var ex = Open(form);
             var parts = ex.ListPartitions();
             string part = parts.Count == 1 ? parts[0].Name : "system";
