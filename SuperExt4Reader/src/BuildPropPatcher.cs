@@ -43,6 +43,12 @@ namespace SuperExt4Reader
             public string LayoutNotes;
             public bool InPlacePatchSupported = true;
             public bool InPlacePatchSafe = true;
+
+            /// <summary>A copy, so that a scan made from this match leaves the match itself as it was.</summary>
+            internal PropMatch Clone()
+            {
+                return (PropMatch)MemberwiseClone();
+            }
         }
 
         public sealed class ScanResult
@@ -142,9 +148,10 @@ namespace SuperExt4Reader
 
         public static ScanResult CreateSingleTargetScan(PropMatch target)
         {
+            // The target is copied: its replacement here has the default signature, not its scan's.
             var result = new ScanResult { Signature = NormalizeDisplaySignature(null) };
             if (target != null)
-                result.Matches.Add(target);
+                result.Matches.Add(target.Clone());
             RecomputeChoice(result);
             return result;
         }

@@ -95,10 +95,11 @@ namespace SuperExt4Reader.Tests
             Assert.Equal(("Sig", "Sig"), (product.Signature, product.ChosenBrand));
             Assert.Empty(P.CreateTargetScan(scan, Match("system", "/system/build.prop", "ro.build.displayid")).Matches);
 
-            // A single target gets the default signature, longer than the value.
+            // A single target gets the default signature, longer than the value; the scan keeps its own.
             var vendor = P.CreateSingleTargetScan(scan.Matches[5]);
             Assert.Equal(P.DefaultDisplaySignature, vendor.ChosenBrand);
             Assert.Equal(P.DefaultDisplaySignature + " release-keys", vendor.Matches.Single().ReplacementValue);
+            Assert.Equal("Sig release-keys ", scan.Matches[5].ReplacementValue);
         }
 
         [Fact]
