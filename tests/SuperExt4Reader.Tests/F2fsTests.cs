@@ -116,5 +116,33 @@ namespace SuperExt4Reader.Tests
             foreach (var f in new[] { "small.txt", "data/text.txt", "data/ü/é.txt" })
                 Assert.Equal(Files[f], ex.ReadFile(ex.ListPartitions().Single().Name, "/" + f));
         }
+
+        /// <summary>
+        /// The kernel leaves recently changed NAT entries only in the NAT journal of the current pack's
+        /// hot data summary. Here the entries of the root and the files (nid 3 on) are moved there from NAT block 0.
+        /// </summary>
+        [Fact]
+        public void ReadsNatEntriesFromTheSummaryJournal()
+        {
+            string img = TestImages.F2fs(TestImages.Tree(Files));
+            byte[] b = File.ReadAllBytes(img);
+            int I(int offset) => System.BitConverter.ToInt32(b, offset);
+            int seg = (1 << I(1024 + 20)) * 4096, cp = I(1024 + 76) * 4096, nat = I(1024 + 84) * 4096, n = 0;
+            if (System.BitConverter.ToUInt64(b, cp + seg) > System.BitConverter.ToUInt64(b, cp)) cp += seg;
+            int journal = cp + I(cp + 140) * 4096 + ((I(cp + 132) & 4) != 0 ? 0 : 3584);
+            for (int nid = 3; nid < 455; nid++)
+            {
+                if (I(nat + nid * 9 + 5) == 0) continue;
+                System.BitConverter.GetBytes(nid).CopyTo(b, journal + 2 + 13 * n);
+                System.Array.Copy(b, nat + nid * 9, b, journal + 6 + 13 * n++, 9);
+                System.Array.Clear(b, nat + nid * 9, 9);
+            }
+            System.BitConverter.GetBytes((ushort)n).CopyTo(b, journal);
+            File.WriteAllBytes(img, b);
+
+            var ex = new PartitionExplorer(img);
+            foreach (var f in new[] { "small.txt", "data/text.txt", "data/ü/é.txt" })
+                Assert.Equal(Files[f], ex.ReadFile(ex.ListPartitions().Single().Name, "/" + f));
+        }
     }
 }

@@ -164,6 +164,19 @@ namespace SuperExt4Reader.Core.F2FS
             uint natBlockIndex = nid / F2FSConstants.NAT_ENTRY_PER_BLOCK;
             uint natEntryOffset = nid % F2FSConstants.NAT_ENTRY_PER_BLOCK;
 
+            // Entries changed since they were last written to the NAT are in the NAT journal of the pack's
+            // hot data summary: n_nats, then 13-byte entries of a nid and its NAT entry. The journal is
+            // first in compact summaries, else after the summary entries.
+            byte[] sum = await _reader.ReadBlockAsync(_cpBlkaddr + Checkpoint.CpPackStartSum);
+            int journal = (Checkpoint.CkptFlags & F2FSConstants.CP_COMPACT_SUM_FLAG) != 0 ? 0 : F2FSConstants.SUM_ENTRIES_SIZE;
+            for (int k = 0; k < BitConverter.ToUInt16(sum, journal) && journal + 15 + 13 * k <= sum.Length; k++)
+            {
+                if (BitConverter.ToUInt32(sum, journal + 2 + 13 * k) == nid)
+                {
+                    return _natCache[nid] = BinaryHelper.ReadStruct<F2FSNatEntry>(sum, journal + 6 + 13 * k).BlockAddr;
+                }
+            }
+
             // Read block group (NAT block): NAT segments come in pairs, and the bit of the block in the
             // checkpoint's NAT version bitmap (MSB first) says whether the current copy is the second one
             uint blocksPerSeg = 1u << (int)SuperBlock.LogBlocksPerSeg;

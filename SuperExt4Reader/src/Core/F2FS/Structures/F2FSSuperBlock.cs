@@ -32,6 +32,7 @@ namespace SuperExt4Reader.Core.F2FS.Structures
     {
         [FieldOffset(0)] public ulong CheckpointVer;       // Checkpoint block version number
         [FieldOffset(132)] public uint CkptFlags;          // Checkpoint flags
+        [FieldOffset(140)] public uint CpPackStartSum;     // First summary block, from the pack's start
         [FieldOffset(156)] public uint SitVerBitmapBytesize; // SIT version bitmap size in bytes
     }
 
