@@ -654,14 +654,15 @@ namespace SuperExt4Reader.Core.EXT4
 
             Set(0x0C, 0x2C, (uint)(Get(0x0C, 0x2C) + blocksFreed));
             Set(0x0E, 0x2E, (uint)(Get(0x0E, 0x2E) + inodesFreed));
-            gd.FreeBlocksCount = BitConverter.ToUInt16(desc, 0x0C);
-            gd.FreeInodesCount = BitConverter.ToUInt16(desc, 0x0E);
 
             if ((_super.FeatureRoCompat & 0x400) != 0)
             {
                 uint seed = SuperImageZeroPatcher.Ext4ChecksumSeed(_super.Raw);
-                Set(0x18, 0x38, SuperImageZeroPatcher.Crc32C(seed, ReadBlocks(gd.BlockBitmapBlock, 1), 0, (int)_super.BlocksPerGroup / 8));
-                Set(0x1A, 0x3A, SuperImageZeroPatcher.Crc32C(seed, ReadBlocks(gd.InodeBitmapBlock, 1), 0, (int)_super.InodesPerGroup / 8));
+                // Only the bitmap that changed is read again
+                if (blocksFreed != 0)
+                    Set(0x18, 0x38, SuperImageZeroPatcher.Crc32C(seed, ReadBlocks(gd.BlockBitmapBlock, 1), 0, (int)_super.BlocksPerGroup / 8));
+                if (inodesFreed != 0)
+                    Set(0x1A, 0x3A, SuperImageZeroPatcher.Crc32C(seed, ReadBlocks(gd.InodeBitmapBlock, 1), 0, (int)_super.InodesPerGroup / 8));
                 desc[0x1E] = desc[0x1F] = 0;
                 uint crc = SuperImageZeroPatcher.Crc32C(seed, BitConverter.GetBytes(group), 0, 4);
                 Array.Copy(BitConverter.GetBytes((ushort)SuperImageZeroPatcher.Crc32C(crc, desc, 0, desc.Length)), 0, desc, 0x1E, 2);
