@@ -19,6 +19,7 @@ namespace SuperExt4Reader.Core.F2FS
         private Dictionary<uint, uint> _natCache; // NID -> Block Address
         private Dictionary<uint, F2FSNode> _nodeCache; // NID -> Node
         private long _cpBlkaddr; // Start block address of the current checkpoint pack
+        private byte[] _hotDataSummary; // The current pack's hot data summary, whose journal holds recent NAT entries
 
         /// <summary>
         /// Super block information.
@@ -122,7 +123,7 @@ namespace SuperExt4Reader.Core.F2FS
 
         /// <summary>
         /// Reads checkpoint structure of the current pack: the one of the two
-        /// (cp_blkaddr and one segment on) with the higher checkpoint version.
+        /// (cp_blkaddr and one segment on) with the higher checkpoint version; and its hot data summary.
         /// </summary>
         private async Task<bool> ReadCheckpointAsync()
         {
@@ -140,6 +141,7 @@ namespace SuperExt4Reader.Core.F2FS
                     Checkpoint = second;
                     _cpBlkaddr = secondCpBlkaddr;
                 }
+                _hotDataSummary = await _reader.ReadBlockAsync(_cpBlkaddr + Checkpoint.CpPackStartSum);
 
                 return true;
             }
@@ -167,13 +169,12 @@ namespace SuperExt4Reader.Core.F2FS
             // Entries changed since they were last written to the NAT are in the NAT journal of the pack's
             // hot data summary: n_nats, then 13-byte entries of a nid and its NAT entry. The journal is
             // first in compact summaries, else after the summary entries.
-            byte[] sum = await _reader.ReadBlockAsync(_cpBlkaddr + Checkpoint.CpPackStartSum);
             int journal = (Checkpoint.CkptFlags & F2FSConstants.CP_COMPACT_SUM_FLAG) != 0 ? 0 : F2FSConstants.SUM_ENTRIES_SIZE;
-            for (int k = 0; k < BitConverter.ToUInt16(sum, journal) && journal + 15 + 13 * k <= sum.Length; k++)
+            for (int k = 0; k < BitConverter.ToUInt16(_hotDataSummary, journal) && journal + 15 + 13 * k <= _hotDataSummary.Length; k++)
             {
-                if (BitConverter.ToUInt32(sum, journal + 2 + 13 * k) == nid)
+                if (BitConverter.ToUInt32(_hotDataSummary, journal + 2 + 13 * k) == nid)
                 {
-                    return _natCache[nid] = BinaryHelper.ReadStruct<F2FSNatEntry>(sum, journal + 6 + 13 * k).BlockAddr;
+                    return _natCache[nid] = BinaryHelper.ReadStruct<F2FSNatEntry>(_hotDataSummary, journal + 6 + 13 * k).BlockAddr;
                 }
             }
 
