@@ -249,7 +249,7 @@ namespace SuperExt4Reader
 
             _sparse = new Sparse { Header = hdr, BaseOffset = baseOff };
             ParseSparse(_sparse);
-            logicalSize = (ulong)_sparse.Header.TotalBlks * (ulong)_sparse.Header.BlkSz;
+            logicalSize = (ulong)_sparse.Header.TotalBlks * _sparse.Header.BlkSz;
             return true;
         }
 
@@ -651,7 +651,7 @@ namespace SuperExt4Reader
             var buf = ReadAtSparse(off, byteLen);
 
             int pos = 0;
-            for (long i = 0; i < (long)desc.NumEntries; i++)
+            for (long i = 0; i < desc.NumEntries; i++)
             {
                 int copyLen = Math.Min((int)desc.EntrySize, Marshal.SizeOf(typeof(T)));
                 var tmp = new byte[copyLen];
@@ -781,7 +781,7 @@ namespace SuperExt4Reader
 
                 long within = curPos - segStart;
                 long maxHere = segEnd - curPos;
-                int take = (int)Math.Min((long)remaining, maxHere);
+                int take = (int)Math.Min(remaining, maxHere);
 
                 if (seg.TargetType != LP_TARGET_TYPE_LINEAR)
                 {
@@ -1010,7 +1010,7 @@ namespace SuperExt4Reader
 
             private byte[] ReadBlock(long blockNum)
             {
-                long logicalOff = blockNum * (long)_ext4Super.BlockSize;
+                long logicalOff = blockNum * _ext4Super.BlockSize;
                 int len = (int)_ext4Super.BlockSize;
 
                 if (_partitionSparse != null)
@@ -1035,7 +1035,7 @@ namespace SuperExt4Reader
                 byte[] gdtData = ReadBlock(gdtBlock);
                 int gdOffset = (int)(gdPos % _ext4Super.BlockSize);
                 ulong inodeTableBlock = Le32(gdtData, gdOffset + 0x08) | (descSize >= 64 ? (ulong)Le32(gdtData, gdOffset + 0x28) << 32 : 0);
-                return (long)inodeTableBlock * (long)_ext4Super.BlockSize + index * (long)_ext4Super.InodeSize;
+                return (long)inodeTableBlock * _ext4Super.BlockSize + index * (long)_ext4Super.InodeSize;
             }
 
             private byte[] ReadInode(uint inodeNum)
@@ -1212,10 +1212,10 @@ namespace SuperExt4Reader
                     for (int i = 0; i < ex.BlockCount && !ex.Uninit; i++)
                     {
                         long targetOffset = (ex.LogicalBlock + i) * blockSize;
-                        if (targetOffset >= (long)size) break;
+                        if (targetOffset >= size) break;
 
                         byte[] block = ReadBlock(ex.StartBlock + i);
-                        int toCopy = (int)Math.Min(blockSize, (long)size - targetOffset);
+                        int toCopy = (int)Math.Min(blockSize, size - targetOffset);
                         Buffer.BlockCopy(block, 0, outBuf, (int)targetOffset, toCopy);
                     }
                 }
@@ -1518,7 +1518,7 @@ namespace SuperExt4Reader
 
                             long within = cur - st;
                             long maxHere = en - cur;
-                            int take = (int)Math.Min((long)remaining, maxHere);
+                            int take = (int)Math.Min(remaining, maxHere);
 
                             ranges.Add(new FileWriteRange
                             {
@@ -1655,7 +1655,7 @@ namespace SuperExt4Reader
                         erofsReader.Open(this);
                         var inode = SuperExt4Reader.Core.EROFS.ErofsDirectory.LookupPath(erofsReader, path);
                         if (inode == null) return null;
-                        int fileType = (int)(inode.Mode & 0xF000);
+                        int fileType = inode.Mode & 0xF000;
                         if (fileType != 0x8000) // S_IFREG
                             return null;
                         return SuperExt4Reader.Core.EROFS.ErofsData.ReadInodeData(erofsReader, inode);
