@@ -214,8 +214,7 @@ namespace SuperExt4Reader
         T ReadStruct<T>(long offset) where T : struct
         {
             int size = Marshal.SizeOf(typeof(T));
-            var bytes = ReadAt(offset, size);
-            return BytesToStruct<T>(bytes);
+            return BytesToStruct<T>(ReadAt(offset, size));
         }
 
         static T BytesToStruct<T>(byte[] data) where T : struct
@@ -656,8 +655,7 @@ namespace SuperExt4Reader
                 int copyLen = Math.Min((int)desc.EntrySize, Marshal.SizeOf(typeof(T)));
                 var tmp = new byte[copyLen];
                 Buffer.BlockCopy(buf, pos, tmp, 0, copyLen);
-                var item = BytesToStruct<T>(tmp);
-                list.Add(item);
+                list.Add(BytesToStruct<T>(tmp));
                 pos += (int)desc.EntrySize;
             }
         }
@@ -1224,8 +1222,7 @@ namespace SuperExt4Reader
             }
             private uint FindInodeInDirectory(uint dirInode, string name)
             {
-                byte[] ino = ReadInode(dirInode);
-                byte[] buf = ReadInodeData(ino);
+                byte[] buf = ReadInodeData(ReadInode(dirInode));
                 if (buf == null) return 0;
 
                 int p = 0;
@@ -1272,8 +1269,7 @@ namespace SuperExt4Reader
                 uint inodeNum = FindInodeByPath(path);
                 if (inodeNum == 0) return null;
 
-                byte[] ino = ReadInode(inodeNum);
-                return ReadInodeData(ino);
+                return ReadInodeData(ReadInode(inodeNum));
             }
 
             public string ReadFileAsText(string path)
@@ -1475,10 +1471,9 @@ namespace SuperExt4Reader
 
                         if (_superMap == null)
                         {
-                            long dataOffset = _baseOffset + physicalBlockOffset;
                             ranges.Add(new FileWriteRange
                             {
-                                Offset = dataOffset,
+                                Offset = _baseOffset + physicalBlockOffset,
                                 Length = (int)blocks,
                                 FileOffset = logicalOffset
                             });
@@ -1896,8 +1891,7 @@ namespace SuperExt4Reader
 
                 public System.Threading.Tasks.Task<byte[]> ReadBlockAsync(long blockAddress)
                 {
-                    long off = blockAddress * BlockSize;
-                    var data = _partition.ReadAt(off, BlockSize);
+                    var data = _partition.ReadAt(blockAddress * BlockSize, BlockSize);
                     return System.Threading.Tasks.Task.FromResult(data);
                 }
 
