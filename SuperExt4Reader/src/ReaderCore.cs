@@ -653,9 +653,9 @@ namespace SuperExt4Reader
             for (long i = 0; i < desc.NumEntries; i++)
             {
                 int copyLen = Math.Min((int)desc.EntrySize, Marshal.SizeOf(typeof(T)));
-                var tmp = new byte[copyLen];
-                Buffer.BlockCopy(buf, pos, tmp, 0, copyLen);
-                list.Add(BytesToStruct<T>(tmp));
+                var entryBytes = new byte[copyLen];
+                Buffer.BlockCopy(buf, pos, entryBytes, 0, copyLen);
+                list.Add(BytesToStruct<T>(entryBytes));
                 pos += (int)desc.EntrySize;
             }
         }
