@@ -46,7 +46,7 @@ namespace SuperExt4Reader.Core.EROFS
         {
             uint lo = ReadLe32(buf, offset);
             uint hi = ReadLe32(buf, offset + 4);
-            return (ulong)lo | ((ulong)hi << 32);
+            return lo | ((ulong)hi << 32);
         }
 
         private struct ZMapRecorder
@@ -96,7 +96,7 @@ namespace SuperExt4Reader.Core.EROFS
                 {
                     if ((inode.ZAdvise & (1 << 1)) == 0 && (inode.ZAdvise & (1 << 2)) == 0)
                         return false;
-                    m.CompressedBlks = (uint)(delta0 & ~(1u << 11));
+                    m.CompressedBlks = delta0 & ~(1u << 11);
                     delta0 = 1;
                 }
                 m.Delta0 = delta0;
@@ -292,7 +292,7 @@ namespace SuperExt4Reader.Core.EROFS
                     }
                 }
                 uint pblk = ReadLe32(pack, packSize - 4);
-                m.Pblk = (long)pblk + (long)nblk;
+                m.Pblk = (long)pblk + nblk;
                 return true;
             }
         }
@@ -485,7 +485,7 @@ namespace SuperExt4Reader.Core.EROFS
                 long at = debase + mi * recsz;
                 if (reader.DevRead(edataBuf, at, recsz) < recsz) return false;
                 uint plen = ReadLe32(edataBuf, 0);
-                ulong pAs = (ulong)ReadLe32(edataBuf, 4) | ((ulong)ReadLe32(edataBuf, 8) << 32);
+                ulong pAs = ReadLe32(edataBuf, 4) | ((ulong)ReadLe32(edataBuf, 8) << 32);
                 ulong exAs = ReadLe32(edataBuf, 12);
                 if (recsz > 16)
                     exAs |= (ulong)ReadLe32(edataBuf, 16) << 32;
@@ -897,7 +897,7 @@ namespace SuperExt4Reader.Core.EROFS
         private static int ReadFlatPlain(ErofsReader reader, ErofsInode inode, byte[] buffer, long offset, int count)
         {
             long packOff = ((long)inode.RawBlkAddr << reader.Sbi.BlkszBits) + offset;
-            return (int)reader.DevRead(buffer, packOff, count);
+            return reader.DevRead(buffer, packOff, count);
         }
 
         private static int ReadFlatInline(ErofsReader reader, ErofsInode inode, byte[] buffer, long offset, int count)
