@@ -924,10 +924,10 @@ namespace SuperExt4Reader.Core.EROFS
                 {
                     int blockedCanRead = (int)Math.Min(count, blockedSize - offset);
                     long packOff = ((long)inode.RawBlkAddr << reader.Sbi.BlkszBits) + offset;
-                    long br = reader.DevRead(buffer, packOff, blockedCanRead);
-                    totalRead += (int)br;
+                    int br = reader.DevRead(buffer, packOff, blockedCanRead);
+                    totalRead += br;
                     offset += br;
-                    count -= (int)br;
+                    count -= br;
                 }
             }
 
@@ -936,9 +936,9 @@ namespace SuperExt4Reader.Core.EROFS
                 long inlineOffBytes = offset - blockedSize;
                 int inlineCanRead = (int)Math.Min(count, inlineSize - inlineOffBytes);
                 byte[] tmp = new byte[inlineCanRead];
-                long br = reader.DevRead(tmp, inlineOff + inlineOffBytes, inlineCanRead);
-                Array.Copy(tmp, 0, buffer, totalRead, (int)br);
-                totalRead += (int)br;
+                int br = reader.DevRead(tmp, inlineOff + inlineOffBytes, inlineCanRead);
+                Array.Copy(tmp, 0, buffer, totalRead, br);
+                totalRead += br;
             }
             return totalRead;
         }
