@@ -396,8 +396,7 @@ namespace SuperExt4Reader.Core.EROFS
 
         private static int GetExtentRecSize(ushort advise)
         {
-            int r = (advise >> 1) & 3;
-            return 4 << r;
+            return 4 << ((advise >> 1) & 3);
         }
 
         private static bool MapBlocksExt(ErofsReader reader, ErofsInode inode, ErofsMapBlocks map)
