@@ -471,7 +471,7 @@ namespace SuperExt4Reader.Core.EROFS
             }
 
             a = lend;
-            long dbaseDdata = 0;
+            long physAddr = 0;
             v = 0;
             long lo = 0;
             long hi = (long)Math.Min(inode.ZExtents, (ulong)long.MaxValue);
@@ -484,11 +484,11 @@ namespace SuperExt4Reader.Core.EROFS
                 long at = debase + mi * recsz;
                 if (reader.DevRead(edataBuf, at, recsz) < recsz) return false;
                 uint plen = ReadLe32(edataBuf, 0);
-                ulong pAs = ReadLe32(edataBuf, 4) | ((ulong)ReadLe32(edataBuf, 8) << 32);
-                ulong exAs = ReadLe32(edataBuf, 12);
+                ulong pstart = ReadLe32(edataBuf, 4) | ((ulong)ReadLe32(edataBuf, 8) << 32);
+                ulong lstart = ReadLe32(edataBuf, 12);
                 if (recsz > 16)
-                    exAs |= (ulong)ReadLe32(edataBuf, 16) << 32;
-                long exOff = (long)exAs;
+                    lstart |= (ulong)ReadLe32(edataBuf, 16) << 32;
+                long exOff = (long)lstart;
 
                 if (exOff > map.MLa)
                 {
@@ -501,7 +501,7 @@ namespace SuperExt4Reader.Core.EROFS
                 if (map.MLa == exOff)
                     hi = Math.Min(lo + 1, hi);
                 a = exOff;
-                dbaseDdata = (long)pAs;
+                physAddr = (long)pstart;
                 v = plen;
             }
 
@@ -509,7 +509,7 @@ namespace SuperExt4Reader.Core.EROFS
             map.MLa = a;
             map.MLlen = lend - map.MLa;
             map.MPlen = v;
-            map.MPa = dbaseDdata;
+            map.MPa = physAddr;
             if (v != 0)
             {
                 map.MFlags |= 13;
