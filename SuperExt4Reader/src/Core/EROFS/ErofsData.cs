@@ -164,12 +164,12 @@ namespace SuperExt4Reader.Core.EROFS
             if ((inode.ZAdvise & (1 << 0)) != 0 && compacted4bInitial < totalClusters)
                 seg2End = (totalClusters - compacted4bInitial) & ~(long)15;
 
-            long unpackedIlog = ibase;
+            long indexPos = ibase;
             int amortizedbits = 2;
             long i = lcn;
             if (i >= compacted4bInitial)
             {
-                unpackedIlog += compacted4bInitial << 2;
+                indexPos += compacted4bInitial << 2;
                 i -= compacted4bInitial;
                 if (i < seg2End)
                 {
@@ -177,11 +177,11 @@ namespace SuperExt4Reader.Core.EROFS
                 }
                 else
                 {
-                    unpackedIlog += seg2End << 1;
+                    indexPos += seg2End << 1;
                     i -= seg2End;
                 }
             }
-            unpackedIlog += i * (1 << amortizedbits);
+            indexPos += i * (1 << amortizedbits);
             indexSize = 1 << amortizedbits;
 
             int vcnt;
@@ -199,8 +199,8 @@ namespace SuperExt4Reader.Core.EROFS
             }
             int packSize = vcnt << amortizedbits;
 
-            long eofs = unpackedIlog & (packSize - 1);
-            long packBase = unpackedIlog - eofs;
+            long eofs = indexPos & (packSize - 1);
+            long packBase = indexPos - eofs;
             int fi = (int)(eofs >> amortizedbits);
 
             byte[] pack = new byte[packSize];
