@@ -989,7 +989,7 @@ namespace SuperExt4Reader.Core.EROFS
                     return false;
 
                 bool hasZeroPadding = (reader.Sbi.FeatureIncompat & (1 << 0)) != 0;
-                bool chunkBased = (layout == 1) && (inode.ZAdvise & (1 << 0)) != 0;
+                bool hasExtents = (layout == 1) && (inode.ZAdvise & (1 << 0)) != 0;
 
                 var plans = new Dictionary<string, PclusterPatchPlan>(StringComparer.Ordinal);
 
@@ -1002,7 +1002,7 @@ namespace SuperExt4Reader.Core.EROFS
                     while (logical < inode.Size)
                     {
                         var map = new ErofsMapBlocks { MLa = logical };
-                        bool mapped = chunkBased ? MapBlocksExt(reader, inode, map) : MapBlocksFo(reader, inode, map);
+                        bool mapped = hasExtents ? MapBlocksExt(reader, inode, map) : MapBlocksFo(reader, inode, map);
                         if (!mapped)
                         {
                             error = "MapBlocks failed at logical offset " + logical;
@@ -1128,13 +1128,13 @@ namespace SuperExt4Reader.Core.EROFS
 
                 if (inode.DataLayout != 3 && inode.DataLayout != 1) return true;
 
-                bool chunkBased = (inode.DataLayout == 1) && ((inode.ZAdvise & (1 << 0)) != 0);
+                bool hasExtents = (inode.DataLayout == 1) && ((inode.ZAdvise & (1 << 0)) != 0);
 
                 long logical = 0;
                 while (logical < inode.Size)
                 {
                     var map = new ErofsMapBlocks { MLa = logical };
-                    bool mapped = chunkBased ? MapBlocksExt(reader, inode, map) : MapBlocksFo(reader, inode, map);
+                    bool mapped = hasExtents ? MapBlocksExt(reader, inode, map) : MapBlocksFo(reader, inode, map);
                     if (!mapped)
                     {
                         error = "Could not map compressed EROFS data at logical offset " + logical + ".";
