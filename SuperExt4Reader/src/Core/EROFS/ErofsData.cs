@@ -46,7 +46,7 @@ namespace SuperExt4Reader.Core.EROFS
         {
             uint lo = ReadLe32(buf, offset);
             uint hi = ReadLe32(buf, offset + 4);
-            return (ulong)lo | ((ulong)hi << 32);
+            return lo | ((ulong)hi << 32);
         }
 
         private struct ZMapRecorder
@@ -96,7 +96,7 @@ namespace SuperExt4Reader.Core.EROFS
                 {
                     if ((inode.ZAdvise & (1 << 1)) == 0 && (inode.ZAdvise & (1 << 2)) == 0)
                         return false;
-                    m.CompressedBlks = (uint)(delta0 & ~(1u << 11));
+                    m.CompressedBlks = delta0 & ~(1u << 11);
                     delta0 = 1;
                 }
                 m.Delta0 = delta0;
@@ -164,12 +164,12 @@ namespace SuperExt4Reader.Core.EROFS
             if ((inode.ZAdvise & (1 << 0)) != 0 && compacted4bInitial < totalClusters)
                 seg2End = (totalClusters - compacted4bInitial) & ~(long)15;
 
-            long unpackedIlog = ibase;
+            long indexPos = ibase;
             int amortizedbits = 2;
             long i = lcn;
             if (i >= compacted4bInitial)
             {
-                unpackedIlog += compacted4bInitial << 2;
+                indexPos += compacted4bInitial << 2;
                 i -= compacted4bInitial;
                 if (i < seg2End)
                 {
@@ -177,11 +177,11 @@ namespace SuperExt4Reader.Core.EROFS
                 }
                 else
                 {
-                    unpackedIlog += seg2End << 1;
+                    indexPos += seg2End << 1;
                     i -= seg2End;
                 }
             }
-            unpackedIlog += i * (1 << amortizedbits);
+            indexPos += i * (1 << amortizedbits);
             indexSize = 1 << amortizedbits;
 
             int vcnt;
@@ -199,8 +199,8 @@ namespace SuperExt4Reader.Core.EROFS
             }
             int packSize = vcnt << amortizedbits;
 
-            long eofs = unpackedIlog & (packSize - 1);
-            long packBase = unpackedIlog - eofs;
+            long eofs = indexPos & (packSize - 1);
+            long packBase = indexPos - eofs;
             int fi = (int)(eofs >> amortizedbits);
 
             byte[] pack = new byte[packSize];
@@ -292,7 +292,7 @@ namespace SuperExt4Reader.Core.EROFS
                     }
                 }
                 uint pblk = ReadLe32(pack, packSize - 4);
-                m.Pblk = (long)pblk + (long)nblk;
+                m.Pblk = (long)pblk + nblk;
                 return true;
             }
         }
@@ -396,8 +396,7 @@ namespace SuperExt4Reader.Core.EROFS
 
         private static int GetExtentRecSize(ushort advise)
         {
-            int r = (advise >> 1) & 3;
-            return 4 << r;
+            return 4 << ((advise >> 1) & 3);
         }
 
         private static bool MapBlocksExt(ErofsReader reader, ErofsInode inode, ErofsMapBlocks map)
@@ -472,7 +471,7 @@ namespace SuperExt4Reader.Core.EROFS
             }
 
             a = lend;
-            long dbaseDdata = 0;
+            long physAddr = 0;
             v = 0;
             long lo = 0;
             long hi = (long)Math.Min(inode.ZExtents, (ulong)long.MaxValue);
@@ -485,11 +484,11 @@ namespace SuperExt4Reader.Core.EROFS
                 long at = debase + mi * recsz;
                 if (reader.DevRead(edataBuf, at, recsz) < recsz) return false;
                 uint plen = ReadLe32(edataBuf, 0);
-                ulong pAs = (ulong)ReadLe32(edataBuf, 4) | ((ulong)ReadLe32(edataBuf, 8) << 32);
-                ulong exAs = ReadLe32(edataBuf, 12);
+                ulong pstart = ReadLe32(edataBuf, 4) | ((ulong)ReadLe32(edataBuf, 8) << 32);
+                ulong lstart = ReadLe32(edataBuf, 12);
                 if (recsz > 16)
-                    exAs |= (ulong)ReadLe32(edataBuf, 16) << 32;
-                long exOff = (long)exAs;
+                    lstart |= (ulong)ReadLe32(edataBuf, 16) << 32;
+                long exOff = (long)lstart;
 
                 if (exOff > map.MLa)
                 {
@@ -502,7 +501,7 @@ namespace SuperExt4Reader.Core.EROFS
                 if (map.MLa == exOff)
                     hi = Math.Min(lo + 1, hi);
                 a = exOff;
-                dbaseDdata = (long)pAs;
+                physAddr = (long)pstart;
                 v = plen;
             }
 
@@ -510,7 +509,7 @@ namespace SuperExt4Reader.Core.EROFS
             map.MLa = a;
             map.MLlen = lend - map.MLa;
             map.MPlen = v;
-            map.MPa = dbaseDdata;
+            map.MPa = physAddr;
             if (v != 0)
             {
                 map.MFlags |= 13;
@@ -897,7 +896,7 @@ namespace SuperExt4Reader.Core.EROFS
         private static int ReadFlatPlain(ErofsReader reader, ErofsInode inode, byte[] buffer, long offset, int count)
         {
             long packOff = ((long)inode.RawBlkAddr << reader.Sbi.BlkszBits) + offset;
-            return (int)reader.DevRead(buffer, packOff, count);
+            return reader.DevRead(buffer, packOff, count);
         }
 
         private static int ReadFlatInline(ErofsReader reader, ErofsInode inode, byte[] buffer, long offset, int count)
@@ -924,10 +923,10 @@ namespace SuperExt4Reader.Core.EROFS
                 {
                     int blockedCanRead = (int)Math.Min(count, blockedSize - offset);
                     long packOff = ((long)inode.RawBlkAddr << reader.Sbi.BlkszBits) + offset;
-                    long br = reader.DevRead(buffer, packOff, blockedCanRead);
-                    totalRead += (int)br;
+                    int br = reader.DevRead(buffer, packOff, blockedCanRead);
+                    totalRead += br;
                     offset += br;
-                    count -= (int)br;
+                    count -= br;
                 }
             }
 
@@ -936,9 +935,9 @@ namespace SuperExt4Reader.Core.EROFS
                 long inlineOffBytes = offset - blockedSize;
                 int inlineCanRead = (int)Math.Min(count, inlineSize - inlineOffBytes);
                 byte[] tmp = new byte[inlineCanRead];
-                long br = reader.DevRead(tmp, inlineOff + inlineOffBytes, inlineCanRead);
-                Array.Copy(tmp, 0, buffer, totalRead, (int)br);
-                totalRead += (int)br;
+                int br = reader.DevRead(tmp, inlineOff + inlineOffBytes, inlineCanRead);
+                Array.Copy(tmp, 0, buffer, totalRead, br);
+                totalRead += br;
             }
             return totalRead;
         }
@@ -990,7 +989,7 @@ namespace SuperExt4Reader.Core.EROFS
                     return false;
 
                 bool hasZeroPadding = (reader.Sbi.FeatureIncompat & (1 << 0)) != 0;
-                bool chunkBased = (layout == 1) && (inode.ZAdvise & (1 << 0)) != 0;
+                bool hasExtents = (layout == 1) && (inode.ZAdvise & (1 << 0)) != 0;
 
                 var plans = new Dictionary<string, PclusterPatchPlan>(StringComparer.Ordinal);
 
@@ -1003,7 +1002,7 @@ namespace SuperExt4Reader.Core.EROFS
                     while (logical < inode.Size)
                     {
                         var map = new ErofsMapBlocks { MLa = logical };
-                        bool mapped = chunkBased ? MapBlocksExt(reader, inode, map) : MapBlocksFo(reader, inode, map);
+                        bool mapped = hasExtents ? MapBlocksExt(reader, inode, map) : MapBlocksFo(reader, inode, map);
                         if (!mapped)
                         {
                             error = "MapBlocks failed at logical offset " + logical;
@@ -1129,13 +1128,13 @@ namespace SuperExt4Reader.Core.EROFS
 
                 if (inode.DataLayout != 3 && inode.DataLayout != 1) return true;
 
-                bool chunkBased = (inode.DataLayout == 1) && ((inode.ZAdvise & (1 << 0)) != 0);
+                bool hasExtents = (inode.DataLayout == 1) && ((inode.ZAdvise & (1 << 0)) != 0);
 
                 long logical = 0;
                 while (logical < inode.Size)
                 {
                     var map = new ErofsMapBlocks { MLa = logical };
-                    bool mapped = chunkBased ? MapBlocksExt(reader, inode, map) : MapBlocksFo(reader, inode, map);
+                    bool mapped = hasExtents ? MapBlocksExt(reader, inode, map) : MapBlocksFo(reader, inode, map);
                     if (!mapped)
                     {
                         error = "Could not map compressed EROFS data at logical offset " + logical + ".";
