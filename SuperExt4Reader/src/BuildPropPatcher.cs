@@ -865,7 +865,7 @@ namespace SuperExt4Reader
 
             string key = line.Substring(0, eqIdx);
             string origValue = line.Substring(eqIdx + 1);
-            int firstEqInFile = -1;
+            int valueOffset = -1;
             int scanEq = 0;
             // The first '=' is found in the raw bytes, not in the trimmed string. ValueByteOffset
             // is the absolute file offset just after it, and the value length runs to lineEnd, so
@@ -878,14 +878,14 @@ namespace SuperExt4Reader
                     scanEq++;
                     if (scanEq == 1)
                     {
-                        firstEqInFile = i + 1;
+                        valueOffset = i + 1;
                         break;
                     }
                 }
             }
-            if (firstEqInFile < 0 || firstEqInFile > lineEnd) return;
+            if (valueOffset < 0 || valueOffset > lineEnd) return;
 
-            int valueLen = lineEnd - firstEqInFile;
+            int valueLen = lineEnd - valueOffset;
             if (valueLen <= 0) return;
 
             result.Matches.Add(new PropMatch
@@ -897,7 +897,7 @@ namespace SuperExt4Reader
                     OriginalValue = origValue,
                     IsBuildId = isBuildId,
                     IsDisplayId = isDisplayId,
-                ValueByteOffset = firstEqInFile,
+                ValueByteOffset = valueOffset,
                 ValueByteLength = valueLen,
                 IsCompressedErofs = layout != null && layout.FileSystem == "erofs" && layout.IsCompressed,
                 Layout = layout == null ? string.Empty : layout.Layout,
