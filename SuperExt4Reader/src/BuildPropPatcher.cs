@@ -866,7 +866,7 @@ namespace SuperExt4Reader
             string key = line.Substring(0, eqIdx);
             string origValue = line.Substring(eqIdx + 1);
             int valueOffset = -1;
-            int scanEq = 0;
+            int eqCount = 0;
             // The first '=' is found in the raw bytes, not in the trimmed string. ValueByteOffset
             // is the absolute file offset just after it, and the value length runs to lineEnd, so
             // it includes any trailing spaces. For example, "ro.build.id=ABC" starting at offset
@@ -875,8 +875,8 @@ namespace SuperExt4Reader
             {
                 if (fileBytes[i] == (byte)'=')
                 {
-                    scanEq++;
-                    if (scanEq == 1)
+                    eqCount++;
+                    if (eqCount == 1)
                     {
                         valueOffset = i + 1;
                         break;
