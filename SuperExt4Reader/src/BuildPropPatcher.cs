@@ -698,8 +698,7 @@ namespace SuperExt4Reader
             string[] lines = text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
             for (int idx = 0; idx < lines.Length; idx++)
             {
-                string raw = lines[idx];
-                string trimmed = raw.Trim();
+                string trimmed = lines[idx].Trim();
                 // Comment lines are skipped before the reference search, so commented-out setprop
                 // lines never count as evidence.
                 if (trimmed.Length == 0 || trimmed[0] == '#' || trimmed[0] == ';')
