@@ -698,8 +698,7 @@ namespace SuperExt4Reader
             string[] lines = text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
             for (int idx = 0; idx < lines.Length; idx++)
             {
-                string raw = lines[idx];
-                string trimmed = raw.Trim();
+                string trimmed = lines[idx].Trim();
                 // Comment lines are skipped before the reference search, so commented-out setprop
                 // lines never count as evidence.
                 if (trimmed.Length == 0 || trimmed[0] == '#' || trimmed[0] == ';')
@@ -865,8 +864,8 @@ namespace SuperExt4Reader
 
             string key = line.Substring(0, eqIdx);
             string origValue = line.Substring(eqIdx + 1);
-            int firstEqInFile = -1;
-            int scanEq = 0;
+            int valueOffset = -1;
+            int eqCount = 0;
             // The first '=' is found in the raw bytes, not in the trimmed string. ValueByteOffset
             // is the absolute file offset just after it, and the value length runs to lineEnd, so
             // it includes any trailing spaces. For example, "ro.build.id=ABC" starting at offset
@@ -875,17 +874,17 @@ namespace SuperExt4Reader
             {
                 if (fileBytes[i] == (byte)'=')
                 {
-                    scanEq++;
-                    if (scanEq == 1)
+                    eqCount++;
+                    if (eqCount == 1)
                     {
-                        firstEqInFile = i + 1;
+                        valueOffset = i + 1;
                         break;
                     }
                 }
             }
-            if (firstEqInFile < 0 || firstEqInFile > lineEnd) return;
+            if (valueOffset < 0 || valueOffset > lineEnd) return;
 
-            int valueLen = lineEnd - firstEqInFile;
+            int valueLen = lineEnd - valueOffset;
             if (valueLen <= 0) return;
 
             result.Matches.Add(new PropMatch
@@ -897,7 +896,7 @@ namespace SuperExt4Reader
                     OriginalValue = origValue,
                     IsBuildId = isBuildId,
                     IsDisplayId = isDisplayId,
-                ValueByteOffset = firstEqInFile,
+                ValueByteOffset = valueOffset,
                 ValueByteLength = valueLen,
                 IsCompressedErofs = layout != null && layout.FileSystem == "erofs" && layout.IsCompressed,
                 Layout = layout == null ? string.Empty : layout.Layout,
