@@ -81,7 +81,7 @@ namespace SuperExt4Reader
                 unified.Chunks.Add(chunk);
                 logical = Math.Max(logical, chunk.LogicalStart + chunk.Blocks * blockSize);
             }
-            long total = (long)header.TotalBlks * blockSize;
+            long total = header.TotalBlks * blockSize;
             if (total > logical)
                 unified.Chunks.Add(DontCare(logical, total, blockSize));
 
