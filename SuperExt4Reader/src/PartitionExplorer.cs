@@ -267,8 +267,7 @@ namespace SuperExt4Reader
         {
             // A null text patches with zero bytes. With zeroRemainder set, that clears the whole
             // file content.
-            byte[] data = Encoding.UTF8.GetBytes(text ?? string.Empty);
-            return PatchBytes(partitionName, path, data, zeroRemainder);
+            return PatchBytes(partitionName, path, Encoding.UTF8.GetBytes(text ?? string.Empty), zeroRemainder);
         }
 
         public SuperImageZeroPatcher.PatchResult PatchBytes(string partitionName, string path, byte[] data, bool zeroRemainder)
