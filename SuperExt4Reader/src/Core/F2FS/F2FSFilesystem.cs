@@ -164,7 +164,7 @@ namespace SuperExt4Reader.Core.F2FS
 
             // Compute block index covering corresponding NAT table
             uint natBlockIndex = nid / F2FSConstants.NAT_ENTRY_PER_BLOCK;
-            uint natEntryOffset = nid % F2FSConstants.NAT_ENTRY_PER_BLOCK;
+            uint natEntryIndex = nid % F2FSConstants.NAT_ENTRY_PER_BLOCK;
 
             // Entries changed since they were last written to the NAT are in the NAT journal of the pack's
             // hot data summary: n_nats, then 13-byte entries of a nid and its NAT entry. The journal is
@@ -198,7 +198,7 @@ namespace SuperExt4Reader.Core.F2FS
 
             // Read NAT entry (ENTRY_SIZE = 9 bytes)
             int ENTRY_SIZE = 9;// sizeof(F2FSNatEntry);
-            int entryOffset = (int)natEntryOffset * ENTRY_SIZE;
+            int entryOffset = (int)natEntryIndex * ENTRY_SIZE;
 
             F2FSNatEntry natEntry = BinaryHelper.ReadStruct<F2FSNatEntry>(natBlockData, entryOffset);
 
