@@ -261,22 +261,22 @@ namespace SuperExt4Reader.Core.F2FS
                 return 0;
             }
 
-            // Load first indirect node
-            F2FSNode indirectNode1 = await _fs.ReadNodeAsync(nid);
+            // Load indirect node
+            F2FSNode indirectNode = await _fs.ReadNodeAsync(nid);
 
-            // Load second indirect block address
-            uint nid2 = GetNodeBlockAddress(indirectNode1, indirectIndex);
+            // Load direct node id
+            uint directNid = GetNodeBlockAddress(indirectNode, indirectIndex);
 
-            if (nid2 == 0)
+            if (directNid == 0)
             {
                 return 0;
             }
 
-            // Load second indirect node
-            F2FSNode indirectNode2 = await _fs.ReadNodeAsync(nid2);
+            // Load direct node
+            F2FSNode directNode = await _fs.ReadNodeAsync(directNid);
 
             // Final block address
-            return GetNodeBlockAddress(indirectNode2, blockIndex);
+            return GetNodeBlockAddress(directNode, blockIndex);
         }
 
         /// <summary>
