@@ -225,7 +225,7 @@ namespace SuperExt4Reader.Core.F2FS
         private static int GetDirectoryBlockCount(ulong dirSize)
         {
             ulong blocks = dirSize / F2FSConstants.F2FS_BLKSIZE + (dirSize % F2FSConstants.F2FS_BLKSIZE != 0 ? 1ul : 0ul);
-            ulong maxBlocks = (ulong)F2FSConstants.DEF_ADDRS_PER_INODE + 2ul * (ulong)F2FSConstants.DEF_ADDRS_PER_BLOCK;
+            ulong maxBlocks = (ulong)F2FSConstants.DEF_ADDRS_PER_INODE + 2ul * F2FSConstants.DEF_ADDRS_PER_BLOCK;
             return (int)Math.Min(blocks, maxBlocks);
         }
 
@@ -265,7 +265,7 @@ namespace SuperExt4Reader.Core.F2FS
         /// </summary>
         private unsafe Task<uint> GetDirectBlockAddressAsync(F2FSNode fileNode, int index)
         {
-            uint* addrPtr = (uint*)(&fileNode.I.IAddrOrExtra.FixedElementField);
+            uint* addrPtr = &fileNode.I.IAddrOrExtra.FixedElementField;
             return Task.FromResult(addrPtr[fileNode.I.ExtraAddrs() + index]);
         }
 
@@ -296,7 +296,7 @@ namespace SuperExt4Reader.Core.F2FS
         /// </summary>
         private unsafe uint GetNodeBlockAddress(F2FSNode indirectNode, int blockIndex)
         {
-            uint* addrPtr = (uint*)(&indirectNode.IAddrOrExtra.FixedElementField);
+            uint* addrPtr = &indirectNode.IAddrOrExtra.FixedElementField;
             return addrPtr[blockIndex];
         }
 

@@ -128,9 +128,9 @@ namespace SuperExt4Reader.Core.F2FS
 
             // The size must fit in a single array and within the blocks this reader can address
             ulong maxAddressableBlocks = (ulong)F2FSConstants.DEF_ADDRS_PER_INODE
-                + 2ul * (ulong)F2FSConstants.DEF_ADDRS_PER_BLOCK
-                + (ulong)F2FSConstants.NIDS_PER_BLOCK * (ulong)F2FSConstants.NIDS_PER_BLOCK;
-            if (fileSize > (ulong)int.MaxValue || fileSize > maxAddressableBlocks * (ulong)blockSize)
+                + 2ul * F2FSConstants.DEF_ADDRS_PER_BLOCK
+                + (ulong)F2FSConstants.NIDS_PER_BLOCK * F2FSConstants.NIDS_PER_BLOCK;
+            if (fileSize > int.MaxValue || fileSize > maxAddressableBlocks * (ulong)blockSize)
             {
                 return null;
             }
@@ -221,7 +221,7 @@ namespace SuperExt4Reader.Core.F2FS
         /// </summary>
         private unsafe uint GetDirectBlockAddress(F2FSNode fileNode, int index)
         {
-            uint* addrPtr = (uint*)(&fileNode.I.IAddrOrExtra.FixedElementField);
+            uint* addrPtr = &fileNode.I.IAddrOrExtra.FixedElementField;
             return addrPtr[fileNode.I.ExtraAddrs() + index];
         }
 
@@ -292,7 +292,7 @@ namespace SuperExt4Reader.Core.F2FS
         /// </summary>
         private unsafe uint GetNodeBlockAddress(F2FSNode indirectNode, int index)
         {
-            uint* addrPtr = (uint*)(&indirectNode.IAddrOrExtra.FixedElementField);
+            uint* addrPtr = &indirectNode.IAddrOrExtra.FixedElementField;
             return addrPtr[index];
         }
     }
