@@ -131,7 +131,7 @@ namespace SuperExt4Reader.Core.F2FS
             {
                 // Read the first Checkpoint block of both packs
                 byte[] blockData = await _reader.ReadBlockAsync(SuperBlock.CpBlkaddr);
-                long secondCpBlkaddr = (long)SuperBlock.CpBlkaddr + (1L << (int)SuperBlock.LogBlocksPerSeg);
+                long secondCpBlkaddr = SuperBlock.CpBlkaddr + (1L << (int)SuperBlock.LogBlocksPerSeg);
                 F2FSCheckpoint second = BinaryHelper.ReadStruct<F2FSCheckpoint>(await _reader.ReadBlockAsync(secondCpBlkaddr), 0);
 
                 Checkpoint = BinaryHelper.ReadStruct<F2FSCheckpoint>(blockData, 0);
@@ -181,7 +181,7 @@ namespace SuperExt4Reader.Core.F2FS
             // Read block group (NAT block): NAT segments come in pairs, and the bit of the block in the
             // checkpoint's NAT version bitmap (MSB first) says whether the current copy is the second one
             uint blocksPerSeg = 1u << (int)SuperBlock.LogBlocksPerSeg;
-            long natBlockAddr = (long)SuperBlock.NatBlkaddr + ((long)natBlockIndex << 1) - (natBlockIndex & (blocksPerSeg - 1));
+            long natBlockAddr = SuperBlock.NatBlkaddr + ((long)natBlockIndex << 1) - (natBlockIndex & (blocksPerSeg - 1));
 
             // The NAT bitmap in sit_nat_version_bitmap (byte 192): after a 4-byte crc with a large NAT bitmap,
             // first when the SIT bitmap is in the payload blocks, else after the SIT bitmap
