@@ -314,7 +314,7 @@ namespace SuperExt4Reader.Core.F2FS
             {
                 if (len == 1 || data[1] == '.')
                 {
-                    return 0; // Handle '.' and '..'
+                    return F2FSConstants.F2FS_DOT_HASH; // Handle '.' and '..'
                 }
             }
 

@@ -188,7 +188,7 @@ namespace SuperExt4Reader.Core.F2FS
             long natBitmapOffset = 192 + ((Checkpoint.CkptFlags & F2FSConstants.CP_LARGE_NAT_BITMAP_FLAG) != 0 ? 4
                 : SuperBlock.CpPayload > 0 ? 0 : Checkpoint.SitVerBitmapBytesize);
             byte[] natBitmapByte = new byte[1];
-            await _reader.ReadAsync(_cpBlkaddr * F2FSConstants.F2FS_BLKSIZE + natBitmapOffset + natBlockIndex / 8, natBitmapByte, 0, 1);
+            await _reader.ReadAsync(_cpBlkaddr * F2FSConstants.F2FS_BLKSIZE + natBitmapOffset + natBlockIndex / F2FSConstants.BITS_PER_BYTE, natBitmapByte, 0, 1);
             if ((natBitmapByte[0] & (0x80 >> (int)(natBlockIndex & 7))) != 0)
             {
                 natBlockAddr += blocksPerSeg;
