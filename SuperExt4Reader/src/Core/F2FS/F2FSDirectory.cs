@@ -51,8 +51,7 @@ namespace SuperExt4Reader.Core.F2FS
                 return result; // Inline dentry handling is skipped
             }
 
-            ulong dirSize = dirNode.I.ISize;
-            int numBlocks = GetDirectoryBlockCount(dirSize);
+            int numBlocks = GetDirectoryBlockCount(dirNode.I.ISize);
 
             // Iterate all data blocks
             for (int blockIndex = 0; blockIndex < numBlocks; blockIndex++)
@@ -152,8 +151,7 @@ namespace SuperExt4Reader.Core.F2FS
         /// </summary>
         private async Task<uint> LookupRegularDentryAsync(F2FSNode dirNode, string name, uint hash)
         {
-            ulong dirSize = dirNode.I.ISize;
-            int numBlocks = GetDirectoryBlockCount(dirSize);
+            int numBlocks = GetDirectoryBlockCount(dirNode.I.ISize);
 
             // Iterate all data blocks to search the dentry list
             for (int blockIndex = 0; blockIndex < numBlocks; blockIndex++)
