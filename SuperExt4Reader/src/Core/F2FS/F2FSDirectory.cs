@@ -51,8 +51,7 @@ namespace SuperExt4Reader.Core.F2FS
                 return result; // Inline dentry handling is skipped
             }
 
-            ulong dirSize = dirNode.I.ISize;
-            int numBlocks = GetDirectoryBlockCount(dirSize);
+            int numBlocks = GetDirectoryBlockCount(dirNode.I.ISize);
 
             // Iterate all data blocks
             for (int blockIndex = 0; blockIndex < numBlocks; blockIndex++)
@@ -152,8 +151,7 @@ namespace SuperExt4Reader.Core.F2FS
         /// </summary>
         private async Task<uint> LookupRegularDentryAsync(F2FSNode dirNode, string name, uint hash)
         {
-            ulong dirSize = dirNode.I.ISize;
-            int numBlocks = GetDirectoryBlockCount(dirSize);
+            int numBlocks = GetDirectoryBlockCount(dirNode.I.ISize);
 
             // Iterate all data blocks to search the dentry list
             for (int blockIndex = 0; blockIndex < numBlocks; blockIndex++)
@@ -225,7 +223,7 @@ namespace SuperExt4Reader.Core.F2FS
         private static int GetDirectoryBlockCount(ulong dirSize)
         {
             ulong blocks = dirSize / F2FSConstants.F2FS_BLKSIZE + (dirSize % F2FSConstants.F2FS_BLKSIZE != 0 ? 1ul : 0ul);
-            ulong maxBlocks = (ulong)F2FSConstants.DEF_ADDRS_PER_INODE + 2ul * (ulong)F2FSConstants.DEF_ADDRS_PER_BLOCK;
+            ulong maxBlocks = (ulong)F2FSConstants.DEF_ADDRS_PER_INODE + 2ul * F2FSConstants.DEF_ADDRS_PER_BLOCK;
             return (int)Math.Min(blocks, maxBlocks);
         }
 
@@ -265,7 +263,7 @@ namespace SuperExt4Reader.Core.F2FS
         /// </summary>
         private unsafe Task<uint> GetDirectBlockAddressAsync(F2FSNode fileNode, int index)
         {
-            uint* addrPtr = (uint*)(&fileNode.I.IAddrOrExtra.FixedElementField);
+            uint* addrPtr = &fileNode.I.IAddrOrExtra.FixedElementField;
             return Task.FromResult(addrPtr[fileNode.I.ExtraAddrs() + index]);
         }
 
@@ -296,7 +294,7 @@ namespace SuperExt4Reader.Core.F2FS
         /// </summary>
         private unsafe uint GetNodeBlockAddress(F2FSNode indirectNode, int blockIndex)
         {
-            uint* addrPtr = (uint*)(&indirectNode.IAddrOrExtra.FixedElementField);
+            uint* addrPtr = &indirectNode.IAddrOrExtra.FixedElementField;
             return addrPtr[blockIndex];
         }
 
@@ -314,7 +312,7 @@ namespace SuperExt4Reader.Core.F2FS
             {
                 if (len == 1 || data[1] == '.')
                 {
-                    return 0; // Handle '.' and '..'
+                    return F2FSConstants.F2FS_DOT_HASH; // Handle '.' and '..'
                 }
             }
 

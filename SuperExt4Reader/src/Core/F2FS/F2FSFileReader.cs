@@ -128,9 +128,9 @@ namespace SuperExt4Reader.Core.F2FS
 
             // The size must fit in a single array and within the blocks this reader can address
             ulong maxAddressableBlocks = (ulong)F2FSConstants.DEF_ADDRS_PER_INODE
-                + 2ul * (ulong)F2FSConstants.DEF_ADDRS_PER_BLOCK
-                + (ulong)F2FSConstants.NIDS_PER_BLOCK * (ulong)F2FSConstants.NIDS_PER_BLOCK;
-            if (fileSize > (ulong)int.MaxValue || fileSize > maxAddressableBlocks * (ulong)blockSize)
+                + 2ul * F2FSConstants.DEF_ADDRS_PER_BLOCK
+                + (ulong)F2FSConstants.NIDS_PER_BLOCK * F2FSConstants.NIDS_PER_BLOCK;
+            if (fileSize > int.MaxValue || fileSize > maxAddressableBlocks * (ulong)blockSize)
             {
                 return null;
             }
@@ -221,7 +221,7 @@ namespace SuperExt4Reader.Core.F2FS
         /// </summary>
         private unsafe uint GetDirectBlockAddress(F2FSNode fileNode, int index)
         {
-            uint* addrPtr = (uint*)(&fileNode.I.IAddrOrExtra.FixedElementField);
+            uint* addrPtr = &fileNode.I.IAddrOrExtra.FixedElementField;
             return addrPtr[fileNode.I.ExtraAddrs() + index];
         }
 
@@ -261,22 +261,22 @@ namespace SuperExt4Reader.Core.F2FS
                 return 0;
             }
 
-            // Load first indirect node
-            F2FSNode indirectNode1 = await _fs.ReadNodeAsync(nid);
+            // Load indirect node
+            F2FSNode indirectNode = await _fs.ReadNodeAsync(nid);
 
-            // Load second indirect block address
-            uint nid2 = GetNodeBlockAddress(indirectNode1, indirectIndex);
+            // Load direct node id
+            uint directNid = GetNodeBlockAddress(indirectNode, indirectIndex);
 
-            if (nid2 == 0)
+            if (directNid == 0)
             {
                 return 0;
             }
 
-            // Load second indirect node
-            F2FSNode indirectNode2 = await _fs.ReadNodeAsync(nid2);
+            // Load direct node
+            F2FSNode directNode = await _fs.ReadNodeAsync(directNid);
 
             // Final block address
-            return GetNodeBlockAddress(indirectNode2, blockIndex);
+            return GetNodeBlockAddress(directNode, blockIndex);
         }
 
         /// <summary>
@@ -292,7 +292,7 @@ namespace SuperExt4Reader.Core.F2FS
         /// </summary>
         private unsafe uint GetNodeBlockAddress(F2FSNode indirectNode, int index)
         {
-            uint* addrPtr = (uint*)(&indirectNode.IAddrOrExtra.FixedElementField);
+            uint* addrPtr = &indirectNode.IAddrOrExtra.FixedElementField;
             return addrPtr[index];
         }
     }

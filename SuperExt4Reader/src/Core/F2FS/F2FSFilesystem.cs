@@ -131,7 +131,7 @@ namespace SuperExt4Reader.Core.F2FS
             {
                 // Read the first Checkpoint block of both packs
                 byte[] blockData = await _reader.ReadBlockAsync(SuperBlock.CpBlkaddr);
-                long secondCpBlkaddr = (long)SuperBlock.CpBlkaddr + (1L << (int)SuperBlock.LogBlocksPerSeg);
+                long secondCpBlkaddr = SuperBlock.CpBlkaddr + (1L << (int)SuperBlock.LogBlocksPerSeg);
                 F2FSCheckpoint second = BinaryHelper.ReadStruct<F2FSCheckpoint>(await _reader.ReadBlockAsync(secondCpBlkaddr), 0);
 
                 Checkpoint = BinaryHelper.ReadStruct<F2FSCheckpoint>(blockData, 0);
@@ -164,7 +164,7 @@ namespace SuperExt4Reader.Core.F2FS
 
             // Compute block index covering corresponding NAT table
             uint natBlockIndex = nid / F2FSConstants.NAT_ENTRY_PER_BLOCK;
-            uint natEntryOffset = nid % F2FSConstants.NAT_ENTRY_PER_BLOCK;
+            uint natEntryIndex = nid % F2FSConstants.NAT_ENTRY_PER_BLOCK;
 
             // Entries changed since they were last written to the NAT are in the NAT journal of the pack's
             // hot data summary: n_nats, then 13-byte entries of a nid and its NAT entry. The journal is
@@ -181,14 +181,14 @@ namespace SuperExt4Reader.Core.F2FS
             // Read block group (NAT block): NAT segments come in pairs, and the bit of the block in the
             // checkpoint's NAT version bitmap (MSB first) says whether the current copy is the second one
             uint blocksPerSeg = 1u << (int)SuperBlock.LogBlocksPerSeg;
-            long natBlockAddr = (long)SuperBlock.NatBlkaddr + ((long)natBlockIndex << 1) - (natBlockIndex & (blocksPerSeg - 1));
+            long natBlockAddr = SuperBlock.NatBlkaddr + ((long)natBlockIndex << 1) - (natBlockIndex & (blocksPerSeg - 1));
 
             // The NAT bitmap in sit_nat_version_bitmap (byte 192): after a 4-byte crc with a large NAT bitmap,
             // first when the SIT bitmap is in the payload blocks, else after the SIT bitmap
             long natBitmapOffset = 192 + ((Checkpoint.CkptFlags & F2FSConstants.CP_LARGE_NAT_BITMAP_FLAG) != 0 ? 4
                 : SuperBlock.CpPayload > 0 ? 0 : Checkpoint.SitVerBitmapBytesize);
             byte[] natBitmapByte = new byte[1];
-            await _reader.ReadAsync(_cpBlkaddr * F2FSConstants.F2FS_BLKSIZE + natBitmapOffset + natBlockIndex / 8, natBitmapByte, 0, 1);
+            await _reader.ReadAsync(_cpBlkaddr * F2FSConstants.F2FS_BLKSIZE + natBitmapOffset + natBlockIndex / F2FSConstants.BITS_PER_BYTE, natBitmapByte, 0, 1);
             if ((natBitmapByte[0] & (0x80 >> (int)(natBlockIndex & 7))) != 0)
             {
                 natBlockAddr += blocksPerSeg;
@@ -198,7 +198,7 @@ namespace SuperExt4Reader.Core.F2FS
 
             // Read NAT entry (ENTRY_SIZE = 9 bytes)
             int ENTRY_SIZE = 9;// sizeof(F2FSNatEntry);
-            int entryOffset = (int)natEntryOffset * ENTRY_SIZE;
+            int entryOffset = (int)natEntryIndex * ENTRY_SIZE;
 
             F2FSNatEntry natEntry = BinaryHelper.ReadStruct<F2FSNatEntry>(natBlockData, entryOffset);
 
