@@ -384,10 +384,10 @@ namespace SuperExt4Reader.Core.EXT4
         /// <summary>
         /// Write data to an inode's extents
         /// </summary>
-        private void WriteInodeData(uint inodeNum, byte[] inodeData, byte[] data)
+        private void WriteInodeData(uint inodeNum, byte[] inode, byte[] data)
         {
             // Parse extent header to find blocks
-            uint flags = BitConverter.ToUInt32(inodeData, 0x20);
+            uint flags = BitConverter.ToUInt32(inode, 0x20);
             if ((flags & 0x00080000) == 0)  // No extents
             {
                 Console.WriteLine($"    ⚠ Block mapping write not supported");
@@ -395,7 +395,7 @@ namespace SuperExt4Reader.Core.EXT4
             }
 
             byte[] extentData = new byte[60];
-            Buffer.BlockCopy(inodeData, 0x28, extentData, 0, 60);
+            Buffer.BlockCopy(inode, 0x28, extentData, 0, 60);
 
             ushort magic = BitConverter.ToUInt16(extentData, 0);
             if (magic != EXT4_EXTENT_MAGIC) return;
@@ -413,7 +413,7 @@ namespace SuperExt4Reader.Core.EXT4
                 if (BitConverter.ToUInt32(data, tail) != 0 || BitConverter.ToUInt16(data, tail + 4) != 12 || data[tail + 7] != 0xDE)
                     continue;
                 uint crc = SuperImageZeroPatcher.Crc32C(SuperImageZeroPatcher.Ext4ChecksumSeed(_super.Raw), BitConverter.GetBytes(inodeNum), 0, 4);
-                crc = SuperImageZeroPatcher.Crc32C(crc, inodeData, 0x64, 4);
+                crc = SuperImageZeroPatcher.Crc32C(crc, inode, 0x64, 4);
                 Array.Copy(BitConverter.GetBytes(SuperImageZeroPatcher.Crc32C(crc, data, b, tail - b)), 0, data, tail + 8, 4);
             }
 
