@@ -85,9 +85,7 @@ namespace SuperExt4Reader.Core.EXT4
             _descSize = (BitConverter.ToUInt32(_super.Raw, 0x60) & 0x80) != 0 ? BitConverter.ToUInt16(_super.Raw, 0xFE) : 32;
             byte[] gdt = new byte[Math.Max(_super.BlockSize, groupCount * _descSize)];
             _fs.Seek(gdtOffset, SeekOrigin.Begin);
-            int bytesRead = _fs.Read(gdt, 0, gdt.Length);
-
-            if (bytesRead < 32)
+            if (_fs.Read(gdt, 0, gdt.Length) < 32)
                 throw new IOException("Failed to read group descriptors");
 
             // Parse group descriptors
