@@ -14,8 +14,7 @@ namespace SuperExt4Reader.Core.EXT4
         {
             try
             {
-                var reader = core.OpenPartition(super, partitionName);
-                return TryReadBuildPropFromReader(reader);
+                return TryReadBuildPropFromReader(core.OpenPartition(super, partitionName));
             }
             catch
             {
@@ -30,8 +29,7 @@ namespace SuperExt4Reader.Core.EXT4
         {
             try
             {
-                var reader = core.OpenExt4Partition();
-                return TryReadBuildPropFromReader(reader);
+                return TryReadBuildPropFromReader(core.OpenExt4Partition());
             }
             catch
             {
