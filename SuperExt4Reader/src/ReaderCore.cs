@@ -1231,7 +1231,6 @@ namespace SuperExt4Reader
                     uint entIno = Le32(buf, p);
                     ushort recLen = Le16(buf, p + 4);
                     byte nameLen = buf[p + 6];
-                    byte fileType = buf[p + 7];
 
                     if (recLen == 0) break;
                     if (entIno != 0 && nameLen > 0)
