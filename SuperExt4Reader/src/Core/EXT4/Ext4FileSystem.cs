@@ -233,7 +233,7 @@ namespace SuperExt4Reader.Core.EXT4
             uint flags = BitConverter.ToUInt32(inode, 0x20);
             if ((flags & 0x00080000) == 0)  // No extents, use block mapping
             {
-                Console.WriteLine($"  ⚠ Block mapping not supported yet, only extents");
+                Console.WriteLine("  ⚠ Block mapping not supported yet, only extents");
                 return null;
             }
 
@@ -257,7 +257,7 @@ namespace SuperExt4Reader.Core.EXT4
 
             if (depth != 0)
             {
-                Console.WriteLine($"  ⚠ Multi-level extents not supported yet");
+                Console.WriteLine("  ⚠ Multi-level extents not supported yet");
                 return null;
             }
 
@@ -388,7 +388,7 @@ namespace SuperExt4Reader.Core.EXT4
             uint flags = BitConverter.ToUInt32(inode, 0x20);
             if ((flags & 0x00080000) == 0)  // No extents
             {
-                Console.WriteLine($"    ⚠ Block mapping write not supported");
+                Console.WriteLine("    ⚠ Block mapping write not supported");
                 return;
             }
 

@@ -26,7 +26,7 @@ namespace SuperExt4Reader.Core.EXT4
         {
             try
             {
-                Console.Write($"Convert to read-write... ");
+                Console.Write("Convert to read-write... ");
 
                 using (var fs = new FileStream(imagePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
                 {
@@ -35,7 +35,7 @@ namespace SuperExt4Reader.Core.EXT4
                     fs.Seek(baseOffset + 1024, SeekOrigin.Begin);
                     if (fs.Read(sb, 0, 1024) != 1024)
                     {
-                        Console.WriteLine($"ERROR: Failed to read superblock");
+                        Console.WriteLine("ERROR: Failed to read superblock");
                         return false;
                     }
 
@@ -83,7 +83,7 @@ namespace SuperExt4Reader.Core.EXT4
 
                     if (!modified)
                     {
-                        Console.WriteLine($"Already read-write");
+                        Console.WriteLine("Already read-write");
                         return true;
                     }
 
@@ -97,7 +97,7 @@ namespace SuperExt4Reader.Core.EXT4
                     fs.Flush();
                 }
 
-                Console.WriteLine($"OK");
+                Console.WriteLine("OK");
                 return true;
             }
             catch (Exception ex)
@@ -125,7 +125,7 @@ namespace SuperExt4Reader.Core.EXT4
 
                     if (inode == 0)
                     {
-                        Console.WriteLine($"NOT FOUND");
+                        Console.WriteLine("NOT FOUND");
                         return false;
                     }
 
@@ -135,22 +135,22 @@ namespace SuperExt4Reader.Core.EXT4
 
                 if (success)
                 {
-                    Console.WriteLine($"OK");
+                    Console.WriteLine("OK");
 
                     // Verify
-                    Console.Write($"Verify... ");
+                    Console.Write("Verify... ");
                     if (VerifyFilesystemIntegrity(imagePath, baseOffset))
                     {
-                        Console.WriteLine($"OK");
+                        Console.WriteLine("OK");
                     }
                     else
                     {
-                        Console.WriteLine($"FAILED");
+                        Console.WriteLine("FAILED");
                     }
                 }
                 else
                 {
-                    Console.WriteLine($"FAILED");
+                    Console.WriteLine("FAILED");
                 }
 
                 return success;
